@@ -233,7 +233,7 @@ partial class Launcher {
                     // The row's Tag must still equal this item's name for a click to act.
                     if (row.Tag == null || ("" + row.Tag) != iname) return;
                     selNick[0] = iname; selGame[0] = ""; selCode[0] = Jsn.S(it, "code"); selDur[0] = Jsn.S(it, "duration");
-                    foreach (Panel rw in irows) { Label c2 = (Label)rw.Controls[0]; rw.BackColor = ((Jsn.S(c2.Tag, "nick") == iname) ? Color.FromArgb(26, 106, 168) : ((rw.Tag != null && ("" + rw.Tag) == Jsn.S(c2.Tag, "game")) ? Color.FromArgb(33, 128, 101) : ((irows.IndexOf(rw) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27)))); c2.BackColor = rw.BackColor; }
+                    foreach (Panel rw in irows) { Label c2 = (Label)rw.Controls[0]; rw.BackColor = ((Jsn.S(Jsn.D(c2.Tag), "nick") == iname) ? Color.FromArgb(26, 106, 168) : ((rw.Tag != null && ("" + rw.Tag) == Jsn.S(Jsn.D(c2.Tag), "game")) ? Color.FromArgb(33, 128, 101) : ((irows.IndexOf(rw) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27)))); c2.BackColor = rw.BackColor; }
                 };
                 row.Click += delegate (object em, EventArgs e) { pick(); };
                 // The label's Tag carries the nickname and the same pick action, so clicks and

@@ -27,10 +27,11 @@ partial class Launcher
     static string g_nick = "", g_avatar = "", g_mode = "auth";
     static bool g_skipSplash = false;
     static string g_role = "";
+    static Dictionary<string, object> me;
     static int g_level = 0;
     static object _logLock = new object();
     static string g_rejected = null;
-    static string ApiBase = "http://203.0.113.10/api/v1.php";
+    static string ApiBase { get { return Base + "/api/v1.php"; } }
     static string token = "";
     // ---------- 图标位图缓存（进程内） ----------
     static System.Collections.Generic.Dictionary<string, Bitmap> _iconCache = new System.Collections.Generic.Dictionary<string, Bitmap>();
@@ -293,7 +294,7 @@ partial class Launcher
             ShowLogin();
             return;
         }
-        object me = Obj(meJson);
+        me = Obj(meJson);
         string disp = Jsn.S(me, "game");
         if (disp.Length == 0) disp = Jsn.S(me, "nick");
         g_nick = disp;
@@ -324,6 +325,7 @@ partial class Launcher
             });
         };
         chipTimer.Start();
+        f.FormClosed += delegate { chipTimer.Stop(); chipTimer.Dispose(); };
         // 立即补发一次心跳
         ThreadPool.QueueUserWorkItem(delegate(object _) { try { Api("ping", ""); } catch { } });
         Label lblFootMsg = AcLabel("", 168, 668, 710, 44, 9.5f, false, Color.FromArgb(124, 247, 198));
@@ -350,11 +352,13 @@ partial class Launcher
         };
         // 左侧导航药丸（共用同一 body 内容区）
         Pill[] navs = new Pill[7];
+        var sc = new CenterScope { f = f, body = body, msg = lblFootMsg, items = items, mine = mine, navs = navs, DurCn = DurCn, BuyCost = BuyCost, LeftText = LeftText };
 
         // ---------- 表头 ----------
         refreshHead = new Action(() =>
         {
-            g_role = Jsn.S(me, "role");
+            RefreshHead(f, chipHost, lblFootMsg, body, items, mine, refreshHead, go, DurCn, BuyCost, LeftText, navs, refreshBadge);
+            LoadItems(items);
         });
 
         // ---------- 一览 ----------
@@ -364,10 +368,14 @@ partial class Launcher
         {
             body.Controls.Clear();
             for (int k = 0; k < navs.Length; k++) navs[k].Tag = (k == idx);
+            // 选中页的导航药丸用主题色实心，其余暗色
+            foreach (Pill nv in navs) { bool on = (bool)nv.Tag; nv.C1 = on ? Accent2 : Color.FromArgb(20, 28, 38); nv.C2 = on ? Accent : Color.FromArgb(20, 28, 38); nv.Ghost = !on; nv.Invalidate(); }
             if (lblFootMsg != null) lblFootMsg.Text = "";
+            sc.BuildPage(idx);
         });
         string[] navNames = new[] { "道具商城", "我的仓库", "好友 · 消息", "等级 · 称号", "KDA排行", "安全设置", "服务器状态" };
-        refreshBadge = new Action(() => { });
+        refreshBadge = new Action(sc.UpdateBadge);
+        sc.go = go; sc.refreshHead = refreshHead; sc.refreshBadge = refreshBadge;
         for (int i = 0; i < navNames.Length; i++)
         {
             int page = i;
@@ -375,7 +383,7 @@ partial class Launcher
             nav.Text = navNames[i];
             nav.Radius = 16;
             nav.SetBounds(22, 132 + i * 50, 130, 40);
-            nav.Click += new EventHandler((s2, e2) => go.Invoke(page));
+            nav.Click += new PageLink { center = sc, page = page }.OnClick;
             navs[i] = nav;
             f.Controls.Add(nav);
         }
@@ -383,7 +391,7 @@ partial class Launcher
         exitBtn.Style3D = true;
         exitBtn.Text = "退出登录";
         exitBtn.SetBounds(22, 664, 124, 42);
-        exitBtn.Click += new EventHandler((s2, e2) => { token = ""; SaveToken(""); SwitchToControlPage(); });
+        exitBtn.Click += sc.OnLogout;
         f.Controls.Add(chipHost);
 
         f.Controls.Add(body);

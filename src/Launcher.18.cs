@@ -4,7 +4,16 @@ using System.Drawing;
 using System.Windows.Forms;
 
 partial class Launcher {
-    sealed partial class HomeScope {
+    // 玩家中心的共享状态：由 ShowWallet 用它的局部变量填好
+    sealed partial class CenterScope {
+        public Form f; public Panel body; public Label msg;
+        public List<Dictionary<string, object>> items, mine;
+        public Action<int> go; public Action refreshHead, refreshBadge;
+        public Pill[] navs;
+        public Func<string, string> DurCn, LeftText; public Func<string, int, int> BuyCost;
+    }
+
+    sealed partial class CenterScope {
         /// <summary>
         /// Rebuilds the home body for one page: 0 shop, 1 warehouse, 2 friends, 3 levels, 4 KDA
         /// ranking, 5 security, 6 server status. Pages 2 and 3 return early, so they skip the
@@ -17,7 +26,7 @@ partial class Launcher {
             body.SetBounds(162, 118, rowW + 12, 592);
 
             if (page == 0) {
-                var shop = new ShopScope(); shop.home = this;
+                var shop = new ShopScope(); shop.ya = this;
                 refreshHead();
                 Panel bar = new Panel(); bar.SetBounds(4, 0, 712, 20); bar.BackColor = Color.FromArgb(9, 14, 21);
                 BuildCatBar(bar, g_catShop, delegate(string k) { g_catShop = k; go(0); });
@@ -46,7 +55,7 @@ partial class Launcher {
                 shop.restyleDur = null;
                 shop.restyleDur = shop.RestyleDur;
                 for (int i = 0; i < 4; i++) {
-                    var ds = new DurScope(); ds.shop = shop; ds.home = this; ds.index = i;
+                    var ds = new DurationChip(); ds.shop = shop; ds.center = this; ds.index = i;
                     var b = new Pill(Color.FromArgb(22,31,43), Color.FromArgb(33,46,62), false, BgDark);
                     b.Radius = 15;
                     b.Click += ds.OnClick;
@@ -61,7 +70,7 @@ partial class Launcher {
                 var shown = new List<int>();
                 for (int i = 0; i < items.Count; i++) { if (InCat(items[i], g_catShop)) shown.Add(i); }
                 for (int i = 0; i < shown.Count; i++) {
-                    var cs = new CardScope(); cs.shop = shop; cs.home = this; cs.idx = shown[i];
+                    var cs = new ItemPick(); cs.shop = shop; cs.center = this; cs.idx = shown[i];
                     var it = items[cs.idx];
                     string code = Jsn.S(it,"code");
                     // Owned stacks with the same code but different durations are separate
@@ -83,7 +92,7 @@ partial class Launcher {
                 // from the placeholder list.
                 shop.showDesc();
 
-                shop.doBuy = shop.BuyWith;
+                shop.doBuy = shop.Buy;
                 shop.buy.Click += shop.OnBuyClick;
                 shop.trial.Click += shop.OnTrialClick;
                 if (shown.Count == 0) {
@@ -104,13 +113,13 @@ partial class Launcher {
                 body.Controls.Add(g);
 
             } else if (page == 1) {
-                var bag = new BagScope(); bag.home = this;
+                var bag = new BagScope(); bag.center = this;
                 refreshHead();
                 Panel bar = new Panel(); bar.SetBounds(4, 0, 712, 20); bar.BackColor = Color.FromArgb(9, 14, 21);
                 BuildCatBar(bar, g_catBag, delegate(string k) { g_catBag = k; go(1); });
                 string[] vw = {"列表","小图","大图"};
                 for (int vi = 0; vi < 3; vi++) {
-                    var vs = new ViewScope(); vs.bag = bag; vs.home = this; vs.vv = vi;
+                    var vs = new BagViewSwitch(); vs.bag = bag; vs.center = this; vs.vv = vi;
                     bool on = g_bagView == vs.vv;
                     var p = new Pill(on ? Color.FromArgb(0,132,168) : Color.FromArgb(20,28,38), on ? Color.FromArgb(0,178,210) : Color.FromArgb(20,28,38), !on, Color.FromArgb(9,14,21));
                     p.Text = vw[vs.vv];
@@ -135,18 +144,18 @@ partial class Launcher {
                 if (g_bagView == 0) { CW = 217; CH = 76; } else if (g_bagView == 1) { CW = 331; CH = 88; } else { CW = 217; CH = 217; }
                 var nsel = new List<int>(); for (int i = 0; i < mine.Count; i++) { if (InCat(mine[i], g_catBag)) nsel.Add(i); }
                 for (int i = 0; i < nsel.Count; i++) {
-                    var ic = new InvCardScope(); ic.bag = bag; ic.home = this; ic.wi = nsel[i];
-                    var it = mine[ic.wi];
+                    var ic = new BagCardHandlers(); ic.bag = bag; ic.center = this; ic.index = nsel[i];
+                    var it = mine[ic.index];
                     int on_cnt = Jsn.I(it,"on_cnt");
                     string kk = Jsn.S(it, "kind");
                     string line2 = (kk=="rename" || kk=="region") ? ("永久有效   ×"+Jsn.S(it,"cnt")+" 张") : (DurCn(Jsn.S(it,"dur"))+"   ×"+Jsn.S(it,"cnt")+"   "+LeftText(Jsn.S(it,"expire")));
-                    ic.c = new InvCard(LoadIcon(Jsn.S(it,"code")), Jsn.S(it,"name"), line2, on_cnt, Jsn.I(it,"cnt"), ic.wi);
+                    ic.c = new InvCard(LoadIcon(Jsn.S(it,"code")), Jsn.S(it,"name"), line2, on_cnt, Jsn.I(it,"cnt"), ic.index);
                     ic.c.Mode = g_bagView;
-                    ic.c.Sel = (ic.wi == bag.selw[0]);
+                    ic.c.Sel = (ic.index == bag.selw[0]);
                     int i2 = i % shown;
                     int j2 = i / shown;
                     ic.c.SetBounds(4 + i2*(CW+CGX), 4 + j2*(CH+CGY), CW, CH);
-                    ic.c.Click += ic.OnClick;
+                    ic.c.Click += ic.OnSelect;
                     ic.c.Toggle += ic.OnToggle;
                     bag.wcards.Add(ic.c);
                     scroll.Controls.Add(ic.c);
@@ -179,7 +188,7 @@ partial class Launcher {
                     msg.Text = m;
                     if (ok) go(1);
                 };
-                bag.dele.Click += bag.OnDeleteClick;
+                bag.dele.Click += bag.OnDiscardClick;
                 bag.ren.Click += bag.OnRenameClick;
                 it2.Click += delegate { RegionChangeDlg(f); };
                 body.Controls.Add(bar);
@@ -285,7 +294,7 @@ partial class Launcher {
         }
 
         internal sealed partial class ShopScope {
-            public HomeScope home;
+            public CenterScope ya;
             public Label desc;
             public ComboBox cb;
             public List<ItemCard> cards;
@@ -337,12 +346,12 @@ partial class Launcher {
                 // durs runs parallel to cb.Items. If the selected index has no code, "d7" is
                 // assumed.
                 string dv = dsel >= 0 && dsel < durs.Count ? durs[dsel] : "d7";
-                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + home.DurCn(dv);
+                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + ya.DurCn(dv);
             }
 
             public void ShowDescription() {
-                if (sel[0] >= 0 && sel[0] < home.items.Count) {
-                    var it = home.items[sel[0]];
+                if (sel[0] >= 0 && sel[0] < ya.items.Count) {
+                    var it = ya.items[sel[0]];
                     int p = Jsn.I(it, "price");
                     string kind = Jsn.S(it, "kind");
                     bool oneTime = kind == "rename" || kind == "region";

@@ -34,7 +34,7 @@ partial class Launcher
                 // every other kind is priced through BuyCost from the duration code and base
                 // price.
                 int cost = fixedPrice ? price : ya.BuyCost(durCode, price);
-                long coins = Jsn.L(ya.me, "coins");
+                long coins = Jsn.L(me, "coins");
                 string summary = "道具：" + name
                     + "\n时长：" + durName
                     + "\n" + (durCode == "trial" ? "价格：免费（每件道具限一次）" : "价格：" + cost + " 币")
@@ -189,13 +189,13 @@ partial class Launcher
         {
             public BagScope bag;
             public CenterScope center;
-            public int view;
+            public int vv;
 
             public void OnClick(object sender, EventArgs e)
             {
                 // The chosen view is stored before page 1 is rebuilt, so the rebuild draws that
                 // view.
-                g_bagView = view;
+                g_bagView = vv;
                 center.go(1);
             }
         }
@@ -205,7 +205,7 @@ partial class Launcher
             public BagScope bag;
             public CenterScope center;
             public int index;
-            public InvCard card;
+            public InvCard c;
 
             public void OnSelect(object sender, EventArgs e)
             {
@@ -219,7 +219,7 @@ partial class Launcher
 
             public void OnToggle(object sender, EventArgs e)
             {
-                ToggleItem(index, card);
+                ToggleItem(index, c);
             }
         }
     }

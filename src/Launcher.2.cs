@@ -272,18 +272,11 @@ partial class Launcher {
         }
         return false;
     }
-    static bool InsideDir(string baseDir,string path) {
-        try {
-            string b=Path.GetFullPath(string.IsNullOrEmpty(baseDir)? "." : baseDir).TrimEnd('\\','/')+Path.DirectorySeparatorChar;
-            string p=Path.GetFullPath(path);
-            return p.StartsWith(b,StringComparison.OrdinalIgnoreCase);
-        } catch { return false; }
-    }
     // 生化(zm)：进服前先把客户端文件补全（全新装机 + 增量更新都靠这条）。
     // 全量比对服务端清单，本地缺/大小不对的先下完再启动游戏。每轮都比一次 files_zm.json 再补差。
     static void EnsureZmFiles(string csdir) {
         string json=null;
-        try { json=FetchText("http://203.0.113.10/files_zm.json"); } catch { try { json=FetchText("http://www.backup-mirror.example/files_zm.json"); } catch { } }
+        try { json=FetchText(Base + "/files_zm.json"); } catch { try { json=FetchText("http://www.backup-mirror.example/files_zm.json"); } catch { } }
         if(json==null) { Log("生化服文件清单获取失败，本次跳过一致性检测"); return; }
         Dictionary<string,object> o=Jsn.D(Jsn.P(json));
         List<object> arr=Jsn.A((o!=null && o.ContainsKey("files")?o["files"]:null));
@@ -316,7 +309,7 @@ partial class Launcher {
         foreach(Dictionary<string,object> f in miss) {
             string rel=Jsn.S(f,"path").Replace('/','\\');
             int sz=Jsn.I(f,"size");
-            string url="http://203.0.113.10/"+rel.Replace('\\','/');
+            string url=Base + "/"+rel.Replace('\\','/');
             string dest=Path.Combine(csdir,rel);
             Status("正在下载缺失文件 "+(done+1)+"/"+miss.Count+" · "+Path.GetFileName(rel));
             Pct(30+(int)((done+1)*70.0/miss.Count));
@@ -337,7 +330,7 @@ partial class Launcher {
         string file=Path.Combine(mapDir,map+".bsp");
         if(File.Exists(file)) return true;
         try { if(!Directory.Exists(mapDir)) Directory.CreateDirectory(mapDir); } catch { }
-        string url="http://203.0.113.10/cstrike/maps/"+map+".bsp";
+        string url=Base + "/cstrike/maps/"+map+".bsp";
         Log("缺少地图 "+map+"，自动下载："+url);
         Status("正在补地图 "+map+" ...");
         if(SaveFileAtomic(url,file,0,null)) { Log("地图已补齐："+map); return true; }
@@ -353,8 +346,8 @@ partial class Launcher {
         using(StreamReader sr=new StreamReader(s,System.Text.Encoding.UTF8)) return sr.ReadToEnd();
     }
     static string ZoneManifest(string zone) {
-        if(zone=="zm") { try { return FetchText("http://203.0.113.10/files_zm.json"); } catch { try { return FetchText("http://www.backup-mirror.example/files_zm.json"); } catch { return null; } } }
-        if(zone=="dis") { try { return FetchText("http://203.0.113.10/files_gg.json"); } catch { try { return FetchText("http://www.backup-mirror.example/files_gg.json"); } catch { return null; } } }
-        try { return FetchText("http://203.0.113.10/files_kz.json"); } catch { try { return FetchText("http://www.backup-mirror.example/manifest.json"); } catch { return null; } }
+        if(zone=="zm") { try { return FetchText(Base + "/files_zm.json"); } catch { try { return FetchText("http://www.backup-mirror.example/files_zm.json"); } catch { return null; } } }
+        if(zone=="dis") { try { return FetchText(Base + "/files_gg.json"); } catch { try { return FetchText("http://www.backup-mirror.example/files_gg.json"); } catch { return null; } } }
+        try { return FetchText(Base + "/files_kz.json"); } catch { try { return FetchText("http://www.backup-mirror.example/manifest.json"); } catch { return null; } }
     }
 }

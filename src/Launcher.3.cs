@@ -105,7 +105,7 @@ partial class Launcher
         {
             string rel = Jsn.S(need[k], "path").Replace('/', '\\');
             int sz = Jsn.I(need[k], "size");
-            string url = "http://203.0.113.10/" + rel.Replace('\\', '/');
+            string url = Base + "/" + rel.Replace('\\', '/');
             string lp = Path.Combine(csdir, rel);
             long w = sz > 0 ? sz : 1;
             Status("正在更新 " + (k + 1) + "/" + need.Count + " · " + Path.GetFileName(rel));
@@ -144,7 +144,7 @@ partial class Launcher
     {
         try
         {
-            string root = Path.GetFullPath(string.IsNullOrEmpty(csdir) ? "." : csdir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(string.IsNullOrEmpty(csdir) ? "." : csdir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(csdir ?? "", rel));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
@@ -199,7 +199,7 @@ partial class Launcher
     {
         // 清单先走 IP，失败再走域名兜底
         string mtxt = null;
-        try { mtxt = FetchText("http://203.0.113.10/manifest.json"); }
+        try { mtxt = FetchText(Base + "/manifest.json"); }
         catch { try { mtxt = FetchText("http://www.cs-server.example/manifest.json"); } catch { } }
         if (mtxt == null) { Log("无法获取服务器清单，本次跳过文件校验（仍会补当前地图）"); return true; }
         var man = Jsn.D(Jsn.P(mtxt));
@@ -223,7 +223,7 @@ partial class Launcher
             catch { have = false; }
             if (have) { ok++; continue; }
             bad++;
-            string url = "http://203.0.113.10/" + rel.Replace('\\', '/');
+            string url = Base + "/" + rel.Replace('\\', '/');
             Status("同步文件 " + (k + 1) + "/" + files.Count + " · " + Path.GetFileName(rel));
             Pct((int)((k + 1) * 100.0 / files.Count));
             bool g = SaveFileAtomic(url, lp, sz, null);

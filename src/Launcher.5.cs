@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 internal partial class Launcher {
-    private static readonly Color BgDark = Color.FromArgb(6, 9, 13);
 
 
     private static void ForumBanDlg(Form parent, int uid, Action after) {
@@ -262,6 +261,12 @@ internal partial class Launcher {
         if (role == "super") return "管理员\r\nAMXX 权限位 bcdefghijklmnopqrstu（除免疫 a 以外全部）。\r\n· 可以踢人 / 封禁 / 换图 / 改 cvar / 复活 / 传送 / 发道具\r\n· 不能授予超级管理员，也不是后台网页管理员\r\n· 进服即 OP，改完在登录器点「立即同步」就热重载生效";
         if (role == "vip") return "VIP\r\nAMXX 权限位 ab = 预留通道 + 免疫。\r\n· 服务器满人时也能挤进去（预留位）\r\n· 免疫：不会被管理员踢、封、处死\r\n· 没有任何管理命令，不含踢人/换图权限\r\n· 进服用 setinfo _pw 密码验证，改名冒充无效";
         return "普通玩家\r\n没有任何管理员权限，只能正常游戏。\r\n· 不能用踢人 / 封禁 / 换图 / 改 cvar 等命令\r\n· 没有预留通道，服务器满人时进不去\r\n· 想给权限：在右边身份里改成 VIP 或管理员，再点「立即同步」";
+    }
+
+    /// <summary>身份下拉（普通玩家 / VIP / 管理员 / 超级管理员）选完后弹出对应的权限说明卡。</summary>
+    private static void RoleTip(ComboBox role, Form f) {
+        string[] roles = { "user", "vip", "super", "owner" };
+        if (role.SelectedIndex >= 0 && role.SelectedIndex < roles.Length) ShowRoleCard(f, roles[role.SelectedIndex]);
     }
 
     /// <summary>把权限说明渲染成卡片显示在窗体上，单击「知道了」隐藏。</summary>

@@ -345,7 +345,7 @@ partial class Launcher {
 
         string txt = null;
 
-        try { txt = FetchText("http://203.0.113.10/changelog.json"); } catch { }
+        try { txt = FetchText(Base + "/changelog.json"); } catch { }
 
         if (txt == null || txt.Length < 20) txt = ChangelogFallback();
 
@@ -451,7 +451,7 @@ partial class Launcher {
 
             string t2 = null;
 
-            try { t2 = FetchText("http://203.0.113.10/changelog.json"); } catch { }
+            try { t2 = FetchText(Base + "/changelog.json"); } catch { }
 
             if (t2 == null || t2.Length < 20) { Toast(f, "网络不通，先显示当前记录", false); return; }
 
@@ -551,7 +551,7 @@ partial class Launcher {
 
         string v = null;
 
-        try { v = FetchText("http://203.0.113.10/version.json"); }
+        try { v = FetchText(Base + "/version.json"); }
 
         catch { try { v = FetchText("http://updates.example/version.json"); } catch { } }
 
@@ -569,7 +569,7 @@ partial class Launcher {
 
         // 下载地址以清单为准，清单没写就用默认地址
 
-        string url = Jsn.S(root, "url"); if (url.Length == 0) url = "http://203.0.113.10/download/CS15Launcher.exe";
+        string url = Jsn.S(root, "url"); if (url.Length == 0) url = Base + "/download/CS15Launcher.exe";
 
         int size = Jsn.I(root, "size");
 

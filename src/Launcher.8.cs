@@ -115,7 +115,7 @@ partial class Launcher
         g_level = Jsn.I(d, "level");
     }
 
-    static void UI(Action a) { form.BeginInvoke((MethodInvoker)(() => { try { a(); } catch { } })); }
+    static void UI(Action a) { try { form.BeginInvoke((MethodInvoker)(() => { try { a(); } catch { } })); } catch { } }
     static void LogFile(string s)
     {
         try
@@ -464,7 +464,7 @@ partial class Launcher
         Panel pn = new Panel(); pn.SetBounds(0, 0, 520, 400); pn.BackColor = Color.FromArgb(13, 19, 28);
         PictureBox pic = new PictureBox();
         pic.SetBounds(1, 1, 518, 236); pic.SizeMode = PictureBoxSizeMode.Zoom; pic.BackColor = Color.FromArgb(9, 13, 19);
-        string jsonUrl = "http://203.0.113.10/img/" + BannerFile;
+        string jsonUrl = Base + "/img/" + BannerFile;
         Image img = FetchImage(jsonUrl, "cs15_splash_" + BannerFile);
         if (img != null) pic.Image = img;
         else

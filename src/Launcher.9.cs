@@ -204,6 +204,7 @@ partial class Launcher
         catch { return null; }
     }
 
+    static void Toast(Form f, string text) { ToastAt(f, text, false, null); }
     static void Toast(Form f, string text, bool ok) { ToastAt(f, text, ok, null); }
     static void Toast(Form f, string text, bool ok, Control anchor) { ToastAt(f, text, ok, anchor); }
 
@@ -334,6 +335,11 @@ partial class Launcher
         return res;
     }
 
+    static DialogResult Tip(string title, string text, MessageBoxButtons buttons)
+    {
+        return MessageBox.Show(form, text, title, buttons, MessageBoxIcon.Information);
+    }
+
     static Label AcLabel(string txt, int x, int y, int w, int h, float size, bool bold, Color c)
     {
         Label l = new Label();
@@ -354,6 +360,16 @@ partial class Launcher
         t.BorderStyle = BorderStyle.FixedSingle;
         t.Font = new Font("Microsoft YaHei", 10.5f);
         return t;
+    }
+
+    static ComboBox AcCombo(int x, int y, int w)
+    {
+        ComboBox c = new ComboBox();
+        c.DropDownStyle = ComboBoxStyle.DropDownList; c.FlatStyle = FlatStyle.Flat;
+        c.BackColor = Color.FromArgb(16, 24, 34); c.ForeColor = Color.FromArgb(206, 224, 244);
+        c.Font = new Font("Microsoft YaHei", 9f);
+        c.SetBounds(x, y, w, 28);
+        return c;
     }
 
     static Icon AppIcon()

@@ -17,7 +17,7 @@ using Timer = System.Windows.Forms.Timer;
 // ========== 入口 ==========
 partial class Launcher
 {
-    const string IpAddr = "203.0.113.10";
+    static string IpAddr { get { return Environment.GetEnvironmentVariable("LAUNCHER_SERVER_IP") ?? "203.0.113.10"; } }
     static Mutex _single;
     const string AppVer = "1.9.64";
     [DllImport("user32.dll")] static extern bool ReleaseCapture();
@@ -40,8 +40,8 @@ partial class Launcher
     static TextBox log;
     static Pill btnPick, btnStart, btnClose, btnSet;
     static LiveCard live;
-    const string Base = "http://203.0.113.10";
-    const string ZipUrl = "http://203.0.113.10/download/kz_maps.zip";
+    static string Base { get { return "http://" + IpAddr; } }
+    static string ZipUrl { get { return Base + "/download/kz_maps.zip"; } }
     static SrvRow[] srvRows;
     static Timer liveTimer, animTimer;
     static Pill btnAccount;
@@ -67,7 +67,7 @@ partial class Launcher
     /// The port is 27015 plus the zone index.
     /// </summary>
     static int SrvPort { get { return dis ? 27017 : (zm ? 27016 : 27015); } }
-    static string BannerUrl { get { return "http://203.0.113.10/img/" + BannerFile; } }
+    static string BannerUrl { get { return Base + "/img/" + BannerFile; } }
 
     // 运行期数据
     static Icon _appIcon;
@@ -278,7 +278,7 @@ partial class Launcher
 
     static void LoadBanner()
     {
-        string bannerUrl = "http://203.0.113.10/img/" + BannerFile;
+        string bannerUrl = Base + "/img/" + BannerFile;
         // 顶部横幅（当前区域）
         Image img = FetchImage(bannerUrl, CacheName);
         UI(delegate { head.Img = img; head.Invalidate(); });
@@ -292,7 +292,7 @@ partial class Launcher
             ThreadPool.QueueUserWorkItem(delegate {
                 // Each row image loads on its own pool item. A row keeps its current image when
                 // the fetch returns null.
-                Image rowImg = FetchImage("http://203.0.113.10/img/" + files[k], "cs15_row_" + files[k]);
+                Image rowImg = FetchImage(Base + "/img/" + files[k], "cs15_row_" + files[k]);
                 UI(delegate { if (srvRows != null && srvRows[k] != null && rowImg != null) { srvRows[k].Bg = rowImg; srvRows[k].Invalidate(); } });
             });
         }

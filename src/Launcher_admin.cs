@@ -48,7 +48,7 @@ partial class Launcher
         body.Controls.Add(hint);
 
         /* 搜索条 */
-        var tQ = AcBox(16, 52, 372, 26);
+        var tQ = AcInput(16, 52, 372, 26);
         body.Controls.Add(tQ);
 
         var bSr = new Pill();
@@ -145,7 +145,7 @@ partial class Launcher
         lCoins.ForeColor = Color.FromArgb(154, 169, 188);
         body.Controls.Add(lCoins);
 
-        var tCoins = AcBox(524, 396, 126, 24);
+        var tCoins = AcInput(524, 396, 126, 24);
         body.Controls.Add(tCoins);
 
         var lKill = new Label();
@@ -155,7 +155,7 @@ partial class Launcher
         lKill.ForeColor = Color.FromArgb(154, 169, 188);
         body.Controls.Add(lKill);
 
-        var tKill = AcBox(702, 396, 90, 24);
+        var tKill = AcInput(702, 396, 90, 24);
         body.Controls.Add(tKill);
 
         var lDeath = new Label();
@@ -165,7 +165,7 @@ partial class Launcher
         lDeath.ForeColor = Color.FromArgb(154, 169, 188);
         body.Controls.Add(lDeath);
 
-        var tDeath = AcBox(66, 428, 138, 24);
+        var tDeath = AcInput(66, 428, 138, 24);
         body.Controls.Add(tDeath);
 
         var bSave = new Label();

@@ -1,0 +1,14 @@
+#!/bin/bash
+# Builds the launcher, the stand-ins and the tests, then runs every test (NUnit under Mono, on Xvfb).
+set -e
+cd "$(dirname "$0")/.."
+bash scripts/install.sh
+dotnet build Launcher.csproj -nologo -v q
+dotnet build tests/Tests.csproj -nologo -v q
+runner=$(ls -d ~/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe)
+scratch=$(mktemp -d)
+trap 'rm -rf "$scratch"' EXIT
+# %APPDATA% (XDG_CONFIG_HOME under Mono) and %TEMP% go to a scratch folder; HOME stays for dotnet's packages.
+export XDG_CONFIG_HOME=$scratch/config TMPDIR=$scratch/tmp MONO_IOMAP=all
+mkdir -p "$XDG_CONFIG_HOME" "$TMPDIR"
+xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Debug/net48/Tests.dll --noresult --work="$scratch" "$@"
