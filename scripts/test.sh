@@ -3,11 +3,10 @@
 set -e
 cd "$(dirname "$0")/.."
 bash scripts/install.sh
-dotnet build Launcher.csproj -nologo -v q
-dotnet build tests/Tests.csproj -nologo -v q
+for p in Launcher.csproj stubs/server/StubServer.csproj stubs/game/hl.csproj tests/Tests.csproj; do dotnet build "$p" -nologo -v q; done
 runner=$(ls -d ~/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe)
 scratch=$(mktemp -d)
-trap 'rm -rf "$scratch"' EXIT
+trap 'pkill -f -- "$scratch"; rm -rf "$scratch"' EXIT
 # %APPDATA% (XDG_CONFIG_HOME under Mono) and %TEMP% go to a scratch folder; HOME stays for dotnet's packages.
 export XDG_CONFIG_HOME=$scratch/config TMPDIR=$scratch/tmp MONO_IOMAP=all
 mkdir -p "$XDG_CONFIG_HOME" "$TMPDIR"

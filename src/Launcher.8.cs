@@ -429,6 +429,8 @@ partial class Launcher
 
     static void Go()
     {
+        // 已登录的玩家先在进服确认页确认分区；游客和刚登录的玩家跳过
+        if (!g_skipSplash && !EnterSplash()) { Status("已取消进服"); return; }
         if (g_csdir != null && IsClient(g_csdir)) { Launch(g_csdir); return; }
         Status("正在重新校验 CS 1.5 目录 ...");
         form.Enabled = false;

@@ -15,7 +15,8 @@ partial class Launcher
         {
             string home = T.Scratch("start");
             var env = new Dictionary<string, string> {
-                { "LAUNCHER_SERVER_IP", "127.0.0.77" }, { "XDG_CONFIG_HOME", home }, { "TMPDIR", home } };
+                { "LAUNCHER_SERVER_IP", "127.0.0.77" }, { "LAUNCHER_STUB", "0" }, { "XDG_CONFIG_HOME", home }, { "TMPDIR", home },
+                { "LAUNCHER_GAME_DIR", Path.Combine(home, "CS1.5") } };
             var p = T.Run("bash", "scripts/start.sh", env);
             try
             {
