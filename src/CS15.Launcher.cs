@@ -77,7 +77,7 @@ internal partial class Launcher
         // d sits at y 402, and the list is at y 424 with height 214-40=174.
         int H = fh; if (H != 780) { rail.SetBounds(16, 96, 210, Math.Max(360, H - 160)); dgPanel.SetBounds(242, 258, 640, Math.Max(120, H - 562)); d.SetBounds(242, Math.Max(400, H - 298), 640, 20); list.SetBounds(242, Math.Max(420, H - 276), 640, Math.Max(140, 214 - (780 - H) / 2)); }
         tip.SetBounds(212, H - 64, 560, 20); bOpen.SetBounds(16, H - 78, 180, 46); bRef.SetBounds(802, H - 78, 82, 46);
-        f.Controls.Add(rail); f.Controls.Add(b); f.Controls.Add(bTitle); f.Controls.Add(bRules); f.Controls.Add(c); f.Controls.Add(dgPanel); f.Controls.Add(d); f.Controls.Add(list); f.Controls.Add(tip); f.Controls.Add(tQ); f.Controls.Add(bSearch); f.Controls.Add(bMine); f.Controls.Add(bDig); f.Controls.Add(bAdm); f.Controls.Add(bOpen); f.Controls.Add(bRef);
+        f.Controls.Add(rail); f.Controls.Add(bTitle); f.Controls.Add(bRules); f.Controls.Add(b); f.Controls.Add(c); f.Controls.Add(dgPanel); f.Controls.Add(d); f.Controls.Add(list); f.Controls.Add(tip); f.Controls.Add(tQ); f.Controls.Add(bSearch); f.Controls.Add(bMine); f.Controls.Add(bDig); f.Controls.Add(bAdm); f.Controls.Add(bOpen); f.Controls.Add(bRef);
         // The button is visible only for owner or super roles. If the lookup throws, Visible is
         // left unchanged.
         f.Shown += delegate { try { var o = Obj(Api("me", "")); bAdm.Visible = Jsn.S(o, "role") == "owner" || Jsn.S(o, "role") == "super"; } catch { } };
@@ -115,7 +115,7 @@ internal partial class Launcher
             else labM.Text = Jsn.S(rp, "msg");
         };
         bNo.Click += delegate { f.Close(); };
-        f.Controls.Add(labC); f.Controls.Add(cb); f.Controls.Add(labR); f.Controls.Add(labT); f.Controls.Add(tT); f.Controls.Add(labB); f.Controls.Add(tB); f.Controls.Add(labM); f.Controls.Add(bOk); f.Controls.Add(bNo);
+        f.Controls.Add(labC); f.Controls.Add(cb); f.Controls.Add(tT); f.Controls.Add(labR); f.Controls.Add(labT); f.Controls.Add(labB); f.Controls.Add(tB); f.Controls.Add(labM); f.Controls.Add(bOk); f.Controls.Add(bNo);
         try { f.ShowDialog(parent); } catch { } finally { try { f.Dispose(); } catch { } }
     }
 }

@@ -177,7 +177,7 @@ internal partial class Launcher
             if (Jsn.S(jo, "ok") == "true") { tIn.Text = ""; mM.Text = ""; reload(); if (after != null) after(); }
             else mM.Text = Jsn.S(jo, "msg");
         };
-        f.Controls.Add(lT); f.Controls.Add(lM); f.Controls.Add(a); f.Controls.Add(bodyBox); f.Controls.Add(lR); f.Controls.Add(bAu); f.Controls.Add(list); f.Controls.Add(b); f.Controls.Add(tIn); f.Controls.Add(g); f.Controls.Add(mM);
+        f.Controls.Add(lT); f.Controls.Add(lM); f.Controls.Add(bodyBox); f.Controls.Add(a); f.Controls.Add(lR); f.Controls.Add(bAu); f.Controls.Add(list); f.Controls.Add(b); f.Controls.Add(tIn); f.Controls.Add(g); f.Controls.Add(mM);
         // The first load runs before the dialog is shown so it opens filled in.
         reload();
         // Errors from the modal loop are swallowed, and the form is always disposed.
@@ -309,11 +309,11 @@ internal partial class Launcher
         {
             AcLabel("标题", 16, 54, 200, 18, 8.4f, false, Color.FromArgb(139, 152, 177));
             tT = AcInput(16, 74, 664, 32); tT.Text = title;
-            // With a title field the body label and box move down 60 px.
+            // With a title field the body label and box move down 60 px, and the box is 60 px shorter.
             y0 = 60 + 60;
         }
         Label lB = AcLabel("内容", 16, y0, 200, 18, 8.4f, false, Color.FromArgb(139, 152, 177));
-        TextBox tB = new TextBox(); tB.Multiline = true; tB.ScrollBars = ScrollBars.Vertical; tB.BackColor = Color.FromArgb(16, 24, 34); tB.ForeColor = Color.FromArgb(226, 235, 246); tB.BorderStyle = BorderStyle.FixedSingle; tB.Font = new Font("Microsoft YaHei", 9.5f); tB.SetBounds(16, y0 + 20, 664, 430); tB.Text = body;
+        TextBox tB = new TextBox(); tB.Multiline = true; tB.ScrollBars = ScrollBars.Vertical; tB.BackColor = Color.FromArgb(16, 24, 34); tB.ForeColor = Color.FromArgb(226, 235, 246); tB.BorderStyle = BorderStyle.FixedSingle; tB.Font = new Font("Microsoft YaHei", 9.5f); tB.SetBounds(16, y0 + 20, 664, 490 - y0); tB.Text = body;
         Label tM = AcLabel("", 16, 530, 664, 30, 8.8f, false, Color.FromArgb(255, 120, 120));
         Pill pOK = new Pill(Accent2, Accent, false, Launcher.BgDark); pOK.Text = "保存"; pOK.SetBounds(16, 566, 300, 44);
         Pill pNO = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, Launcher.BgDark); pNO.Text = "取消"; pNO.SetBounds(340, 566, 340, 44);
