@@ -515,6 +515,8 @@ partial class Launcher
         }
         Label lt = AcLabel(title, 22, 14, titleMax, 30, titleSize, true, Color.White);
         lt.AutoEllipsis = true;
+        // 窗体无边框，标题就是这个标签：之后改 f.Text（如改名后）也要显示出来
+        f.TextChanged += delegate { lt.Text = f.Text; };
         Pill cl = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(24, 32, 44), true, BgDark);
         cl.Text = "关闭"; cl.SetBounds(w - 100, 12, 78, 34);
         cl.Click += delegate { f.Close(); };

@@ -141,7 +141,7 @@ partial class Api
         int cnt = r.I("cnt", 1);
         if (cnt < 1 || cnt > 50) return Fail("数量要 1-50");
         for (int i = 0; i < cnt; i++) AddUnit(t, it, dur, true);
-        return Ok("msg", "已赠送 " + t.Game + "：" + it.Name + "（" + DurCn(it.IsCard ? "perm" : dur) + "）×" + cnt);
+        return Ok("msg", "已赠送 " + t.Game + "：" + it.Name + "（" + DurCn(it.Flat ? "perm" : dur) + "）×" + cnt);
     }
 
     static JO AdminCodes(Req r)

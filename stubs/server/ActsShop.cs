@@ -7,10 +7,11 @@ using JO = System.Collections.Generic.Dictionary<string, object>;
 
 partial class Api
 {
+    // With a token, "trial" is 0 for the items this player has already tried (the trial is once per item).
     static JO ItemsAct(Req r)
     {
         return Ok("items", Db.Items.Select(i => O("code", i.Code, "name", i.Name, "price", i.Price, "kind", i.Kind,
-                                                   "body", i.Body, "desc", i.Desc, "trial", i.Trial)).ToList());
+                                                   "body", i.Body, "desc", i.Desc, "trial", r.U != null && r.U.Trials.Contains(i.Code) ? 0 : i.Trial)).ToList());
     }
 
     static JO Buy(Req r)
@@ -21,7 +22,7 @@ partial class Api
         string dur = r.S("dur");
         if (it == null) return Fail("没有这件道具");
         if (!Durs.Contains(dur)) return Fail("时长不对");
-        if (it.IsCard)
+        if (it.Flat)
         {
             if (dur == "trial") return Fail("卡类道具不能体验");
             dur = "perm";

@@ -237,7 +237,7 @@ partial class Api
 
     static Item ItemBy(string code) { return Db.Items.FirstOrDefault(i => i.Code == code); }
     static string DurCn(string d) { return d == "trial" ? "体验 2 小时" : d == "d30" ? "30 天" : d == "perm" ? "永久" : "7 天"; }
-    static long ShopPrice(Item it, string dur) { return it.IsCard ? it.Price : dur == "d30" ? it.Price * 3 : dur == "perm" ? it.Price * 10 : dur == "trial" ? 0 : it.Price; }
+    static long ShopPrice(Item it, string dur) { return it.Flat ? it.Price : dur == "d30" ? it.Price * 3 : dur == "perm" ? it.Price * 10 : dur == "trial" ? 0 : it.Price; }
 
     static void Prune(User u)
     {
@@ -281,7 +281,7 @@ partial class Api
     static void AddUnit(User u, Item it, string dur, bool fromToday = false)
     {
         Prune(u);
-        if (it.IsCard) dur = "perm";
+        if (it.Flat) dur = "perm";
         DateTime? exp = null;
         if (dur != "perm")
         {

@@ -35,6 +35,8 @@ class Item
     public string Code, Name, Kind, Body, Desc;
     public int Price, Trial;
     public bool IsCard { get { return Kind == "rename" || Kind == "region" || Kind == "birth"; } }
+    // The shop prices rename and region cards per card and keeps them for good; every other item (the birth card too) by duration.
+    public bool Flat { get { return Kind == "rename" || Kind == "region"; } }
     // Decorations of one slot (wing, trail, halo, aura, foot: the code's prefix) are enabled one at a time.
     public string Slot { get { return Kind == "deco" ? Code.Split('_')[0] : ""; } }
 }
