@@ -6,8 +6,12 @@ bash scripts/install.sh
 for p in Launcher.csproj stubs/server/StubServer.csproj stubs/game/hl.csproj tests/Tests.csproj; do dotnet build "$p" -nologo -v q; done
 runner=$(ls -d ~/.nuget/packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe)
 scratch=$(mktemp -d)
-trap 'pkill -f -- "$scratch"; rm -rf "$scratch"' EXIT
 # %APPDATA% (XDG_CONFIG_HOME under Mono) and %TEMP% go to a scratch folder; HOME stays for dotnet's packages.
 export XDG_CONFIG_HOME=$scratch/config TMPDIR=$scratch/tmp MONO_IOMAP=all
 mkdir -p "$XDG_CONFIG_HOME" "$TMPDIR"
-xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Debug/net48/Tests.dll --noresult --work="$scratch" "$@"
+status=0
+xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Debug/net48/Tests.dll --inprocess --noresult --work="$scratch" "$@" || status=$?
+# Ends what the run started (the stand-ins, the game stand-in) and drops its scratch folder.
+pkill -f -- "$scratch" || true
+rm -rf "$scratch"
+exit $status

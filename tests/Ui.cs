@@ -12,6 +12,18 @@ using NUnit.Framework;
 
 partial class Launcher
 {
+    // Closes the main window and ends the stand-in when the run is over, so the test agent exits cleanly.
+    [SetUpFixture]
+    public class RunEnd
+    {
+        [OneTimeTearDown]
+        public void End()
+        {
+            try { if (form != null && form.IsHandleCreated) form.Invoke((Action)(() => form.Close())); } catch { }
+            T.KillGroup(Stub.Proc);
+        }
+    }
+
     static class Ui
     {
         static Thread th;
