@@ -237,6 +237,7 @@ internal partial class Launcher {
             int yy2 = 2;
             foreach (object o in its) {
                 Dictionary<string, object> it = Jsn.D(o); if (it == null) continue;
+                if (cbCat.SelectedIndex > 0 && AuctionCat(Jsn.S(it,"code"), Jsn.S(it,"kind")) != (string)cbCat.SelectedItem) continue;
                 Panel row = new Panel(); row.SetBounds(0, yy2, 540, 64); row.BackColor = Color.FromArgb(11, 17, 25);
                 Panel bar = new Panel(); bar.SetBounds(0, 0, 3, 64); bar.BackColor = Color.FromArgb(178, 112, 56); row.Controls.Add(bar);
                 Label a = AcLabel(Jsn.S(it, "display") + "（" + (Jsn.S(it, "dur") == "perm" ? "…" : "7…") + "）", 14, 4, 320, 18, 8.6f, true, Color.FromArgb(226, 235, 246));
