@@ -57,7 +57,7 @@ partial class Launcher {
         Pill tTAll = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, Color.FromArgb(12, 19, 27));
         tTAll.Text = "全部时间"; tTAll.SetBounds(434, 180, 116, 30);
         Pill bRc2 = new Pill(Accent2, Accent, false, BgDark);
-        bRc2.Text = "卡密兑换"; bRc2.SetBounds(560, 180, 140, 30); bRc2.ForeColor = Color.White;
+        bRc2.Text = "卡密兑换"; bRc2.SetBounds(420, 100, 140, 30); bRc2.ForeColor = Color.White;
         Panel list = new Panel();
         list.SetBounds(16, 220, 544, 442);
         list.BackColor = Color.FromArgb(12, 19, 27);
@@ -166,7 +166,7 @@ partial class Launcher {
             Dictionary<string, object> resp = Obj(Api("redeem", "code=" + Uri.EscapeDataString(code.Trim())));
             bool ok = Jsn.S(resp, "ok") == "true";
             string msg = Jsn.S(resp, "msg");
-            Toast(f, msg.Length > 0 ? msg : (ok ? "兑换成功" : "兑换失败"), !ok, null);
+            Toast(f, msg.Length > 0 ? msg : (ok ? "兑换成功" : "兑换失败"), ok, null);
             // Reload on success so the balance and the new recharge row appear.
             if (ok) load();
         };

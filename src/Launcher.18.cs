@@ -190,7 +190,7 @@ partial class Launcher {
                 };
                 bag.dele.Click += bag.OnDiscardClick;
                 bag.ren.Click += bag.OnRenameClick;
-                it2.Click += delegate { RegionChangeDlg(f); };
+                it2.Click += delegate { if (RegionChangeDlg(f)) go(1); };
                 body.Controls.Add(bar);
                 body.Controls.Add(scroll);
                 body.Controls.Add(bag.dele); body.Controls.Add(bag.ren); body.Controls.Add(it2);

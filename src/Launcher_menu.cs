@@ -51,7 +51,7 @@ partial class Launcher
             Launcher.StatChip c3 = new Launcher.StatChip("游戏币", Launcher.CoinShort(Jsn.S(d, "coins")), Color.FromArgb(124, 247, 198));
             ToolTip tip = new ToolTip(); tip.SetToolTip(c3, "游戏币 " + Jsn.S(d, "coins"));
             c3.Cursor = Cursors.Hand;
-            c3.Click += delegate { Launcher.CoinDlg(f, gname); };
+            c3.Click += delegate { if (Launcher.CoinDlg(f, gname)) refreshHead(); };
             chipHost.Controls.Add(c3);
             Launcher.StatChip c4 = new Launcher.StatChip("身份", rName, rCol);
             // Only owner and super get a clickable role chip that opens the admin panel.
