@@ -255,12 +255,12 @@ partial class Launcher
             cbP.SelectedIndexChanged += delegate {
                 if (cbP.SelectedIndex < 0) return;
                 rgC = RegionKids(rgP[cbP.SelectedIndex]);
-                FillCb(cbC, rgC); FillCb(cbA, null); FillCb(cbT, null);
+                FillCb(cbA, null); FillCb(cbT, null); FillCb(cbC, rgC);
             };
             cbC.SelectedIndexChanged += delegate {
                 if (rgC == null || cbC.SelectedIndex < 0) return;
                 rgA = RegionKids(rgC[cbC.SelectedIndex]);
-                FillCb(cbA, rgA); FillCb(cbT, null);
+                FillCb(cbT, null); FillCb(cbA, rgA);
             };
             cbA.SelectedIndexChanged += delegate {
                 if (rgA == null || cbA.SelectedIndex < 0) return;

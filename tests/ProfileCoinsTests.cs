@@ -310,6 +310,41 @@ partial class Launcher
             finally { Done(); }
         }
 
+        [Test]
+        public void ProfileRegistersTheRegionPickedAndItsCardReopensThePickers()
+        {
+            string game, tok = Account(out game);
+            As(Owner(), "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + "&coins=5000");
+            Form f = Centre(tok, game);
+            try
+            {
+                Func<string, string, Form> register = (province, full) =>
+                {
+                    Form d = Profile0();
+                    Has(d, "请选到乡镇");
+                    Pick(d, "北京市", province);   // the lower levels follow the province
+                    Press(d, "登记地区");
+                    Has(d, "登记成功：" + full + "（之后不能改）");
+                    Assert.AreEqual(full, Jsn.S(As(tok, "me"), "region"));
+                    Ui.Post(() => d.Close()); Ui.WaitGone(d);
+                    return Profile(f);
+                };
+                Chip(f, null);
+                Form p = register("四川省", "四川省 成都市 武侯区 浆洗街街道");
+                Has(p, "已登记：四川省 成都市 武侯区 浆洗街街道");
+                Assert.AreEqual(0, Ui.Call(() => Ui.All(p).OfType<ComboBox>().Count(c => c.Items.Contains("四川省"))), "no region pickers once registered");
+                Ui.Post(() => p.Close()); Ui.WaitGone(p);
+                As(tok, "buy", "code=region_card&dur=perm");
+                p = Profile(f);
+                Press(p, "改地区（更改卡 ×1）");
+                Confirm("用地区更改卡", "确定使用");
+                Ui.WaitGone(p);
+                p = register("浙江省", "浙江省 杭州市 西湖区 北山街道");
+                Has(p, "想换地区？到道具商城买「地区更改卡」");
+            }
+            finally { Done(); }
+        }
+
         // The coin history's rows: "tag delta" each, newest first.
         static string Rows(Form c)
         {
