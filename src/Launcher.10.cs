@@ -207,8 +207,8 @@ partial class Launcher{
    int ii=i;durP[i].Click+=delegate{durSel[0]=ii;for(int k=0;k<3;k++){durP[k].C1=k==ii?Accent2:Color.FromArgb(24,32,44);durP[k].C2=k==ii?Accent:Color.FromArgb(38,52,70);durP[k].Ghost=(k!=ii);durP[k].ForeColor=k==ii?BgDark:Color.FromArgb(206,224,244);durP[k].Invalidate();}};
    d.Controls.Add(durP[i]);
   }
-  var l3=AcLabel("数量",214,116,80,16,8.4f,false,Color.FromArgb(124,143,167));
-  var tcnt=AcInput(214,138,90,26);tcnt.Text="1";
+  var l3=AcLabel("数量",330,116,80,16,8.4f,false,Color.FromArgb(124,143,167));
+  var tcnt=AcInput(330,138,90,26);tcnt.Text="1";
   var l4=AcLabel("赠送后玩家在「我的仓库」里就能看到，点使用即生效；时长从今天开始算。",22,182,530,42,8.6f,false,Color.FromArgb(126,146,172));
   var bOK=new Pill(Accent2,Accent,false,BgDark);bOK.Text="确定赠送";bOK.SetBounds(22,268,180,40);
   var bNo=new Pill(Color.FromArgb(24,32,44),Color.FromArgb(24,32,44),true,BgDark);bNo.Text="取消";bNo.SetBounds(350,268,128,40);

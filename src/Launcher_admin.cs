@@ -18,7 +18,7 @@ partial class Launcher
         dlg.FormBorderStyle = FormBorderStyle.FixedDialog;
         dlg.MinimizeBox = false;
         dlg.MaximizeBox = false;
-        dlg.Size = new Size(860, 600);
+        dlg.Size = new Size(860, 700);
         dlg.BackColor = Color.FromArgb(7, 13, 21);
         dlg.ForeColor = Color.White;
         dlg.Owner = owner;
@@ -27,7 +27,7 @@ partial class Launcher
 
         var body = new Panel();
         body.Location = new Point(16, 16);
-        body.Size = new Size(820, 498);
+        body.Size = new Size(820, 636);
         body.BackColor = Color.FromArgb(12, 19, 27);
         dlg.Controls.Add(body);
 
@@ -242,6 +242,13 @@ partial class Launcher
         bGift.Text = "送道具";
         bGift.Cursor = Cursors.Hand;
         body.Controls.Add(bGift);
+
+        var bCode = new PH();
+        bCode.SetBounds(568, 568, 116, 28);
+        bCode.Text = "卡密管理";
+        bCode.Cursor = Cursors.Hand;
+        bCode.Click += delegate { CodeDlg(dlg); };
+        body.Controls.Add(bCode);
 
         var m = new Label();
         m.Text = "";

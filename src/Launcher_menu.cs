@@ -55,7 +55,7 @@ partial class Launcher
             chipHost.Controls.Add(c3);
             Launcher.StatChip c4 = new Launcher.StatChip("身份", rName, rCol);
             // Only owner and super get a clickable role chip that opens the admin panel.
-            if (role == "owner" || role == "super") { c4.Cursor = Cursors.Hand; c4.Click += delegate { Launcher.OpenAdminPanel(f); }; }
+            if (role == "owner" || role == "super") { c4.Cursor = Cursors.Hand; c4.Click += delegate { Form adm = Launcher.BuildAdmin(f); adm.ShowDialog(f); adm.Dispose(); }; }
             chipHost.Controls.Add(c4);
             string created = Jsn.S(d, "created");
             // Same date rule as the admin list: first 10 characters, the whole value if shorter,
