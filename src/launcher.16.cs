@@ -127,10 +127,10 @@ partial class Launcher {
                             // The server's ok flag is compared as the string "true". Any other
                             // value, including a missing one, counts as failure.
                             bool ok = Jsn.S(rs, "ok") == "true";
-                            msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
-                            msg.Text = ok ? "已删除好友 " + fName : Jsn.S(rs, "msg");
                             if (onChanged != null) onChanged();
                             subGo(0);
+                            msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
+                            msg.Text = ok ? "已删除好友 " + fName : Jsn.S(rs, "msg");
                         };
                         row.Controls.Add(favb); row.Controls.Add(dot); row.Controls.Add(lnm); row.Controls.Add(lid);
                         row.Controls.Add(bProf); row.Controls.Add(bChat); row.Controls.Add(bGift); row.Controls.Add(bDel);
@@ -175,10 +175,10 @@ partial class Launcher {
                         var bYes = SBtn("同意", 540, 6 + rn * 42, 76, 30);
                         var bNo = SBtn("拒绝", 622, 6 + rn * 42, 80, 30);
                         int rIdCopy = rid;
-                        bYes.Click += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=1"); var t2 = Obj(tc); bool ok = Jsn.S(t2, "ok") == "true"; msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120); msg.Text = Jsn.S(t2, "msg"); if (onChanged != null) onChanged(); subGo(0); };
+                        bYes.Click += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=1"); var t2 = Obj(tc); bool ok = Jsn.S(t2, "ok") == "true"; if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120); msg.Text = Jsn.S(t2, "msg"); };
                         // A rejection always shows the neutral colour, whatever the server
                         // replies.
-                        bNo.Click  += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=0"); msg.ForeColor = Color.FromArgb(180, 196, 214); msg.Text = Jsn.S(Obj(tc), "msg"); if (onChanged != null) onChanged(); subGo(0); };
+                        bNo.Click  += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=0"); if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = Color.FromArgb(180, 196, 214); msg.Text = Jsn.S(Obj(tc), "msg"); };
                         rHost.Controls.Add(rInfo); rHost.Controls.Add(rWho); rHost.Controls.Add(bYes); rHost.Controls.Add(bNo);
                         rn++;
                     }
@@ -221,10 +221,10 @@ partial class Launcher {
                     bAdd.Click += (a, b) => {
                         string rt = Api("friend_add", "user_id=" + uid); var rr = Obj(rt);
                         bool ok = Jsn.S(rr, "ok") == "true";
-                        msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
-                        msg.Text = Jsn.S(rr, "msg");
                         if (onChanged != null) onChanged();
                         subGo(0);
+                        msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
+                        msg.Text = Jsn.S(rr, "msg");
                     };
                     resHost.Controls.Add(bAdd);
                 };
