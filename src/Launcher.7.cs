@@ -483,7 +483,7 @@ partial class Launcher {
 
         b2.Text = "关闭"; b2.SetBounds(294, 566, 258, 42);
 
-        b1.Click += delegate { CheckUpdates(true); };
+        b1.Click += delegate { ThreadPool.QueueUserWorkItem(delegate { CheckUpdates(true); }); };
 
         b2.Click += delegate { f.Close(); };
 

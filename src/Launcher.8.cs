@@ -26,7 +26,7 @@ partial class Launcher
                 File.Copy(newExe, cur, true);
                 Log("更新完成，正在重启 v1.9.64 -> 新版本 ...");
                 Process.Start(new ProcessStartInfo(cur) { Arguments = "--updated", WorkingDirectory = Path.GetDirectoryName(cur) });
-                Application.Exit();
+                form.Invoke((MethodInvoker)Application.Exit);
                 Environment.Exit(0);
             }
             catch (Exception e2)
