@@ -27,18 +27,16 @@ partial class Launcher
             return d;
         }
 
-        // Runs a command in its own process group (setsid) so that KillGroup ends it with its children.
+        // Runs a command in its own process group (setsid) so that KillGroup ends it with its children. Its output
+        // goes to the run's own: read through pipes, it made the NUnit agent fail now and then to shut down after
+        // tests that start the launcher.
         public static Process Run(string cmd, string args, Dictionary<string, string> env)
         {
             ProcessStartInfo si = new ProcessStartInfo("setsid", cmd + " " + args);
             si.UseShellExecute = false;
             si.WorkingDirectory = Root;
-            si.RedirectStandardOutput = true; si.RedirectStandardError = true;
             foreach (var kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
-            Process p = Process.Start(si);
-            p.OutputDataReceived += delegate { }; p.ErrorDataReceived += delegate { };
-            p.BeginOutputReadLine(); p.BeginErrorReadLine();
-            return p;
+            return Process.Start(si);
         }
 
         public static void KillGroup(Process p)
