@@ -89,6 +89,7 @@ partial class Launcher
         [Test]
         public void SettingsAreSavedAndLoadedPerZone()
         {
+            string cfg0 = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", T.Scratch("settings"));
             bool d0 = dis, z0 = zm;
             try
@@ -104,7 +105,7 @@ partial class Launcher
                 Settings.Load();
                 Assert.AreEqual("玩家", Settings.Name, "each zone has its own file");
             }
-            finally { dis = d0; zm = z0; }
+            finally { dis = d0; zm = z0; Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg0); Settings.Load(); }
         }
 
         [Test]
