@@ -12,12 +12,7 @@ partial class Launcher
     [TestFixture]
     public class AdminTests
     {
-        static Dictionary<string, object> As(string tok, string act, string extra = "")
-        {
-            return Obj(Post("act=" + act + "&token=" + tok + (extra.Length > 0 ? "&" + extra : "")));
-        }
 
-        static string Owner() { return Jsn.S(Obj(Post("act=login&nick=" + Stub.OwnerNick + "&pass=" + Stub.Pass)), "token"); }
 
         // A new plain account: its token, id and game name.
         static string Account(out int id, out string game)
@@ -26,19 +21,19 @@ partial class Launcher
             string nick = Stub.NewNick("ad");
             game = "A_" + nick;
             string tok = Stub.Register(nick, game);
-            id = Jsn.I(As(tok, "me"), "id");
+            id = Jsn.I(Stub.As(tok, "me"), "id");
             return tok;
         }
 
         // The player as the owner's admin_list has it.
         static Dictionary<string, object> Row(int id)
         {
-            return Jsn.A(As(Owner(), "admin_list")["users"]).Select(o => Jsn.D(o)).First(u => Jsn.I(u, "id") == id);
+            return Jsn.A(Stub.As(Stub.Owner(), "admin_list")["users"]).Select(o => Jsn.D(o)).First(u => Jsn.I(u, "id") == id);
         }
 
         static string Stock(string tok)
         {
-            return string.Join(" ", Jsn.A(As(tok, "me")["active_items"]).Select(o => Jsn.D(o)).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt")));
+            return string.Join(" ", Jsn.A(Stub.As(tok, "me")["active_items"]).Select(o => Jsn.D(o)).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt")));
         }
 
         // 账户 / 商城 with this token, then a click on one of the centre's header chips (身份, 游戏币).
@@ -46,7 +41,7 @@ partial class Launcher
         {
             token = tok;
             Ui.Post(OpenAccount);
-            Form f = Ui.WaitForm("玩家中心  ·  " + Jsn.S(As(tok, "me"), "game"));
+            Form f = Ui.WaitForm("玩家中心  ·  " + Jsn.S(Stub.As(tok, "me"), "game"));
             StatChip c = null;
             T.WaitFor(() => (c = Ui.OfType<StatChip>(f).FirstOrDefault(x => x.Cap == cap)) != null, 10000);
             Ui.Click(c);
@@ -58,7 +53,7 @@ partial class Launcher
         {
             Chip(tok, "身份");
             Form d = Ui.WaitForm("管理中心");
-            Shows(d, " 人 · 显示 ");
+            Ui.Shows(d, " 人 · 显示 ");
             Ui.Type(Ui.OfType<TextBox>(d)[0], game);
             Press(d, "搜索");
             Assert.IsTrue(T.WaitFor(() => Ui.Texts(d).Contains("显示 1 人"), 10000), "the search shows the one player");
@@ -75,7 +70,6 @@ partial class Launcher
             Ui.Click(p);
         }
 
-        static void Shows(Control root, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Texts(root).Contains(text), 10000), "not shown: " + text + "\n" + Ui.Texts(root)); }
 
         // Inside its parents' visible areas, with no sibling above it covering it.
         static bool Seen(Control c)
@@ -131,18 +125,18 @@ partial class Launcher
         public void OwnerSetsRoleCoinsKillsDeathsAndLevel()
         {
             int id; string game, tok = Account(out id, out game);
-            Form d = Pick(Owner(), id, game);
+            Form d = Pick(Stub.Owner(), id, game);
             TextBox[] t = Ui.OfType<TextBox>(d);
             ComboBox[] c = Ui.OfType<ComboBox>(d);
             Assert.AreEqual("500", Ui.Call(() => t[1].Text), "the coins box shows the picked player's coins");
             Ui.Do(() => { c[0].SelectedIndex = 1; c[1].SelectedIndex = 3; t[1].Text = "4321"; t[2].Text = "12"; t[3].Text = "4"; });
             Use(d, "保存");
-            Shows(d, "4321 币");
+            Ui.Shows(d, "4321 币");
             var u = Row(id);
             Assert.AreEqual("vip|4321|12|4|3", string.Join("|", new[] { "role", "coins", "kills", "deaths", "lv" }.Select(k => Jsn.S(u, k))));
             StringAssert.Contains("杀 12 / 死 4", Ui.Texts(d));
             StringAssert.Contains("LV3 " + Jsn.S(u, "lv_title"), Ui.Texts(d));
-            Assert.IsTrue(Jsn.A(As(tok, "coin_log")["rows"]).Select(o => Jsn.D(o)).Any(r => Jsn.S(r, "kind") == "admin" && Jsn.L(r, "delta") == 3821), "the change is in the coin log");
+            Assert.IsTrue(Jsn.A(Stub.As(tok, "coin_log")["rows"]).Select(o => Jsn.D(o)).Any(r => Jsn.S(r, "kind") == "admin" && Jsn.L(r, "delta") == 3821), "the change is in the coin log");
             // 管理员 is super; the level's first entry (跟随经验) lets the level follow experience again.
             Ui.Do(() => { c[0].SelectedIndex = 2; c[1].SelectedIndex = 0; });
             Use(d, "保存");
@@ -154,7 +148,7 @@ partial class Launcher
         public void OwnerGivesItemsAndDeletesOneStack()
         {
             int id; string game, tok = Account(out id, out game);
-            Form d = Pick(Owner(), id, game);
+            Form d = Pick(Stub.Owner(), id, game);
             foreach (var g in new[] { new { dur = "30 天", cnt = "2" }, new { dur = "7 天", cnt = "1" } })
             {
                 Use(d, "送道具");
@@ -172,7 +166,7 @@ partial class Launcher
             Assert.AreEqual("vip_armor/d7×1 vip_armor/d30×2", Stock(tok));
             // Deleting the 30-day stack leaves the 7-day one.
             Ui.Click(Ui.OfType<PnBtn>(d).First(b => b.Cap.Contains("30 天")));
-            Shows(d, "（选中：");
+            Ui.Shows(d, "（选中：");
             Use(d, "删除所选");
             Assert.IsTrue(T.WaitFor(() => Strip(d).Length == 1, 10000));
             StringAssert.Contains("7 天", Strip(d)[0]);
@@ -183,8 +177,8 @@ partial class Launcher
         public void CodesAreGeneratedListedDeletedAndShowUsedOnceRedeemed()
         {
             int id; string game, tok = Account(out id, out game);
-            string owner = Owner();
-            var before = Jsn.A(As(owner, "admin_codes")["codes"]).Select(o => Jsn.S(Jsn.D(o), "code")).ToList();
+            string owner = Stub.Owner();
+            var before = Jsn.A(Stub.As(owner, "admin_codes")["codes"]).Select(o => Jsn.S(Jsn.D(o), "code")).ToList();
             Chip(owner, "身份");
             Form d = Ui.WaitForm("管理中心");
             Use(d, "卡密管理");
@@ -193,9 +187,9 @@ partial class Launcher
             Ui.Do(() => { t[0].Text = "2"; t[1].Text = "300"; });
             Press(cd, "生成卡密");
             List<string> fresh = null;
-            Assert.IsTrue(T.WaitFor(() => (fresh = Jsn.A(As(owner, "admin_codes")["codes"]).Select(o => Jsn.S(Jsn.D(o), "code")).Except(before).ToList()).Count == 2, 10000));
+            Assert.IsTrue(T.WaitFor(() => (fresh = Jsn.A(Stub.As(owner, "admin_codes")["codes"]).Select(o => Jsn.S(Jsn.D(o), "code")).Except(before).ToList()).Count == 2, 10000));
             foreach (string code in fresh) StringAssert.Contains("300 币   ｜   未使用", CodeRow(cd, code));
-            Shows(cd, "未使用 " + Jsn.I(As(owner, "admin_codes"), "free") + " 张");
+            Ui.Shows(cd, "未使用 " + Jsn.I(Stub.As(owner, "admin_codes"), "free") + " 张");
             // Delete the first: confirm, and the row shows 已删除 with no delete button.
             Ui.Click(Ui.Call(() => Ui.OfType<Label>(cd).First(x => x.Text.StartsWith(fresh[0])).Parent.Controls.OfType<Pill>().First()));
             Form cf = Ui.WaitForm("删除卡密");
@@ -212,8 +206,8 @@ partial class Launcher
             Ui.Type(Ui.OfType<TextBox>(pr)[0], fresh[1]);
             Press(pr, "确定");
             Ui.WaitGone(pr);
-            Assert.IsTrue(T.WaitFor(() => Jsn.L(As(tok, "me"), "coins") == 800, 10000));
-            Shows(coin, "卡密 " + fresh[1]);
+            Assert.IsTrue(T.WaitFor(() => Jsn.L(Stub.As(tok, "me"), "coins") == 800, 10000));
+            Ui.Shows(coin, "卡密 " + fresh[1]);
             Shut();
             Chip(owner, "身份");
             Use(Ui.WaitForm("管理中心"), "卡密管理");
@@ -242,7 +236,7 @@ partial class Launcher
         {
             int sid, pid; string sgame, pgame, stok = Account(out sid, out sgame);
             Account(out pid, out pgame);
-            Assert.AreEqual("true", Jsn.S(As(Owner(), "admin_set", "id=" + sid + "&role=super"), "ok"));
+            Assert.AreEqual("true", Jsn.S(Stub.As(Stub.Owner(), "admin_set", "id=" + sid + "&role=super"), "ok"));
             Form d = Pick(stok, pid, pgame);
             ComboBox role = Ui.OfType<ComboBox>(d)[0];
             Ui.Do(() => role.SelectedIndex = 2);
@@ -258,7 +252,7 @@ partial class Launcher
         public void PanelActsNeedAPickedPlayerAndItemAndCodeCountsInRange()
         {
             int id; string game, tok = Account(out id, out game);
-            string owner = Owner();
+            string owner = Stub.Owner();
             Chip(owner, "身份");
             Form d = Ui.WaitForm("管理中心");
             Ui.Find(d, "#" + id + "   ");
@@ -274,16 +268,16 @@ partial class Launcher
             Says(d, "先在「他的道具」里点一条要删的道具");
             Use(d, "卡密管理");
             Form cd = Ui.WaitForm("卡密管理");
-            int n = Jsn.A(As(owner, "admin_codes")["codes"]).Count;
+            int n = Jsn.A(Stub.As(owner, "admin_codes")["codes"]).Count;
             TextBox[] t = Ui.OfType<TextBox>(cd);
             foreach (var c in new[] { new { cnt = "0", co = "5", say = "数量请填 1-100" }, new { cnt = "101", co = "5", say = "数量请填 1-100" }, new { cnt = "1", co = "0", say = "每张币数请填 ≥1" } })
             {
                 Ui.Do(() => { t[0].Text = c.cnt; t[1].Text = c.co; });
                 Press(cd, "生成卡密");
-                Shows(cd, c.say);
+                Ui.Shows(cd, c.say);
                 Ui.Do(() => Ui.All(cd).OfType<Label>().Where(l => l.Text == c.say).ToList().ForEach(l => l.Text = ""));
             }
-            Assert.AreEqual(n, Jsn.A(As(owner, "admin_codes")["codes"]).Count, "no code was made");
+            Assert.AreEqual(n, Jsn.A(Stub.As(owner, "admin_codes")["codes"]).Count, "no code was made");
         }
     }
 }

@@ -16,13 +16,11 @@ partial class Launcher
         [TearDown]
         public void Down()
         {
-            foreach (var x in Ui.Forms().Reverse()) if (x != form) { Ui.Post(() => x.Close()); Ui.WaitGone(x); }
+            Ui.CloseDialogs();
             As("");
         }
 
         static void As(string tok) { Ui.Do(() => token = tok); }
-        static string Player(string p) { return Stub.Register(Stub.NewNick(p), Stub.NewNick(p.ToUpper() + "_")); }
-        static string Game() { return Jsn.S(Obj(Api("me", "")), "game"); }
         static long Coins() { return Jsn.L(Obj(Api("me", "")), "coins"); }
         static bool Owns(string code) { return Jsn.A(Obj(Api("me", ""))["active_items"]).Any(o => Jsn.S(Jsn.D(o), "code") == code); }
         static void Ok(string act, string args) { var r = Obj(Api(act, args)); Assert.AreEqual("true", Jsn.S(r, "ok"), act + ": " + Jsn.S(r, "msg")); }
@@ -33,8 +31,6 @@ partial class Launcher
             return Jsn.A(Obj(Api("auction_list", "kw="))["items"]).Select(Jsn.D).Where(o => Jsn.S(o, "seller") == seller && Jsn.S(o, "code") == code).Select(o => Jsn.L(o, "lot")).First();
         }
 
-        static void Shows(Control f, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains(text), 10000), "'" + text + "' not shown in " + Ui.Call(() => f.Text)); }
-        static void Gone(Control f, string text) { Assert.IsTrue(T.WaitFor(() => !Ui.Texts(f).Contains(text), 10000), "'" + text + "' still shown in " + Ui.Call(() => f.Text)); }
 
         static Form Auction()
         {
@@ -67,20 +63,20 @@ partial class Launcher
         [Test]
         public void ListSearchAndCategoryFilter()
         {
-            string seller = Player("aa");
-            As(seller); string game = Game(); Sell("gold_ak", 150, 300); Sell("tag_pro", 50, 0);
+            string seller = Stub.Player("aa");
+            As(seller); string game = Stub.Game(); Sell("gold_ak", 150, 300); Sell("tag_pro", 50, 0);
             As("");
             var f = Auction();
             Row(f, "黄金 AK47", game); Row(f, "专属称号", game);
             Category(f, "枪械");
-            Gone(f, "专属称号"); Row(f, "黄金 AK47", game);
+            Ui.Gone(f, "专属称号"); Row(f, "黄金 AK47", game);
             Category(f, "称号");
-            Gone(f, "黄金 AK47"); Row(f, "专属称号", game);
+            Ui.Gone(f, "黄金 AK47"); Row(f, "专属称号", game);
             Category(f, "全部分类");
             Row(f, "黄金 AK47", game);
             Ui.Type(Ui.OfType<TextBox>(f)[0], "AK47");
             Ui.Click(f, "搜索道具");
-            Gone(f, "专属称号"); Row(f, "黄金 AK47", game);
+            Ui.Gone(f, "专属称号"); Row(f, "黄金 AK47", game);
         }
 
         [Test]
@@ -96,16 +92,16 @@ partial class Launcher
         [Test]
         public void ListAnItemRefusingAPriceAboveTheShopPrice()
         {
-            string seller = Player("ab");
-            As(seller); string game = Game(); Ok("buy", "code=gold_ak&dur=d7");
+            string seller = Stub.Player("ab");
+            As(seller); string game = Stub.Game(); Ok("buy", "code=gold_ak&dur=d7");
             var f = Auction();
             Ui.Click(f, "我要卖");
             var s = Ui.WaitForm("上架道具");
-            Shows(s, "黄金 AK47 · 7 天 ×1"); Shows(s, "商城价 300 · 最低可挂 150");
+            Ui.Shows(s, "黄金 AK47 · 7 天 ×1"); Ui.Shows(s, "商城价 300 · 最低可挂 150");
             var boxes = Ui.OfType<TextBox>(s);
             Ui.Type(boxes[0], "400");
             Ui.Click(s, "挂到玩家拍卖所");
-            Shows(s, "起拍价不能高于商城价 300 币");
+            Ui.Shows(s, "起拍价不能高于商城价 300 币");
             Ui.Type(boxes[0], "200");
             Ui.Click(s, "挂到玩家拍卖所");
             Ui.WaitGone(s);
@@ -116,25 +112,25 @@ partial class Launcher
         [Test]
         public void BidsRefusedOnOwnLotOrShortOfCoinsAndTheBuyItNowPriceEndsTheLot()
         {
-            string seller = Player("ac");
-            As(seller); string game = Game(); Sell("tag_pro", 50, 100);
+            string seller = Stub.Player("ac");
+            As(seller); string game = Stub.Game(); Sell("tag_pro", 50, 100);
             var f = Auction();
             Bid(f, "专属称号", game);
             Assert.AreEqual("不能竞拍自己的挂单", Box());
             Down();
-            As(Player("ad")); Ok("buy", "code=gold_m4&dur=d7"); Ok("buy", "code=vip_hp&dur=d7");
+            As(Stub.Player("ad")); Ok("buy", "code=gold_m4&dur=d7"); Ok("buy", "code=vip_hp&dur=d7");
             f = Auction();
             Bid(f, "专属称号", game);
             Assert.AreEqual("游戏币不足，这次出价要 50 币", Box());
             Down();
-            string buyer = Player("ae");
+            string buyer = Stub.Player("ae");
             As(buyer);
             f = Auction();
             Bid(f, "专属称号", game);
-            Shows(f, "出价成功，当前最高 50 币");
+            Ui.Shows(f, "出价成功，当前最高 50 币");
             Bid(f, "专属称号", game);
-            Shows(f, "一口价成交，专属称号 已放进你的仓库");
-            Gone(f, " " + game);
+            Ui.Shows(f, "一口价成交，专属称号 已放进你的仓库");
+            Ui.Gone(f, " " + game);
             Assert.IsTrue(Owns("tag_pro"), "the buyer did not get the item");
             Assert.AreEqual(400, Coins(), "the buyer pays the buy-it-now price");
             As(seller);
@@ -144,21 +140,21 @@ partial class Launcher
         [Test]
         public void MyLotsShowSellingSoldAndWithdrawnAndWithdrawingReturnsTheItem()
         {
-            string seller = Player("af");
-            As(seller); string game = Game(); Sell("gold_ak", 150, 300); Sell("tag_pro", 50, 100);
-            As(Player("ag"));
+            string seller = Stub.Player("af");
+            As(seller); string game = Stub.Game(); Sell("gold_ak", 150, 300); Sell("tag_pro", 50, 100);
+            As(Stub.Player("ag"));
             long lot = Lot(game, "tag_pro");
             Ok("auction_bid", "lot=" + lot); Ok("auction_bid", "lot=" + lot);
             As(seller);
             var f = Auction();
             Ui.Click(f, "我的挂单 / 成交");
             var m = Ui.WaitForm("我的挂单 / 成交");
-            Shows(m, "黄金 AK47 · 最低 150 币 · 当前 暂无追加 · 一口价 300 · 剩 ");
-            Shows(m, "专属称号 · 100 币 · 已成交 ");
+            Ui.Shows(m, "黄金 AK47 · 最低 150 币 · 当前 暂无追加 · 一口价 300 · 剩 ");
+            Ui.Shows(m, "专属称号 · 100 币 · 已成交 ");
             Ui.Click(m, "下架");
-            Shows(m, "已下架");
-            Shows(m, "没有在卖的挂单"); Shows(m, "黄金 AK47 · 150 币 · 已下架 ");
-            Gone(f, " " + game);
+            Ui.Shows(m, "已下架");
+            Ui.Shows(m, "没有在卖的挂单"); Ui.Shows(m, "黄金 AK47 · 150 币 · 已下架 ");
+            Ui.Gone(f, " " + game);
             Assert.IsTrue(Owns("gold_ak"), "the withdrawn item did not come back");
         }
     }

@@ -16,14 +16,11 @@ partial class Launcher
         [TearDown]
         public void Down()
         {
-            foreach (var x in Ui.Forms().Reverse()) if (x != form) { Ui.Post(() => x.Close()); Ui.WaitGone(x); }
+            Ui.CloseDialogs();
             As("");
         }
 
         static void As(string tok) { Ui.Do(() => token = tok); }
-        static string Owner() { return Jsn.S(Obj(Api("login", "nick=" + Stub.OwnerNick + "&pass=" + Stub.Pass)), "token"); }
-        static string Player(string p) { return Stub.Register(Stub.NewNick(p), Stub.NewNick(p.ToUpper() + "_")); }
-        static string Game() { return Jsn.S(Obj(Api("me", "")), "game"); }
         static string Title(string p) { return p + " " + Stub.NewNick("t"); }
 
         // Posts a thread with the current account, as the composer's call does.
@@ -34,8 +31,6 @@ partial class Launcher
             return Jsn.I(Jsn.D(Jsn.A(x["threads"]).First(t => Jsn.S(Jsn.D(t), "title") == title)), "id");
         }
 
-        static void Shows(Control f, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains(text), 10000), "'" + text + "' not shown in " + Ui.Call(() => f.Text)); }
-        static void Gone(Control f, string text) { Assert.IsTrue(T.WaitFor(() => !Ui.Texts(f).Contains(text), 10000), "'" + text + "' still shown in " + Ui.Call(() => f.Text)); }
         // A control is hidden where a visible sibling added before it (so drawn above it) overlaps it.
         static bool Covered(Control c)
         {
@@ -49,22 +44,22 @@ partial class Launcher
         {
             Ui.Click(form, "玩家论坛");
             var f = Ui.WaitForm("玩家论坛");
-            if (board != null) { Ui.Click(f, board); Shows(f, "▸ " + board); }
+            if (board != null) { Ui.Click(f, board); Ui.Shows(f, "▸ " + board); }
             return f;
         }
-        static Form Open(Form forum, string title) { Ui.Click(Ui.Find(forum, title)); var t = Ui.WaitForm("帖子详情"); Shows(t, title); return t; }
+        static Form Open(Form forum, string title) { Ui.Click(Ui.Find(forum, title)); var t = Ui.WaitForm("帖子详情"); Ui.Shows(t, title); return t; }
         static Form OpenThread(string board, string title) { return Open(Forum(board), title); }
 
         [Test]
         public void BoardsShowTheirRules()
         {
-            As(Player("fa"));
+            As(Stub.Player("fa"));
             var f = Forum(null);
             Assert.IsFalse(Covered(Ui.Find(f, "交流 KZ 地图")), "the rules lie under the board panel");
             Ui.Click(f, "综合闲聊");
-            Shows(f, "▸ 综合闲聊");
+            Ui.Shows(f, "▸ 综合闲聊");
             Assert.IsFalse(Covered(Ui.Find(f, "友善交流")));
-            Gone(f, "举报 · 禁言");
+            Ui.Gone(f, "举报 · 禁言");
         }
 
         [Test]
@@ -76,64 +71,64 @@ partial class Launcher
             var c = Ui.WaitForm("发新帖");
             Ui.Type(Box(c, true), "a body long enough");
             Ui.Click(c, "发布");
-            Shows(c, "请先登录");
-            As(Player("fb"));
+            Ui.Shows(c, "请先登录");
+            As(Stub.Player("fb"));
             Ui.Click(c, "发布");
-            Shows(c, "标题要 4-40 个字");
+            Ui.Shows(c, "标题要 4-40 个字");
             Assert.IsFalse(Covered(Box(c, false)), "the title box lies under the rules label");
             Ui.Type(Box(c, false), title);
             Ui.Click(c, "发布");
             Ui.WaitGone(c);
-            Shows(f, "发帖成功");
-            Shows(f, title);
+            Ui.Shows(f, "发帖成功");
+            Ui.Shows(f, title);
         }
 
         [Test]
         public void ListSearchMineAndDigest()
         {
             string kw = Stub.NewNick("kw"), mine = Title("Mine " + kw), dig = Title("Dig"), other = Title("Other");
-            As(Player("fc")); Post("zm", other);
-            string me = Player("fd");
+            As(Stub.Player("fc")); Post("zm", other);
+            string me = Stub.Player("fd");
             As(me); Post("zm", mine); Post("zm", dig);
-            As(Owner()); Assert.AreEqual("true", Jsn.S(Obj(Api("forum_mod", "id=" + Tid("zm", dig) + "&op=digest")), "ok"));
+            As(Stub.Owner()); Assert.AreEqual("true", Jsn.S(Obj(Api("forum_mod", "id=" + Tid("zm", dig) + "&op=digest")), "ok"));
             As(me);
             var f = Forum("生化感染区");
-            Shows(f, mine); Shows(f, other); Shows(f, "【精品】" + dig);
+            Ui.Shows(f, mine); Ui.Shows(f, other); Ui.Shows(f, "【精品】" + dig);
             Ui.Type(Ui.OfType<TextBox>(f)[0], kw);
             Ui.Click(f, "搜索");
-            Gone(f, other); Shows(f, mine); Gone(f, "【精品】" + dig);
+            Ui.Gone(f, other); Ui.Shows(f, mine); Ui.Gone(f, "【精品】" + dig);
             Ui.Click(f, "刷新");
-            Shows(f, other);
+            Ui.Shows(f, other);
             Ui.Click(f, "我的帖子");
-            Gone(f, other); Shows(f, mine); Shows(f, "【精品】" + dig); Shows(f, "生化感染区 · 我的帖子");
+            Ui.Gone(f, other); Ui.Shows(f, mine); Ui.Shows(f, "【精品】" + dig); Ui.Shows(f, "生化感染区 · 我的帖子");
             Ui.Click(f, "只看精品");
-            Gone(f, mine); Shows(f, "【精品】" + dig); Shows(f, "生化感染区 · 精品");
+            Ui.Gone(f, mine); Ui.Shows(f, "【精品】" + dig); Ui.Shows(f, "生化感染区 · 精品");
         }
 
         [Test]
         public void OpenReplyAndLike()
         {
             string title = Title("Reply");
-            As(Player("fe")); Post("zm", title);
+            As(Stub.Player("fe")); Post("zm", title);
             var t = OpenThread("生化感染区", title);
             Assert.IsFalse(Covered(Ui.Find(t, "body text")), "the thread body lies under its panel");
             Ui.Click(t, "发送回复");
-            Shows(t, "回复内容不能为空");
+            Ui.Shows(t, "回复内容不能为空");
             Ui.Type(Box(t, true), "first reply");
             Ui.Click(t, "发送回复");
-            Shows(t, "回复（1）"); Shows(t, "first reply");
+            Ui.Shows(t, "回复（1）"); Ui.Shows(t, "first reply");
             Ui.Click(t, "点赞");
-            Shows(t, "已点赞"); Shows(t, "· 1 赞");
+            Ui.Shows(t, "已点赞"); Ui.Shows(t, "· 1 赞");
             Ui.Click(Ui.OfType<Pill>(t).First(p => Ui.Call(() => p.Text) == "赞"));
-            Shows(t, "已赞");
-            Gone(t, "置顶"); Gone(t, "删帖");
+            Ui.Shows(t, "已赞");
+            Ui.Gone(t, "置顶"); Ui.Gone(t, "删帖");
         }
 
         [Test]
         public void EditOwnThreadOnly()
         {
             string title = Title("Edit"), edited = Title("Edited");
-            As(Player("ff")); Post("zm", title);
+            As(Stub.Player("ff")); Post("zm", title);
             var t = OpenThread("生化感染区", title);
             Ui.Click(t, "编辑");
             var e = Ui.WaitForm("编辑");
@@ -144,66 +139,66 @@ partial class Launcher
             Ui.Type(Box(e, false), edited);
             Ui.Click(e, "保存");
             Ui.WaitGone(e);
-            Shows(t, edited); Shows(t, "已保存");
+            Ui.Shows(t, edited); Ui.Shows(t, "已保存");
             Down();
-            As(Player("fg"));
+            As(Stub.Player("fg"));
             t = OpenThread("生化感染区", edited);
             Ui.Find(t, "举报");
-            Gone(t, "编辑");
+            Ui.Gone(t, "编辑");
         }
 
         [Test]
         public void OwnerPinsDigestsLocksAndDeletes()
         {
             string title = Title("Mod");
-            As(Player("fh")); Post("chat", title);
-            As(Owner());
+            As(Stub.Player("fh")); Post("chat", title);
+            As(Stub.Owner());
             var f = Forum("综合闲聊");
             var t = Open(f, title);
             Ui.Click(t, "置顶");
-            Shows(t, "取消置顶"); Shows(f, "【置顶】" + title);
+            Ui.Shows(t, "取消置顶"); Ui.Shows(f, "【置顶】" + title);
             Ui.Click(t, "加精");
-            Shows(t, "取消加精"); Shows(t, "【置顶】【精品】" + title);
+            Ui.Shows(t, "取消加精"); Ui.Shows(t, "【置顶】【精品】" + title);
             Ui.Click(t, "锁帖");
-            Shows(t, "已锁帖，不能回复");
+            Ui.Shows(t, "已锁帖，不能回复");
             Ui.Type(Box(t, true), "too late");
             Ui.Click(t, "发送回复");
-            Shows(t, "帖子已锁定，不能回复");
+            Ui.Shows(t, "帖子已锁定，不能回复");
             Ui.Click(t, "删帖");
             var c = Ui.WaitForm("删除帖子");
             Ui.Click(c, "确认删除");
             Ui.WaitGone(t);
-            Gone(f, title);
+            Ui.Gone(f, title);
         }
 
         [Test]
         public void AdminModeratesButNeitherDeletesNorBans()
         {
-            string title = Title("Adm"), admin = Player("fi");
+            string title = Title("Adm"), admin = Stub.Player("fi");
             As(admin); Post("chat", title);
             string id = Jsn.S(Obj(Api("me", "")), "id");
-            As(Owner()); Assert.AreEqual("true", Jsn.S(Obj(Api("admin_set", "id=" + id + "&role=super")), "ok"));
+            As(Stub.Owner()); Assert.AreEqual("true", Jsn.S(Obj(Api("admin_set", "id=" + id + "&role=super")), "ok"));
             As(admin);
             var f = Forum("综合闲聊");
             Ui.Find(f, "举报 · 禁言");
             var t = Open(f, title);
             Ui.Click(t, "锁帖");
-            Shows(t, "解锁");
-            Gone(t, "删帖"); Gone(t, "禁言作者");
+            Ui.Shows(t, "解锁");
+            Ui.Gone(t, "删帖"); Ui.Gone(t, "禁言作者");
         }
 
         [Test]
         public void OwnerBansAnAuthorWhosePostsAreRefusedThenUnbans()
         {
-            string title = Title("Ban"), author = Player("fj");
-            As(author); Post("dis", title); string game = Game();
-            As(Owner());
+            string title = Title("Ban"), author = Stub.Player("fj");
+            As(author); Post("dis", title); string game = Stub.Game();
+            As(Stub.Owner());
             var t = OpenThread("枪王竞赛区", title);
             Ui.Click(t, "禁言作者");
             var b = Ui.WaitForm("禁言");
             Ui.Click(b, "确认禁言");
             Ui.WaitGone(b);
-            Shows(t, "已禁言 " + game);
+            Ui.Shows(t, "已禁言 " + game);
             Down();
             As(author);
             var f = Forum("枪王竞赛区");
@@ -211,9 +206,9 @@ partial class Launcher
             var c = Ui.WaitForm("发新帖");
             Ui.Type(Box(c, false), Title("Muted")); Ui.Type(Box(c, true), "muted body");
             Ui.Click(c, "发布");
-            Shows(c, "你已被禁言");
+            Ui.Shows(c, "你已被禁言");
             Down();
-            As(Owner());
+            As(Stub.Owner());
             Unban(game);
             Down();
             As(author);
@@ -227,43 +222,43 @@ partial class Launcher
             var m = Ui.WaitForm("论坛管理");
             var row = Ui.Find(m, game + " · 到");
             Ui.Click(Ui.Find(Ui.Call(() => row.Parent), "解除"));
-            Gone(m, game + " · 到");
+            Ui.Gone(m, game + " · 到");
         }
 
         [Test]
         public void ReportsAreHandledByDeletingBanningOrIgnoring()
         {
-            string t1 = Title("Rep"), t2 = Title("Rep"), t3 = Title("Rep"), author = Player("fk");
-            As(author); Post("dis", t1); Post("dis", t2); Post("dis", t3); string game = Game();
+            string t1 = Title("Rep"), t2 = Title("Rep"), t3 = Title("Rep"), author = Stub.Player("fk");
+            As(author); Post("dis", t1); Post("dis", t2); Post("dis", t3); string game = Stub.Game();
             string r1 = Stub.NewNick("why"), r2 = Stub.NewNick("why"), r3 = Stub.NewNick("why");
-            As(Player("fl"));
+            As(Stub.Player("fl"));
             var t = OpenThread("枪王竞赛区", t1);
             Ui.Click(t, "举报");
             var r = Ui.WaitForm("举报");
             Ui.Type(Box(r, true), r1);
             Ui.Click(r, "提交举报");
             Ui.WaitGone(r);
-            Shows(t, "已提交举报");
+            Ui.Shows(t, "已提交举报");
             Api("forum_report", "tid=" + Tid("dis", t2) + "&pid=0&reason=" + r2);
             Api("forum_report", "tid=" + Tid("dis", t3) + "&pid=0&reason=" + r3);
             Down();
-            As(Owner());
+            As(Stub.Owner());
             Ui.Click(Forum(null), "举报 · 禁言");
             var m = Ui.WaitForm("论坛管理");
             // Presses a button on the card of the report with the given reason.
             Action<string, string> act = (reason, button) =>
             {
                 Ui.Click(Ui.Find(Ui.Call(() => Ui.All(m).First(c => c.Text.Contains("理由：" + reason)).Parent), button));
-                Gone(m, "理由：" + reason);
+                Ui.Gone(m, "理由：" + reason);
             };
             act(r1, "忽略");
             act(r2, "删内容");
             act(r3, "禁言3天");
-            Shows(m, game + " · 到");
+            Ui.Shows(m, game + " · 到");
             Assert.AreEqual("true", Jsn.S(Obj(Api("forum_view", "id=" + Tid("dis", t1))), "ok"), "ignoring deleted the thread");
             Assert.AreEqual(0, Jsn.A(Obj(Api("forum_list", "board=dis&filter=all&q=" + Uri.EscapeDataString(t2)))["threads"]).Count, "the reported thread is still listed");
             Down();
-            As(Owner());
+            As(Stub.Owner());
             Unban(game);
         }
     }

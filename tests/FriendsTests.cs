@@ -18,33 +18,19 @@ partial class Launcher
         [TearDown]
         public void Down()
         {
-            foreach (var x in Ui.Forms().Reverse()) if (x != form) { Ui.Post(() => x.Close()); Ui.WaitGone(x); }
+            Ui.CloseDialogs();
             Ui.Do(() => token = "");
         }
 
-        static System.Collections.Generic.Dictionary<string, object> As(string tok, string act, string extra = "")
-        {
-            return Obj(Post("act=" + act + "&token=" + tok + (extra.Length > 0 ? "&" + extra : "")));
-        }
-        static string Id(string tok) { return Jsn.S(As(tok, "me"), "id"); }
+        static string Id(string tok) { return Jsn.S(Stub.As(tok, "me"), "id"); }
         static string Account(out string game) { string nick = Stub.NewNick("fr"); game = "G_" + nick; return Stub.Register(nick, game); }
         // Friends at once: b lets anyone add it, a adds b.
-        static void Befriend(string a, string b) { As(b, "friend_set", "policy=1"); As(a, "friend_add", "user_id=" + Id(b)); As(b, "friend_set", "policy=0"); }
+        static void Befriend(string a, string b) { Stub.As(b, "friend_set", "policy=1"); Stub.As(a, "friend_add", "user_id=" + Id(b)); Stub.As(b, "friend_set", "policy=0"); }
         static string Stock(string tok)
         {
-            return string.Join(" ", Jsn.A(As(tok, "me")["active_items"]).Select(Jsn.D).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt")));
+            return string.Join(" ", Jsn.A(Stub.As(tok, "me")["active_items"]).Select(Jsn.D).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt")));
         }
 
-        static void Shows(Control f, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains(text), 10000), "'" + text + "' not shown in:\n" + Ui.Texts(f)); }
-        static void Gone(Control f, string text) { Assert.IsTrue(T.WaitFor(() => !Ui.Texts(f).Contains(text), 10000), "'" + text + "' still shown in:\n" + Ui.Texts(f)); }
-        static Pill Btn(Control root, string text)
-        {
-            Pill p = null;
-            T.WaitFor(() => (p = Ui.Call(() => Ui.All(root).OfType<Pill>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(text)))) != null, 10000);
-            Assert.IsNotNull(p, "no pill " + text + " in: " + string.Join(" | ", Ui.OfType<Pill>(root).Select(x => x.Text)));
-            return p;
-        }
-        static void Press(Control root, string text) { Ui.Click(Btn(root, text)); }
         // A button of the friend row whose name starts with game.
         static void RowPress(Form f, string game, string text)
         {
@@ -64,12 +50,12 @@ partial class Launcher
             Ui.Do(() => token = tok);
             Ui.Post(OpenAccount);
             Form f = Ui.WaitForm("玩家中心  ·  " + game);
-            Press(f, "好友 · 消息");
-            Shows(f, "我的 ID：" + Id(tok));
+            Ui.Press(f, "好友 · 消息");
+            Ui.Shows(f, "我的 ID：" + Id(tok));
             return f;
         }
         static void Close(Form f) { Ui.Post(() => f.Close()); Ui.WaitGone(f); }
-        static void Search(Form f, string q) { Ui.Type(Ui.OfType<TextBox>(f)[0], q); Press(f, "搜玩家"); }
+        static void Search(Form f, string q) { Ui.Type(Ui.OfType<TextBox>(f)[0], q); Ui.Press(f, "搜玩家"); }
         static Form Chat()
         {
             Form c = null;
@@ -86,36 +72,36 @@ partial class Launcher
             Befriend(c, b);   // c never pings: offline
             Form f = Friends(a, ga);
             Search(f, gb);
-            Shows(f, "ID #" + Id(b) + " · " + gb);
-            Press(f, "加好友");
+            Ui.Shows(f, "ID #" + Id(b) + " · " + gb);
+            Ui.Press(f, "加好友");
             FootIs(f, "好友申请已发送，等对方同意");
-            Shows(f, "收到的申请（0） · 已发出 1 条");
+            Ui.Shows(f, "收到的申请（0） · 已发出 1 条");
             Close(f);
 
             f = Friends(b, gb);
-            Shows(f, ga + " 想加你为好友");
-            Press(f, "拒绝");
+            Ui.Shows(f, ga + " 想加你为好友");
+            Ui.Press(f, "拒绝");
             FootIs(f, "已拒绝 " + ga + " 的好友申请");
-            Shows(f, "暂时没有好友申请");
-            Assert.AreEqual(0, Jsn.A(As(b, "friend_req_list")["incoming"]).Count);
-            As(a, "friend_add", "user_id=" + Id(b));
-            Press(f, "好友列表");
-            Press(f, "同意");
+            Ui.Shows(f, "暂时没有好友申请");
+            Assert.AreEqual(0, Jsn.A(Stub.As(b, "friend_req_list")["incoming"]).Count);
+            Stub.As(a, "friend_add", "user_id=" + Id(b));
+            Ui.Press(f, "好友列表");
+            Ui.Press(f, "同意");
             FootIs(f, "已同意，你和 " + ga + " 现在是好友了");
             // Online first (a pinged when its centre opened), then the friend who never pinged.
-            Shows(f, "我的好友（2）");
-            Shows(f, ga + "\n在线 · ID #" + Id(a));
-            Shows(f, gc + "\n离线 · ID #" + Id(c));
+            Ui.Shows(f, "我的好友（2）");
+            Ui.Shows(f, ga + "\n在线 · ID #" + Id(a));
+            Ui.Shows(f, gc + "\n离线 · ID #" + Id(c));
             Assert.Less(Ui.Texts(f).IndexOf(ga + "\n"), Ui.Texts(f).IndexOf(gc + "\n"));
 
             RowPress(f, ga, "删");
-            Press(Ui.WaitForm("删除好友"), "取消");
-            Assert.AreEqual(2, Jsn.A(As(b, "friend_list")["friends"]).Count, "nothing is deleted without the confirm");
+            Ui.Press(Ui.WaitForm("删除好友"), "取消");
+            Assert.AreEqual(2, Jsn.A(Stub.As(b, "friend_list")["friends"]).Count, "nothing is deleted without the confirm");
             RowPress(f, ga, "删");
-            Press(Ui.WaitForm("删除好友"), "确定删除");
+            Ui.Press(Ui.WaitForm("删除好友"), "确定删除");
             FootIs(f, "已删除好友 " + ga);
-            Shows(f, "我的好友（1）");
-            Assert.AreEqual(0, Jsn.A(As(a, "friend_list")["friends"]).Count, "gone on both sides");
+            Ui.Shows(f, "我的好友（1）");
+            Assert.AreEqual(0, Jsn.A(Stub.As(a, "friend_list")["friends"]).Count, "gone on both sides");
             Close(f);
         }
 
@@ -124,28 +110,28 @@ partial class Launcher
         {
             string ga, a = Account(out ga), gb, b = Account(out gb), gc, c = Account(out gc);
             Form f = Friends(b, gb);
-            Press(f, "好友设置");
+            Ui.Press(f, "好友设置");
             CheckBox open = null;
             T.WaitFor(() => (open = Ui.OfType<CheckBox>(f).FirstOrDefault()) != null, 10000);
             Ui.Do(() => open.Checked = true);
-            Press(f, "保存设置");
+            Ui.Press(f, "保存设置");
             FootIs(f, "已设置：加好友免验证");
             Close(f);
 
             f = Friends(a, ga);
             Search(f, gb);
-            Press(f, "加好友");
+            Ui.Press(f, "加好友");
             FootIs(f, "对方设置了免验证，你们已成为好友");
-            Shows(f, "我的好友（1）");
+            Ui.Shows(f, "我的好友（1）");
             Search(f, gb);
-            Shows(f, "已经是好友");
+            Ui.Shows(f, "已经是好友");
             Search(f, Id(a));
-            Shows(f, "这是你自己");
+            Ui.Shows(f, "这是你自己");
             Assert.IsFalse(Ui.OfType<Pill>(f).Any(p => p.Visible && p.Text == "加好友"));
             // c asks for approval: the request is held, and a second one is not added.
-            for (int i = 0; i < 2; i++) { Search(f, gc); Press(f, "加好友"); FootIs(f, i == 0 ? "好友申请已发送，等对方同意" : "已经申请过了，等对方同意"); }
-            Shows(f, "我的好友（1）");
-            Assert.AreEqual(1, Jsn.A(As(c, "friend_req_list")["incoming"]).Count);
+            for (int i = 0; i < 2; i++) { Search(f, gc); Ui.Press(f, "加好友"); FootIs(f, i == 0 ? "好友申请已发送，等对方同意" : "已经申请过了，等对方同意"); }
+            Ui.Shows(f, "我的好友（1）");
+            Assert.AreEqual(1, Jsn.A(Stub.As(c, "friend_req_list")["incoming"]).Count);
             Search(f, "no_such_player_x");
             FootIs(f, "没找到");
             Search(f, " ");
@@ -161,53 +147,53 @@ partial class Launcher
             Form f = Friends(a, ga);
             RowPress(f, gb, "聊天");
             Form chat = Chat();
-            Shows(chat, "还没聊过天");
-            Press(chat, "发送");
-            Shows(chat, "先写点内容再发");
+            Ui.Shows(chat, "还没聊过天");
+            Ui.Press(chat, "发送");
+            Ui.Shows(chat, "先写点内容再发");
             Ui.Type(Ui.OfType<TextBox>(chat)[0], "hello there");
-            Press(chat, "发送");
-            Shows(chat, "已发送");
+            Ui.Press(chat, "发送");
+            Ui.Shows(chat, "已发送");
             Assert.AreEqual("me: hello there", Bubbles(chat));
-            Press(chat, "关闭");
+            Ui.Press(chat, "关闭");
             Ui.WaitGone(chat);
             Close(f);
 
             f = Friends(b, gb);
-            Assert.AreEqual("好友 · 消息 (1)", Btn(f, "好友 · 消息").Text);
-            Shows(f, ga + "  ●1");
-            Press(f, "我的消息");
-            Shows(f, "● " + ga);
-            Press(f, "回复");
+            Assert.AreEqual("好友 · 消息 (1)", Ui.Btn(f, "好友 · 消息").Text);
+            Ui.Shows(f, ga + "  ●1");
+            Ui.Press(f, "我的消息");
+            Ui.Shows(f, "● " + ga);
+            Ui.Press(f, "回复");
             Form reply = Ui.WaitForm("发消息给 " + ga);
             Ui.Type(Ui.OfType<TextBox>(reply)[0], "hi back");
-            Press(reply, "发送");
+            Ui.Press(reply, "发送");
             Ui.WaitGone(reply);
             FootIs(f, "已发送");
             // Reading the thread in the chat window marks it read: the counts go when it closes.
-            Press(f, "好友列表");
+            Ui.Press(f, "好友列表");
             RowPress(f, ga, "聊天");
             chat = Chat();
             Assert.AreEqual("them: hello there | me: hi back", Bubbles(chat));
-            Press(chat, "关闭");
+            Ui.Press(chat, "关闭");
             Ui.WaitGone(chat);
-            Gone(f, "●1");
-            Assert.IsTrue(T.WaitFor(() => Ui.Call(() => Btn(f, "好友 · 消息").Text) == "好友 · 消息", 10000), "the nav count stays");
+            Ui.Gone(f, "●1");
+            Assert.IsTrue(T.WaitFor(() => Ui.Call(() => Ui.Btn(f, "好友 · 消息").Text) == "好友 · 消息", 10000), "the nav count stays");
 
             // 全部标记已读 clears the unread in the list of messages.
-            As(a, "msg_send", "to=" + Id(b) + "&body=again");
-            Press(f, "我的消息");
-            Shows(f, "● " + ga);
-            Press(f, "全部标记已读");
-            Shows(f, "again");
-            Gone(f, "● " + ga);
-            Assert.AreEqual(0, Jsn.I(As(b, "msg_unread"), "unread"));
+            Stub.As(a, "msg_send", "to=" + Id(b) + "&body=again");
+            Ui.Press(f, "我的消息");
+            Ui.Shows(f, "● " + ga);
+            Ui.Press(f, "全部标记已读");
+            Ui.Shows(f, "again");
+            Ui.Gone(f, "● " + ga);
+            Assert.AreEqual(0, Jsn.I(Stub.As(b, "msg_unread"), "unread"));
             // Once a is no longer a friend, a reply is refused and the dialog stays open with the reason.
-            As(a, "friend_del", "id=" + Id(b));
-            Press(f, "回复");
+            Stub.As(a, "friend_del", "id=" + Id(b));
+            Ui.Press(f, "回复");
             reply = Ui.WaitForm("发消息给 " + ga);
             Ui.Type(Ui.OfType<TextBox>(reply)[0], "still there?");
-            Press(reply, "发送");
-            Shows(reply, "对方不是你的好友，要重新加好友才能发消息");
+            Ui.Press(reply, "发送");
+            Ui.Shows(reply, "对方不是你的好友，要重新加好友才能发消息");
             Close(reply);
             Close(f);
         }
@@ -234,31 +220,31 @@ partial class Launcher
         {
             string ga, a = Account(out ga), gb, b = Account(out gb);
             Befriend(a, b);
-            As(a, "buy", "code=vip_armor&dur=d7"); As(a, "buy", "code=vip_armor&dur=d7");
+            Stub.As(a, "buy", "code=vip_armor&dur=d7"); Stub.As(a, "buy", "code=vip_armor&dur=d7");
             Form f = Friends(a, ga);
-            Shows(f, "还没有赠送记录");
+            Ui.Shows(f, "还没有赠送记录");
             RowPress(f, gb, "赠送");
             Form g = Ui.WaitForm("赠送给 " + gb);
-            Press(g, "确定赠送");
-            Shows(g, "至少要选一样：游戏币或一件道具");
+            Ui.Press(g, "确定赠送");
+            Ui.Shows(g, "至少要选一样：游戏币或一件道具");
             ComboBox items = Ui.OfType<ComboBox>(g)[0];
             Assert.AreEqual("不送道具|护甲包 · 7 天 ×2", Ui.Call(() => string.Join("|", items.Items.Cast<object>())));
             Ui.Do(() => items.SelectedIndex = 1);
             Ui.Type(Ui.OfType<TextBox>(g)[0], "50");
-            Press(g, "确定赠送");
+            Ui.Press(g, "确定赠送");
             Ui.WaitGone(g);
             string what = gb + "：50 游戏币 + 护甲包（7 天）×1";
             FootIs(f, "已送给 " + what);
-            Shows(f, "最近的赠送（1 条）");
-            Shows(f, "送出  送给 " + what);
+            Ui.Shows(f, "最近的赠送（1 条）");
+            Ui.Shows(f, "送出  送给 " + what);
             Close(f);
             Assert.AreEqual("vip_armor/d7×1", Stock(a));
             Assert.AreEqual("vip_armor/d7×1", Stock(b));
-            Assert.AreEqual(500 - 300 - 50, Jsn.L(As(a, "me"), "coins"));
-            Assert.AreEqual(550, Jsn.L(As(b, "me"), "coins"));
+            Assert.AreEqual(500 - 300 - 50, Jsn.L(Stub.As(a, "me"), "coins"));
+            Assert.AreEqual(550, Jsn.L(Stub.As(b, "me"), "coins"));
 
             f = Friends(b, gb);
-            Shows(f, "收到  " + ga + " 送来：50 游戏币 + 护甲包（7 天）×1");
+            Ui.Shows(f, "收到  " + ga + " 送来：50 游戏币 + 护甲包（7 天）×1");
             Close(f);
         }
 
@@ -267,15 +253,15 @@ partial class Launcher
         {
             string ga, a = Account(out ga), gb, b = Account(out gb);
             Befriend(a, b);
-            As(b, "profile_set", "birth=2001-02-03&birth_vis=1&phone=13800000000&phone_vis=0&sign=see%20you");
-            As(b, "ping");
+            Stub.As(b, "profile_set", "birth=2001-02-03&birth_vis=1&phone=13800000000&phone_vis=0&sign=see%20you");
+            Stub.As(b, "ping");
             Form f = Friends(a, ga);
             RowPress(f, gb, "资料");
             Form card = Ui.WaitForm("玩家资料 · " + gb);
-            string nick = Jsn.S(As(b, "me"), "nick");
+            string nick = Jsn.S(Stub.As(b, "me"), "nick");
             foreach (string s in new[] { "ID #" + Id(b) + " · 账号 " + nick, "在线", "身份 · 普通玩家", "“see you”", "生日：2001-02-03", "手机号：对方未公开", "币 500 · 杀 0 / 死 0" })
-                Shows(card, s);
-            Press(card, "关闭");
+                Ui.Shows(card, s);
+            Ui.Press(card, "关闭");
             Ui.WaitGone(card);
             Close(f);
         }
@@ -285,17 +271,17 @@ partial class Launcher
         {
             string ga, a = Account(out ga), gb, b = Account(out gb);
             string title = "Friends " + Stub.NewNick("t");
-            As(b, "forum_new", "board=kz&title=" + Uri.EscapeDataString(title) + "&body=add+me");
+            Stub.As(b, "forum_new", "board=kz&title=" + Uri.EscapeDataString(title) + "&body=add+me");
             Ui.Do(() => token = a);
             Ui.Click(form, "玩家论坛");
             Form forum = Ui.WaitForm("玩家论坛");
             Ui.Click(Ui.Find(forum, title));
             Form t = Ui.WaitForm("帖子详情");
-            Shows(t, title);
-            Press(t, "加好友");
-            Shows(t, "已向 " + gb + " 发送好友申请");
-            Assert.AreEqual("已申请", Btn(t, "已申请").Text);
-            Assert.AreEqual(ga, Jsn.S(Jsn.D(Jsn.A(As(b, "friend_req_list")["incoming"]).Single()), "game_nick"));
+            Ui.Shows(t, title);
+            Ui.Press(t, "加好友");
+            Ui.Shows(t, "已向 " + gb + " 发送好友申请");
+            Assert.AreEqual("已申请", Ui.Btn(t, "已申请").Text);
+            Assert.AreEqual(ga, Jsn.S(Jsn.D(Jsn.A(Stub.As(b, "friend_req_list")["incoming"]).Single()), "game_nick"));
         }
     }
 }

@@ -15,12 +15,6 @@ partial class Launcher
     [TestFixture]
     public class PlayerCentreTests
     {
-        // A call with a given token, so the tests never touch the launcher's own token.
-        static Dictionary<string, object> As(string tok, string act, string extra = "")
-        {
-            return Obj(Post("act=" + act + "&token=" + tok + (extra.Length > 0 ? "&" + extra : "")));
-        }
-
         // A new account (game name in game); coins and kills are set through the owner's admin act.
         static string Account(out string game, long coins = -1, int kills = -1)
         {
@@ -31,18 +25,18 @@ partial class Launcher
             if (coins >= 0 || kills >= 0)
             {
                 string owner = Jsn.S(Obj(Post("act=login&nick=" + Stub.OwnerNick + "&pass=" + Stub.Pass)), "token");
-                var r = As(owner, "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + (coins >= 0 ? "&coins=" + coins : "") + (kills >= 0 ? "&kills=" + kills + "&deaths=3" : ""));
+                var r = Stub.As(owner, "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + (coins >= 0 ? "&coins=" + coins : "") + (kills >= 0 ? "&kills=" + kills + "&deaths=3" : ""));
                 Assert.AreEqual("true", Jsn.S(r, "ok"), Jsn.S(r, "msg"));
             }
             return tok;
         }
 
-        static long Coins(string tok) { return Jsn.L(As(tok, "me"), "coins"); }
+        static long Coins(string tok) { return Jsn.L(Stub.As(tok, "me"), "coins"); }
 
         // The warehouse as the server has it: "code/dur×cnt(on)" joined by spaces.
         static string Stock(string tok)
         {
-            return string.Join(" ", Jsn.A(As(tok, "me")["active_items"]).Select(o => Jsn.D(o)).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt") + (Jsn.I(d, "on_cnt") > 0 ? "(on)" : "")));
+            return string.Join(" ", Jsn.A(Stub.As(tok, "me")["active_items"]).Select(o => Jsn.D(o)).Select(d => Jsn.S(d, "code") + "/" + Jsn.S(d, "dur") + "×" + Jsn.S(d, "cnt") + (Jsn.I(d, "on_cnt") > 0 ? "(on)" : "")));
         }
 
         // 账户 / 商城 with this token: OpenAccount asks for me and opens ShowWallet.
@@ -60,23 +54,14 @@ partial class Launcher
             token = ""; g_catShop = ""; g_catBag = ""; g_bagView = 1;
         }
 
-        // The first visible pill whose text starts with text (waits for it).
-        static Pill Btn(Control root, string text)
-        {
-            Pill p = null;
-            T.WaitFor(() => (p = Ui.Call(() => Ui.All(root).OfType<Pill>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(text)))) != null, 10000);
-            Assert.IsNotNull(p, "no pill " + text + " in: " + string.Join(" | ", Ui.OfType<Pill>(root).Select(x => x.Text)));
-            return p;
-        }
 
-        static void Press(Control root, string text) { Ui.Click(Btn(root, text)); }
 
         // A dialog's button: the confirm / text prompt / reward popup opened from the centre.
         static void Answer(string title, string button, string typed = null)
         {
             Form d = Ui.WaitForm(title);
             if (typed != null) Ui.Type(Ui.OfType<TextBox>(d)[0], typed);
-            Press(d, button);
+            Ui.Press(d, button);
             Ui.WaitGone(d);
         }
 
@@ -120,15 +105,15 @@ partial class Launcher
             Form f = Open(tok, game);
             try
             {
-                Press(f, "护甲");
+                Ui.Press(f, "护甲");
                 Assert.IsTrue(T.WaitFor(() => Ui.OfType<ItemCard>(f).Select(c => c.NM).SequenceEqual(new[] { "护甲包" }), 10000), "the armour category shows the armour only");
                 StringAssert.Contains("7 天 150 币 · 30 天 450 币 · 永久 1500 币", Ui.Texts(f));
-                Assert.AreEqual(new[] { "体验2小时", "✓ 7天·150币", "30天·450币", "永久·1500币" }, new[] { "体验", "✓", "30天", "永久" }.Select(t => Btn(f, t).Text).ToArray());
+                Assert.AreEqual(new[] { "体验2小时", "✓ 7天·150币", "30天·450币", "永久·1500币" }, new[] { "体验", "✓", "30天", "永久" }.Select(t => Ui.Btn(f, t).Text).ToArray());
                 long left = 20000; int own = 0;
                 foreach (var d in new[] { new { chip = "", cost = 150 }, new { chip = "30天", cost = 450 }, new { chip = "永久", cost = 1500 } })
                 {
-                    if (d.chip.Length > 0) Press(f, d.chip);
-                    Press(f, "立即购买");
+                    if (d.chip.Length > 0) Ui.Press(f, d.chip);
+                    Ui.Press(f, "立即购买");
                     Answer("确认购买", "确认购买");
                     left -= d.cost; own++;
                     Assert.IsTrue(T.WaitFor(() => Card(f, "护甲包").OWN == own, 10000), "the card shows " + own + " owned");
@@ -137,10 +122,10 @@ partial class Launcher
                 }
                 Assert.AreEqual("vip_armor/d7×1 vip_armor/d30×1 vip_armor/perm×1", Stock(tok));
                 // A rename card is one flat price, permanent.
-                Press(f, "改名");
+                Ui.Press(f, "改名");
                 Assert.IsTrue(T.WaitFor(() => Card(f, "改名卡") != null && Card(f, "改名卡").Sel, 10000));
-                Assert.AreEqual("✓ 永久·1000币", Btn(f, "✓").Text);
-                Press(f, "立即购买");
+                Assert.AreEqual("✓ 永久·1000币", Ui.Btn(f, "✓").Text);
+                Ui.Press(f, "立即购买");
                 Answer("确认购买", "确认购买");
                 Assert.IsTrue(T.WaitFor(() => Card(f, "改名卡").OWN == 1, 10000));
                 Assert.AreEqual(left - 1000, Coins(tok));
@@ -155,17 +140,17 @@ partial class Launcher
             Form f = Open(tok, game);
             try
             {
-                Press(f, "枪械");
+                Ui.Press(f, "枪械");
                 Assert.IsTrue(T.WaitFor(() => Card(f, "黄金 M4A1") != null && Card(f, "黄金 M4A1").Sel, 10000));
-                Press(f, "免费体验");
+                Ui.Press(f, "免费体验");
                 Answer("确认购买", "确认体验");
                 Assert.IsTrue(T.WaitFor(() => Card(f, "黄金 M4A1").OWN == 1, 10000));
                 Assert.AreEqual("gold_m4/trial×1", Stock(tok));
                 Assert.AreEqual(500, Coins(tok), "the trial is free");
                 Assert.IsFalse(Ui.OfType<Pill>(f).Any(p => p.Visible && (p.Text.StartsWith("免费体验") || p.Text.StartsWith("体验"))), "the trial is offered once");
                 // 10 × 300 is more than the 500 coins: refused before any confirm.
-                Press(f, "永久");
-                Press(f, "立即购买");
+                Ui.Press(f, "永久");
+                Ui.Press(f, "立即购买");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("游戏币不足，需要 3000 币"), 10000), Ui.Texts(f));
                 Assert.IsFalse(Ui.Forms().Any(x => Ui.Call(() => x.Text) == "确认购买"));
                 Assert.AreEqual(500, Coins(tok));
@@ -177,20 +162,20 @@ partial class Launcher
         public void WarehouseViewsCategoriesAndSwitchingOnAndOff()
         {
             string game, tok = Account(out game, 5000);
-            foreach (string c in new[] { "wing_angel", "wing_flame", "gold_ak" }) As(tok, "buy", "code=" + c + "&dur=d7");
+            foreach (string c in new[] { "wing_angel", "wing_flame", "gold_ak" }) Stub.As(tok, "buy", "code=" + c + "&dur=d7");
             Form f = Open(tok, game);
             try
             {
-                Press(f, "我的仓库");
+                Ui.Press(f, "我的仓库");
                 Assert.IsTrue(T.WaitFor(() => BagText(f) == "黄金 AK47 天使之翼 烈焰之翼", 10000), BagText(f));
                 foreach (var v in new[] { new { pill = "列表", mode = 0 }, new { pill = "大图", mode = 2 }, new { pill = "小图", mode = 1 } })
                 {
-                    Press(f, v.pill);
+                    Ui.Press(f, v.pill);
                     Assert.IsTrue(T.WaitFor(() => Bag(f).Length == 3 && Bag(f).All(c => c.Mode == v.mode), 10000), v.pill);
                 }
-                Press(f, "装饰");
+                Ui.Press(f, "装饰");
                 Assert.IsTrue(T.WaitFor(() => BagText(f) == "天使之翼 烈焰之翼", 10000), BagText(f));
-                Press(f, "全部");
+                Ui.Press(f, "全部");
                 Assert.IsTrue(T.WaitFor(() => Bag(f).Length == 3, 10000));
                 // One wing at a time; a gun with them.
                 string[] steps = { "天使之翼", "烈焰之翼", "黄金 AK47", "黄金 AK47" };
@@ -209,19 +194,19 @@ partial class Launcher
         public void DiscardingNeedsTheLoginPassword()
         {
             string game, tok = Account(out game);
-            As(tok, "buy", "code=tag_pro&dur=d7"); As(tok, "buy", "code=vip_hp&dur=d7");
+            Stub.As(tok, "buy", "code=tag_pro&dur=d7"); Stub.As(tok, "buy", "code=vip_hp&dur=d7");
             Form f = Open(tok, game);
             try
             {
-                Press(f, "我的仓库");
+                Ui.Press(f, "我的仓库");
                 Assert.IsTrue(T.WaitFor(() => Bag(f).Length == 2, 10000));
                 Ui.Click(Bag(f).First(c => c.NM == "专属称号"));
-                Press(f, "销毁");
+                Ui.Press(f, "销毁");
                 Answer("销毁道具", "确定", "wrong-pass");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("密码不对"), 10000), Ui.Texts(f));
                 Assert.AreEqual("vip_hp/d7×1 tag_pro/d7×1", Stock(tok));
                 Ui.Click(Bag(f).First(c => c.NM == "专属称号"));
-                Press(f, "销毁");
+                Ui.Press(f, "销毁");
                 Answer("销毁道具", "确定", Stub.Pass);
                 Assert.IsTrue(T.WaitFor(() => BagText(f) == "生命强化", 10000), BagText(f));
                 Assert.AreEqual("vip_hp/d7×1", Stock(tok));
@@ -237,18 +222,18 @@ partial class Launcher
             Form f = Open(tok, game);
             try
             {
-                Press(f, "我的仓库");
-                Press(f, "改名卡改名");
+                Ui.Press(f, "我的仓库");
+                Ui.Press(f, "改名卡改名");
                 Answer("改名卡改名", "确定", nw);
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("你没有改名卡"), 10000), "no card, no rename: " + Ui.Texts(f));
-                Assert.AreEqual(game, Jsn.S(As(tok, "me"), "game"));
-                As(tok, "buy", "code=rename_card&dur=perm");
-                Press(f, "改名卡改名");
+                Assert.AreEqual(game, Jsn.S(Stub.As(tok, "me"), "game"));
+                Stub.As(tok, "buy", "code=rename_card&dur=perm");
+                Ui.Press(f, "改名卡改名");
                 Answer("改名卡改名", "确定", nw);
                 Assert.IsTrue(T.WaitFor(() => Ui.Call(() => f.Text) == "玩家中心  ·  " + nw, 10000));
                 Assert.AreEqual("玩家中心  ·  " + nw, Ui.Call(() => f.Controls.OfType<Label>().OrderBy(l => l.Top).First().Text), "the title drawn on the window");
                 Assert.IsTrue(T.WaitFor(() => Chips(f).StartsWith(nw + "|"), 10000), Chips(f));
-                Assert.AreEqual(nw, Jsn.S(As(tok, "me"), "game"));
+                Assert.AreEqual(nw, Jsn.S(Stub.As(tok, "me"), "game"));
                 Assert.AreEqual("", Stock(tok), "the card is used up");
             }
             finally { Close(f); }
@@ -262,10 +247,10 @@ partial class Launcher
             Form f = Open(tok, game);
             try
             {
-                Press(f, "等级 · 称号");
+                Ui.Press(f, "等级 · 称号");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("LV 2"), 10000));
                 StringAssert.Contains("可领取\n", Ui.Texts(f) + "\n");
-                Press(f, "领取奖励 1 份");
+                Ui.Press(f, "领取奖励 1 份");
                 Answer("升级奖励", "收下奖励");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("暂无可领奖励") && Ui.Texts(f).Contains("已领取"), 10000), Ui.Texts(f));
                 Assert.AreEqual(600, Coins(tok));
@@ -282,7 +267,7 @@ partial class Launcher
             Form f = Open(tok, game);
             try
             {
-                Press(f, "KDA排行");
+                Ui.Press(f, "KDA排行");
                 Assert.IsTrue(T.WaitFor(() => Ui.OfType<RankCard>(f).Length == 20, 10000), "rows: " + Ui.OfType<RankCard>(f).Length);
                 RankCard top = Ui.OfType<RankCard>(f)[0];
                 Assert.AreEqual(new object[] { 1, game, "99999", "3", "33333.00" }, new object[] { top.Rank, top.Nick, top.Kills, top.Deaths, top.Kda });
@@ -299,12 +284,12 @@ partial class Launcher
             var off = T.Run("mono", "stubs/server/bin/Debug/net48/StubServer.exe " + Path.GetTempPath(), new Dictionary<string, string> { { "LAUNCHER_SERVER_IP", ip2 }, { "STUB_OFFLINE", "27016" } });
             try
             {
-                Press(f, "服务器状态");
+                Ui.Press(f, "服务器状态");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("KZ 跳跃服 27015：在线\n生化感染服 27016：在线\n枪王竞赛服 27017：在线"), 15000), Ui.Texts(f));
                 // The same page against a server whose zombie zone does not answer.
                 Assert.IsTrue(T.WaitFor(() => Jsn.S(Obj(new System.Net.WebClient().UploadString("http://" + ip2 + "/api/v1.php", "act=captcha")), "id").Length > 0, 20000));
                 Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", ip2);
-                Press(f, "刷新状态");
+                Ui.Press(f, "刷新状态");
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("KZ 跳跃服 27015：在线\n生化感染服 27016：离线\n枪王竞赛服 27017：在线"), 15000), Ui.Texts(f));
             }
             finally { Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", ip); T.KillGroup(off); Close(f); }
@@ -314,11 +299,11 @@ partial class Launcher
         public void SecurityChangesThePasswordWithTheSuperPassword()
         {
             string game, tok = Account(out game);
-            string nick = Jsn.S(As(tok, "me"), "nick");
+            string nick = Jsn.S(Stub.As(tok, "me"), "nick");
             Form f = Open(tok, game);
             try
             {
-                Press(f, "安全设置");
+                Ui.Press(f, "安全设置");
                 // The page answers in the footer label (ShowWallet's lblFootMsg, the scope's msg).
                 Label foot = Ui.Call(() => f.Controls.OfType<Label>().OrderBy(l => l.Top).Last());
                 Func<string, string, string> change = (skey, nw) =>
@@ -326,7 +311,7 @@ partial class Launcher
                     Ui.Do(() => foot.Text = "");
                     TextBox[] t = Ui.OfType<TextBox>(f);
                     Ui.Type(t[0], skey); Ui.Type(t[1], nw);
-                    Press(f, "更换登录密码");
+                    Ui.Press(f, "更换登录密码");
                     string seen = "";
                     T.WaitFor(() => (seen = Ui.Call(() => foot.Text)).Length > 0, 10000);
                     return seen;
@@ -347,18 +332,18 @@ partial class Launcher
         {
             string game, tok = Account(out game), other;
             string tok2 = Account(out other);
-            As(tok2, "friend_add", "user_id=" + Jsn.S(As(tok, "me"), "id"));
+            Stub.As(tok2, "friend_add", "user_id=" + Jsn.S(Stub.As(tok, "me"), "id"));
             File.WriteAllText(TokenFile(), tok);   // as the login saved it
             Form f = Open(tok, game);
             try
             {
-                Assert.AreEqual("好友 · 消息 (1)", Btn(f, "好友").Text);
-                Press(f, "退出登录");
+                Assert.AreEqual("好友 · 消息 (1)", Ui.Btn(f, "好友").Text);
+                Ui.Press(f, "退出登录");
                 Ui.WaitGone(f);
                 Form login = Ui.WaitForm("玩家中心 · 登录 / 注册");
                 Assert.AreEqual("", token);
                 Assert.IsFalse(File.Exists(TokenFile()), "the saved token is cleared too");
-                Press(login, "关闭");
+                Ui.Press(login, "关闭");
                 Ui.WaitGone(login);
             }
             finally { Close(f); }

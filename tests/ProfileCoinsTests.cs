@@ -16,10 +16,6 @@ partial class Launcher
     [TestFixture]
     public class ProfileCoinsTests
     {
-        static Dictionary<string, object> As(string tok, string act, string extra = "")
-        {
-            return Obj(Post("act=" + act + "&token=" + tok + (extra.Length > 0 ? "&" + extra : "")));
-        }
 
         static string Account(out string game)
         {
@@ -29,7 +25,6 @@ partial class Launcher
             return Stub.Register(nick, game);
         }
 
-        static string Owner() { return Jsn.S(Obj(Post("act=login&nick=" + Stub.OwnerNick + "&pass=" + Stub.Pass)), "token"); }
 
         // 账户 / 商城 with this token, as in PlayerCentreTests.
         static Form Centre(string tok, string game)
@@ -42,7 +37,7 @@ partial class Launcher
         // Closes every window the test left open, newest first, and logs out.
         static void Done()
         {
-            foreach (Form x in Ui.Forms().Reverse()) if (x != form) { Ui.Post(() => x.Close()); Ui.WaitGone(x); }
+            Ui.CloseDialogs();
             token = ""; g_catBag = "";
         }
 
@@ -55,17 +50,9 @@ partial class Launcher
             return f;
         }
 
-        static Pill Btn(Control root, string text)
-        {
-            Pill p = null;
-            T.WaitFor(() => (p = Ui.Call(() => Ui.All(root).OfType<Pill>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(text)))) != null, 10000);
-            Assert.IsNotNull(p, "no pill " + text + " in: " + string.Join(" | ", Ui.OfType<Pill>(root).Select(x => x.Text)));
-            return p;
-        }
 
-        static void Press(Control root, string text) { Ui.Click(Btn(root, text)); }
 
-        static void Confirm(string title, string button) { Form d = Dlg(title); Press(d, button); Ui.WaitGone(d); }
+        static void Confirm(string title, string button) { Form d = Dlg(title); Ui.Press(d, button); Ui.WaitGone(d); }
 
         static void Chip(Form centre, string cap)
         {
@@ -101,7 +88,7 @@ partial class Launcher
 
         static void Save(Form d)
         {
-            Press(d, "保存资料");
+            Ui.Press(d, "保存资料");
             Assert.IsTrue(Green(d, "资料已保存"));
         }
 
@@ -109,9 +96,9 @@ partial class Launcher
         public void ProfileSavesSignPhonePlayTimeModeAndVisibility()
         {
             string game, other, tok = Account(out game), tok2 = Account(out other);
-            As(tok, "friend_set", "policy=1");
-            string uid = Jsn.S(As(tok, "profile_get"), "id");
-            As(tok2, "friend_add", "user_id=" + uid);
+            Stub.As(tok, "friend_set", "policy=1");
+            string uid = Jsn.S(Stub.As(tok, "profile_get"), "id");
+            Stub.As(tok2, "friend_add", "user_id=" + uid);
             Form f = Centre(tok, game);
             try
             {
@@ -122,7 +109,7 @@ partial class Launcher
                 CheckBox[] cb = Ui.OfType<CheckBox>(d);
                 Ui.Do(() => { cb[0].Checked = false; cb[1].Checked = true; });
                 Save(d);
-                var p = As(tok, "profile_get");
+                var p = Stub.As(tok, "profile_get");
                 Assert.AreEqual("13800138000|hello kz|周末白天多|KZ 跳跃|0|1", string.Join("|", new[] { "phone", "sign", "play_time", "fav_mode", "birth_vis", "phone_vis" }.Select(k => Jsn.S(p, k))));
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
                 // Opened again, it shows what was saved.
@@ -163,7 +150,7 @@ partial class Launcher
                 // The button's own OpenFileDialog (Mono draws it as a form): the file typed in, Open pressed.
                 Action<string> choose = file =>
                 {
-                    Press(d, "上传我自己的头像");
+                    Ui.Press(d, "上传我自己的头像");
                     Form fd = Ui.WaitForm("选一张头像图片");
                     Ui.Do(() => Ui.All(fd).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file);
                     Ui.Answer("Open");
@@ -175,7 +162,7 @@ partial class Launcher
                 Has(d, "已选好新头像");
                 Save(d);
                 AvatarChip ch = null;
-                Assert.IsTrue(T.WaitFor(() => (ch = Ui.OfType<AvatarChip>(f)[0]).Av == Jsn.S(As(tok, "me"), "avatar") && ch.Av.StartsWith("/avatar/"), 10000), "the header shows the uploaded avatar");
+                Assert.IsTrue(T.WaitFor(() => (ch = Ui.OfType<AvatarChip>(f)[0]).Av == Jsn.S(Stub.As(tok, "me"), "avatar") && ch.Av.StartsWith("/avatar/"), 10000), "the header shows the uploaded avatar");
                 Color c0 = Ui.Call(() => ((Bitmap)ch.Img).GetPixel(128, 128));
                 Assert.AreEqual(256, Ui.Call(() => ch.Img.Width));
                 Assert.IsTrue(Math.Abs(c0.R - 200) + Math.Abs(c0.G - 40) + Math.Abs(c0.B - 60) < 30, "served back as uploaded: " + c0);
@@ -187,7 +174,7 @@ partial class Launcher
         public void BirthdayIsSetOnceAndAChangeCardUnlocksItOnce()
         {
             string game, tok = Account(out game);
-            As(Owner(), "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + "&coins=5000");
+            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=5000");
             Form f = Centre(tok, game);
             try
             {
@@ -199,12 +186,12 @@ partial class Launcher
                 Has(d, "出生日期（已登记 2001-03-07，已锁死");
                 Assert.IsFalse(Ui.Call(() => Combo(d, "1999").Enabled || Combo(d, "月").Enabled || Combo(d, "日").Enabled), "the pickers are locked");
                 Save(d);   // a locked birthday is sent again and accepted
-                Press(d, "改生日（修改卡 ×0）");
+                Ui.Press(d, "改生日（修改卡 ×0）");
                 Has(d, "你没有出生日期修改卡");
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
-                As(tok, "buy", "code=birth_card&dur=d7");
+                Stub.As(tok, "buy", "code=birth_card&dur=d7");
                 d = Profile(f);
-                Press(d, "改生日（修改卡 ×1）");
+                Ui.Press(d, "改生日（修改卡 ×1）");
                 Confirm("用出生日期修改卡", "确定使用");
                 Ui.WaitGone(d);
                 // The profile opens again with the birthday cleared and the pickers free.
@@ -215,8 +202,8 @@ partial class Launcher
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
                 d = Profile(f);
                 Has(d, "出生日期（已登记 1999-12-31，已锁死");
-                Btn(d, "改生日（修改卡 ×0）");
-                Assert.AreEqual("1999-12-31|0", Jsn.S(As(tok, "profile_get"), "birth") + "|" + Jsn.S(As(tok, "profile_get"), "birth_cards"));
+                Ui.Btn(d, "改生日（修改卡 ×0）");
+                Assert.AreEqual("1999-12-31|0", Jsn.S(Stub.As(tok, "profile_get"), "birth") + "|" + Jsn.S(Stub.As(tok, "profile_get"), "birth_cards"));
             }
             finally { Done(); }
         }
@@ -236,10 +223,10 @@ partial class Launcher
                 {
                     Pick(d, "忙碌", s.pick);
                     Has(d, s.shown);
-                    Assert.AreEqual(s.v, Jsn.S(As(tok, "profile_get"), "manual"));
+                    Assert.AreEqual(s.v, Jsn.S(Stub.As(tok, "profile_get"), "manual"));
                 }
                 // In a game the server reports 游戏中 with the map, cut to 10 characters.
-                As(tok, "ping", "status=game&map=kz_longjumps2");
+                Stub.As(tok, "ping", "status=game&map=kz_longjumps2");
                 Pick(d, "忙碌", "忙碌");
                 Has(d, "游戏中\r\nkz_longjum");
             }
@@ -257,20 +244,20 @@ partial class Launcher
                 Form d = Dlg("我的地区 · 登记地区");
                 Has(d, "地区数据已载入");
                 Pick(d, "北京市", "广东省");
-                Press(d, "登记地区");
+                Ui.Press(d, "登记地区");
                 Confirm("登记地区", "确定登记");
                 Ui.WaitGone(d);
-                Assert.AreEqual("广东省 广州市 天河区 石牌街道", Jsn.S(As(tok, "me"), "region"));
+                Assert.AreEqual("广东省 广州市 天河区 石牌街道", Jsn.S(Stub.As(tok, "me"), "region"));
                 Assert.IsTrue(T.WaitFor(() => ChipVal(f, "地区") == "广东·广州", 10000), ChipVal(f, "地区"));
                 Chip(f, "地区");
                 d = Dlg("我的地区 · 已登记");
                 Has(d, "当前地区：广东省 广州市 天河区 石牌街道");
                 Assert.IsFalse(Ui.Call(() => Ui.All(d).OfType<ComboBox>().Any(c => c.Enabled)), "the pickers are locked");
                 // Without a region card the change is refused.
-                Press(d, "用地区更改卡改（剩 0 张）");
+                Ui.Press(d, "用地区更改卡改（剩 0 张）");
                 Ui.WaitGone(d);
                 Has(f, "你还没有「地区更改卡」");
-                Assert.AreEqual("广东省 广州市 天河区 石牌街道", Jsn.S(As(tok, "me"), "region"));
+                Assert.AreEqual("广东省 广州市 天河区 石牌街道", Jsn.S(Stub.As(tok, "me"), "region"));
             }
             finally { Done(); }
         }
@@ -279,9 +266,9 @@ partial class Launcher
         public void RegionCardChangesTheRegionFromTheRegionChipAndTheWarehouse()
         {
             string game, tok = Account(out game);
-            As(Owner(), "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + "&coins=10000");
-            As(tok, "profile_set", "region=" + Uri.EscapeDataString("广东省 广州市 天河区 五山街道"));
-            As(tok, "buy", "code=region_card&dur=perm"); As(tok, "buy", "code=region_card&dur=perm");
+            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=10000");
+            Stub.As(tok, "profile_set", "region=" + Uri.EscapeDataString("广东省 广州市 天河区 五山街道"));
+            Stub.As(tok, "buy", "code=region_card&dur=perm"); Stub.As(tok, "buy", "code=region_card&dur=perm");
             Form f = Centre(tok, game);
             try
             {
@@ -290,22 +277,22 @@ partial class Launcher
                     Form c = Dlg("地区更改卡 · 重新登记地区");
                     Has(c, "地区数据已载入");
                     Pick(c, "北京市", province);
-                    Press(c, "确定改地区");
+                    Ui.Press(c, "确定改地区");
                     Confirm("确认改地区", "确定修改");
                     Ui.WaitGone(c);
                     Assert.IsTrue(T.WaitFor(() => ChipVal(f, "地区") == shortName, 10000), "the header shows " + shortName + ", not " + ChipVal(f, "地区"));
                 };
                 Chip(f, "地区");
-                Press(Dlg("我的地区 · 已登记"), "用地区更改卡改（剩 2 张）");
+                Ui.Press(Dlg("我的地区 · 已登记"), "用地区更改卡改（剩 2 张）");
                 change("浙江省", "浙江·杭州");
-                Assert.AreEqual("浙江省 杭州市 西湖区 北山街道|1", Jsn.S(As(tok, "me"), "region") + "|" + Jsn.S(As(tok, "profile_get"), "region_cards"));
+                Assert.AreEqual("浙江省 杭州市 西湖区 北山街道|1", Jsn.S(Stub.As(tok, "me"), "region") + "|" + Jsn.S(Stub.As(tok, "profile_get"), "region_cards"));
                 // The warehouse's button, and the warehouse no longer lists the used card.
-                Press(f, "我的仓库");
+                Ui.Press(f, "我的仓库");
                 Assert.IsTrue(T.WaitFor(() => Ui.OfType<InvCard>(f).Any(c => c.NM == "地区卡"), 10000));
-                Press(f, "地区卡改地区");
+                Ui.Press(f, "地区卡改地区");
                 change("四川省", "四川·成都");
                 Assert.IsTrue(T.WaitFor(() => Ui.OfType<InvCard>(f).Length == 0, 10000), "the card is used up");
-                Assert.AreEqual("四川省 成都市 武侯区 浆洗街街道|0", Jsn.S(As(tok, "me"), "region") + "|" + Jsn.S(As(tok, "profile_get"), "region_cards"));
+                Assert.AreEqual("四川省 成都市 武侯区 浆洗街街道|0", Jsn.S(Stub.As(tok, "me"), "region") + "|" + Jsn.S(Stub.As(tok, "profile_get"), "region_cards"));
             }
             finally { Done(); }
         }
@@ -314,7 +301,7 @@ partial class Launcher
         public void ProfileRegistersTheRegionPickedAndItsCardReopensThePickers()
         {
             string game, tok = Account(out game);
-            As(Owner(), "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + "&coins=5000");
+            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=5000");
             Form f = Centre(tok, game);
             try
             {
@@ -323,9 +310,9 @@ partial class Launcher
                     Form d = Profile0();
                     Has(d, "请选到乡镇");
                     Pick(d, "北京市", province);   // the lower levels follow the province
-                    Press(d, "登记地区");
+                    Ui.Press(d, "登记地区");
                     Has(d, "登记成功：" + full + "（之后不能改）");
-                    Assert.AreEqual(full, Jsn.S(As(tok, "me"), "region"));
+                    Assert.AreEqual(full, Jsn.S(Stub.As(tok, "me"), "region"));
                     Ui.Post(() => d.Close()); Ui.WaitGone(d);
                     return Profile(f);
                 };
@@ -334,9 +321,9 @@ partial class Launcher
                 Has(p, "已登记：四川省 成都市 武侯区 浆洗街街道");
                 Assert.AreEqual(0, Ui.Call(() => Ui.All(p).OfType<ComboBox>().Count(c => c.Items.Contains("四川省"))), "no region pickers once registered");
                 Ui.Post(() => p.Close()); Ui.WaitGone(p);
-                As(tok, "buy", "code=region_card&dur=perm");
+                Stub.As(tok, "buy", "code=region_card&dur=perm");
                 p = Profile(f);
-                Press(p, "改地区（更改卡 ×1）");
+                Ui.Press(p, "改地区（更改卡 ×1）");
                 Confirm("用地区更改卡", "确定使用");
                 Ui.WaitGone(p);
                 p = register("浙江省", "浙江省 杭州市 西湖区 北山街道");
@@ -355,16 +342,16 @@ partial class Launcher
 
         static string NewCode(string owner, int coins)
         {
-            As(owner, "admin_codegen", "count=1&coins=" + coins);
-            return Jsn.A(As(owner, "admin_codes")["codes"]).Select(o => Jsn.D(o)).Select(o => Jsn.S(o, "code")).First();
+            Stub.As(owner, "admin_codegen", "count=1&coins=" + coins);
+            return Jsn.A(Stub.As(owner, "admin_codes")["codes"]).Select(o => Jsn.D(o)).Select(o => Jsn.S(o, "code")).First();
         }
 
         [Test]
         public void CoinHistoryListsPurchasesBonusAndRedemptionsByKindAndDate()
         {
             string game, tok = Account(out game);
-            As(tok, "buy", "code=vip_armor&dur=d7");
-            As(tok, "redeem", "code=" + NewCode(Owner(), 321));
+            Stub.As(tok, "buy", "code=vip_armor&dur=d7");
+            Stub.As(tok, "redeem", "code=" + NewCode(Stub.Owner(), 321));
             Form f = Centre(tok, game);
             try
             {
@@ -372,23 +359,23 @@ partial class Launcher
                 Form c = Dlg("游戏币明细 · " + game);
                 RowsAre(c, "卡密充值 +321 | 购买道具 -150 | 注册赠送 +500");
                 foreach (string s in new[] { "671", "累计获得 +821", "累计消费 -150", "共 3 笔记录" }) Has(c, s);
-                Press(c, "只看消费");
+                Ui.Press(c, "只看消费");
                 RowsAre(c, "购买道具 -150");
-                Press(c, "只看获得");
+                Ui.Press(c, "只看获得");
                 RowsAre(c, "卡密充值 +321 | 注册赠送 +500");
-                Press(c, "全部");
+                Ui.Press(c, "全部");
                 DateTime now = DateTime.Now;
                 Pick(c, "全部年", (now.Year - 1).ToString());
-                Press(c, "按日期筛选");
+                Ui.Press(c, "按日期筛选");
                 RowsAre(c, "");
                 Has(c, "这里还没有记录");
                 Pick(c, "全部年", now.Year.ToString()); Pick(c, "全部月", now.ToString("MM")); Pick(c, "全部日", now.ToString("dd"));
-                Press(c, "按日期筛选");
+                Ui.Press(c, "按日期筛选");
                 RowsAre(c, "卡密充值 +321 | 购买道具 -150 | 注册赠送 +500");
                 Pick(c, "全部日", now.AddDays(now.Day == 1 ? 1 : -1).ToString("dd"));
-                Press(c, "只看获得");
+                Ui.Press(c, "只看获得");
                 RowsAre(c, "");
-                Press(c, "全部时间");
+                Ui.Press(c, "全部时间");
                 RowsAre(c, "卡密充值 +321 | 注册赠送 +500");
             }
             finally { Done(); }
@@ -398,20 +385,20 @@ partial class Launcher
         public void RedeemingACodeAddsItsCoinsOnceAndUnknownCodesAreRefused()
         {
             string game, tok = Account(out game);
-            string code = NewCode(Owner(), 777);
+            string code = NewCode(Stub.Owner(), 777);
             Form f = Centre(tok, game);
             try
             {
                 Chip(f, "游戏币");
                 Form c = Dlg("游戏币明细 · " + game);
-                Pill b = Btn(c, "卡密兑换");
+                Pill b = Ui.Btn(c, "卡密兑换");
                 Assert.IsTrue(Ui.Call(() => c.ClientRectangle.Contains(b.Bounds)), "the redeem button lies inside the window");
                 Func<string, string, bool> redeem = (typed, toast) =>
                 {
-                    Press(c, "卡密兑换");
+                    Ui.Press(c, "卡密兑换");
                     Form p = Dlg("卡密兑换");
                     Ui.Type(Ui.OfType<TextBox>(p)[0], typed);
-                    Press(p, "确定");
+                    Ui.Press(p, "确定");
                     Ui.WaitGone(p);
                     return Green(c, toast);
                 };
@@ -420,7 +407,7 @@ partial class Launcher
                 Has(c, "1277");
                 Assert.IsFalse(redeem(code, "这张卡密已经用过了"), "a refusal shows red");
                 Assert.IsFalse(redeem("ABCD-EFGH-JKLM", "卡密不存在"));
-                Assert.AreEqual(1277, Jsn.L(As(tok, "me"), "coins"));
+                Assert.AreEqual(1277, Jsn.L(Stub.As(tok, "me"), "coins"));
                 RowsAre(c, "卡密充值 +777 | 注册赠送 +500");
                 // Closed, the header shows the new balance, and the shop counts with it.
                 Ui.Post(() => c.Close()); Ui.WaitGone(c);

@@ -48,6 +48,18 @@ partial class Launcher
             return Jsn.S(r, "token");
         }
 
+        // A call with a given token, so the tests never touch the launcher's own token.
+        public static Dictionary<string, object> As(string tok, string act, string extra = "")
+        {
+            return Obj(Post("act=" + act + "&token=" + tok + (extra.Length > 0 ? "&" + extra : "")));
+        }
+
+        public static string Owner() { return Jsn.S(Obj(Post("act=login&nick=" + OwnerNick + "&pass=" + Pass)), "token"); }
+
+        // A new account named after p, and the game name of the account the launcher is logged in as.
+        public static string Player(string p) { return Register(NewNick(p), NewNick(p.ToUpper() + "_")); }
+        public static string Game() { return Jsn.S(Obj(Api("me", "")), "game"); }
+
         static int n;
         public static string NewNick(string prefix) { return prefix + (++n) + DateTime.Now.ToString("mmss"); }
     }

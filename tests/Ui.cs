@@ -93,6 +93,26 @@ partial class Launcher
 
         public static void Type(TextBox t, string text) { Do(() => t.Text = text); }
 
+        // The first visible pill whose text starts with text (waits for it), and a click on it.
+        public static Pill Btn(Control root, string text)
+        {
+            Pill p = null;
+            T.WaitFor(() => (p = Call(() => All(root).OfType<Pill>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(text)))) != null, 10000);
+            Assert.IsNotNull(p, "no pill " + text + " in: " + string.Join(" | ", OfType<Pill>(root).Select(x => x.Text)));
+            return p;
+        }
+
+        public static void Press(Control root, string text) { Click(Btn(root, text)); }
+
+        public static void Shows(Control f, string text) { Assert.IsTrue(T.WaitFor(() => Texts(f).Contains(text), 10000), "'" + text + "' not shown in:\n" + Texts(f)); }
+        public static void Gone(Control f, string text) { Assert.IsTrue(T.WaitFor(() => !Texts(f).Contains(text), 10000), "'" + text + "' still shown in:\n" + Texts(f)); }
+
+        // Closes what a test left open, top dialog first.
+        public static void CloseDialogs()
+        {
+            foreach (var x in Forms().Reverse()) if (x != form) { Post(() => x.Close()); WaitGone(x); }
+        }
+
         // Presses the button of an open message box (Mono shows it as a form of its own).
         public static void Answer(string buttonText, int ms = 15000)
         {
