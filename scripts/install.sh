@@ -5,7 +5,7 @@
 # (a test presses the update offer of a second launcher process).
 set -e
 need=""
-for p in mono-devel xvfb xauth fonts-wqy-microhei libarchive-tools xdotool; do
+for p in mono-devel xvfb xauth fonts-wqy-microhei libarchive-tools xdotool procps; do
     dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
