@@ -152,9 +152,9 @@ partial class Launcher
                 {
                     Ui.Press(d, "上传我自己的头像");
                     Form fd = Ui.WaitForm("选一张头像图片");
-                    Ui.Do(() => Ui.All(fd).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = file);
-                    Ui.Answer("Open");
-                    Ui.WaitGone(fd);
+                    ComboBox name = Ui.Call(() => Ui.All(fd).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown));
+                    // Mono fills the name box while the dialog settles, so the file is typed and Open pressed until it is taken.
+                    Assert.IsTrue(T.WaitFor(() => { Ui.Do(() => name.Text = file); Ui.Answer("Open"); return T.WaitFor(() => !Ui.Forms().Contains(fd), 3000); }, 30000), "the file dialog did not take " + file);
                 };
                 choose(big);
                 Has(d, "超过 2MB 上限");
