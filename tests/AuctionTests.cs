@@ -9,17 +9,8 @@ using NUnit.Framework;
 partial class Launcher
 {
     [TestFixture]
-    public class AuctionTests
+    public class AuctionTests : UiFixture
     {
-        [SetUp] public void Up() { Ui.Start(); }
-
-        [TearDown]
-        public void Down()
-        {
-            Ui.CloseDialogs();
-            As("");
-        }
-
         static void As(string tok) { Ui.Do(() => token = tok); }
         static long Coins() { return Jsn.L(Obj(Api("me", "")), "coins"); }
         static bool Owns(string code) { return Jsn.A(Obj(Api("me", ""))["active_items"]).Any(o => Jsn.S(Jsn.D(o), "code") == code); }

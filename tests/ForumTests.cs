@@ -8,18 +8,8 @@ using NUnit.Framework;
 partial class Launcher
 {
     [TestFixture]
-    public class ForumTests
+    public class ForumTests : UiFixture
     {
-        [SetUp] public void Up() { Ui.Start(); }
-
-        // Closes what a test left open, top dialog first, and logs out.
-        [TearDown]
-        public void Down()
-        {
-            Ui.CloseDialogs();
-            As("");
-        }
-
         static void As(string tok) { Ui.Do(() => token = tok); }
         static string Title(string p) { return p + " " + Stub.NewNick("t"); }
 

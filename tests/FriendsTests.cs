@@ -10,18 +10,8 @@ using NUnit.Framework;
 partial class Launcher
 {
     [TestFixture]
-    public class FriendsTests
+    public class FriendsTests : UiFixture
     {
-        [SetUp] public void Up() { Ui.Start(); }
-
-        // Closes what a test left open, top dialog first, and logs out.
-        [TearDown]
-        public void Down()
-        {
-            Ui.CloseDialogs();
-            Ui.Do(() => token = "");
-        }
-
         static string Id(string tok) { return Jsn.S(Stub.As(tok, "me"), "id"); }
         static string Account(out string game) { string nick = Stub.NewNick("fr"); game = "G_" + nick; return Stub.Register(nick, game); }
         // Friends at once: b lets anyone add it, a adds b.

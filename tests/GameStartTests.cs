@@ -137,6 +137,14 @@ partial class Launcher
             return run.Substring(run.IndexOf("args=") + 5);
         }
 
+        // A new account the launcher is logged in as (token and game name), as after the login dialog.
+        static void LogIn(string p)
+        {
+            string nick = Stub.NewNick(p);
+            g_nick = char.ToUpper(p[0]) + p.Substring(1) + "_" + nick.Substring(2);
+            token = Stub.Register(nick, g_nick);
+        }
+
         static string Connect(int zone) { return Regex.Escape("+connect " + Stub.Ip + ":" + (27015 + zone)); }
 
         [Test]
@@ -200,8 +208,7 @@ partial class Launcher
         [Test]
         public void CancellingTheModeChoiceOrTheSplashStartsNothing()
         {
-            string nick = Stub.NewNick("gc");
-            token = Stub.Register(nick, "Gc_" + nick.Substring(2)); g_nick = "Gc_" + nick.Substring(2);
+            LogIn("gc");
             string game = Game(true);
             g_csdir = game;
             Form m = Pick(1);
@@ -348,8 +355,7 @@ partial class Launcher
         [Test]
         public void GameSettingsSaveWritesTheZoneFileTheAccountAndConfigAndRefuseABadName()
         {
-            string nick = Stub.NewNick("gp");
-            token = Stub.Register(nick, "Gp_" + nick.Substring(2)); g_nick = "Gp_" + nick.Substring(2);
+            LogIn("gp");
             string game = Game(true);
             g_csdir = game;
             int z = Ui.Call(() => ZoneIdx);

@@ -23,11 +23,7 @@ partial class Launcher
             game = "G_" + nick;
             string tok = Stub.Register(nick, game);
             if (coins >= 0 || kills >= 0)
-            {
-                string owner = Jsn.S(Obj(Post("act=login&nick=" + Stub.OwnerNick + "&pass=" + Stub.Pass)), "token");
-                var r = Stub.As(owner, "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + (coins >= 0 ? "&coins=" + coins : "") + (kills >= 0 ? "&kills=" + kills + "&deaths=3" : ""));
-                Assert.AreEqual("true", Jsn.S(r, "ok"), Jsn.S(r, "msg"));
-            }
+                Stub.Set(tok, (coins >= 0 ? "coins=" + coins : "") + (kills >= 0 ? "&kills=" + kills + "&deaths=3" : ""));
             return tok;
         }
 

@@ -174,7 +174,7 @@ partial class Launcher
         public void BirthdayIsSetOnceAndAChangeCardUnlocksItOnce()
         {
             string game, tok = Account(out game);
-            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=5000");
+            Stub.Set(tok, "coins=5000");
             Form f = Centre(tok, game);
             try
             {
@@ -266,7 +266,7 @@ partial class Launcher
         public void RegionCardChangesTheRegionFromTheRegionChipAndTheWarehouse()
         {
             string game, tok = Account(out game);
-            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=10000");
+            Stub.Set(tok, "coins=10000");
             Stub.As(tok, "profile_set", "region=" + Uri.EscapeDataString("广东省 广州市 天河区 五山街道"));
             Stub.As(tok, "buy", "code=region_card&dur=perm"); Stub.As(tok, "buy", "code=region_card&dur=perm");
             Form f = Centre(tok, game);
@@ -301,7 +301,7 @@ partial class Launcher
         public void ProfileRegistersTheRegionPickedAndItsCardReopensThePickers()
         {
             string game, tok = Account(out game);
-            Stub.As(Stub.Owner(), "admin_set", "id=" + Jsn.S(Stub.As(tok, "me"), "id") + "&coins=5000");
+            Stub.Set(tok, "coins=5000");
             Form f = Centre(tok, game);
             try
             {

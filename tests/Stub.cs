@@ -56,6 +56,13 @@ partial class Launcher
 
         public static string Owner() { return Jsn.S(Obj(Post("act=login&nick=" + OwnerNick + "&pass=" + Pass)), "token"); }
 
+        // Sets an account's fields (coins, kills, role, …) through the owner's admin act.
+        public static void Set(string tok, string fields)
+        {
+            var r = As(Owner(), "admin_set", "id=" + Jsn.S(As(tok, "me"), "id") + "&" + fields);
+            Assert.AreEqual("true", Jsn.S(r, "ok"), Jsn.S(r, "msg"));
+        }
+
         // A new account named after p, and the game name of the account the launcher is logged in as.
         public static string Player(string p) { return Register(NewNick(p), NewNick(p.ToUpper() + "_")); }
         public static string Game() { return Jsn.S(Obj(Api("me", "")), "game"); }

@@ -24,6 +24,14 @@ partial class Launcher
         }
     }
 
+    // A fixture that drives the main window: started before each test; after it, what the test left
+    // open is closed, top dialog first, and the launcher is logged out.
+    public abstract class UiFixture
+    {
+        [SetUp] public void Up() { Ui.Start(); }
+        [TearDown] public void Down() { Ui.CloseDialogs(); Ui.Do(() => token = ""); }
+    }
+
     static class Ui
     {
         static Thread th;
