@@ -60,7 +60,7 @@ partial class Launcher {
         f.BackColor=BgDark;
         f.Paint+=delegate(object s,PaintEventArgs e){ Draw.Stroke(e.Graphics,new Rectangle(0,0,f.Width-1,f.Height-1),16,Color.FromArgb(40,58,78),1); };
         Control bar=new Control(); bar.SetBounds(0,0,520,66); bar.BackColor=Color.FromArgb(13,19,27);
-        bar.MouseDown+=delegate(object s,MouseEventArgs e){ DragWindow(f); };
+        bar.MouseDown+=delegate(object s,MouseEventArgs e){ if(!(e.X>=480 && e.Y<=48)) DragWindow(f); };
         bar.Paint+=delegate(object s,PaintEventArgs e){
             using(Font tf=new Font("Microsoft YaHei",12.5f,FontStyle.Bold)) TextRenderer.DrawText(e.Graphics,"游戏设置 · "+ZoneName,tf,new Rectangle(20,12,380,26),Color.White,TextFormatFlags.VerticalCenter);
             using(Font cfont=new Font("Microsoft YaHei",8f)) TextRenderer.DrawText(e.Graphics,"写入 cstrike\\config.cfg 并作为启动参数生效",cfont,new Rectangle(20,38,420,18),TextDim,TextFormatFlags.VerticalCenter);

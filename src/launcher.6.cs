@@ -75,7 +75,7 @@ internal partial class Launcher {
         body.Controls.Add(tt); body.Controls.Add(cur);
         body.Controls.Add(AcLabel("经验 = 消费（1 币 = 1 点）+ 游戏（击杀 15、爆头 25、每在线 10 分钟 3 点）", 6, 176, 704, 15, 7.2f, false, Color.FromArgb(120, 140, 162)));
 
-        Panel list = new Panel(); list.SetBounds(4, 196, 712, 712); list.BackColor = Color.FromArgb(9, 14, 21);
+        Panel list = new Panel(); list.SetBounds(4, 196, 712, 396); list.BackColor = Color.FromArgb(9, 14, 21);
         list.AutoScroll = true; list.HorizontalScroll.Enabled = false; list.HorizontalScroll.Visible = false;
         int yy = 2;
         List<object> lvs = Jsn.A(d["list"]);
@@ -104,9 +104,9 @@ internal partial class Launcher {
             // Rows are 62 px tall on a 66 px pitch, leaving a 4 px gap.
             list.Controls.Add(row); yy += 66;
         }
+        body.Controls.Add(list);
         // The scroll extent is set after the loop because it depends on how many rows were added.
         list.AutoScrollMinSize = new Size(0, yy + 4);
-        body.Controls.Add(list);
     }
 
     /// <summary>

@@ -382,6 +382,12 @@ partial class Launcher
             string conf = File.ReadAllText(cfg);
             StringAssert.Contains("name \"Set_7\"", conf);
             StringAssert.Contains("_windowed_mouse 1", conf);
+            // A press and release on the X closes the dialog.
+            Gear("游戏设置");
+            f = Ui.WaitForm("游戏设置");
+            var x = new MouseEventArgs(MouseButtons.Left, 1, 498, 32, 0);
+            foreach (string m in new[] { "OnMouseDown", "OnMouseUp" }) Ui.Do(() => typeof(Control).GetMethod(m, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f.Controls[0], new object[] { x }));
+            Ui.WaitGone(f);
         }
     }
 }

@@ -251,6 +251,10 @@ partial class Launcher
                 Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains("暂无可领奖励") && Ui.Texts(f).Contains("已领取"), 10000), Ui.Texts(f));
                 Assert.AreEqual(600, Coins(tok));
                 Assert.IsFalse(Ui.Texts(f).Contains("可领取"));
+                // The last level row scrolls into the part of the list the page shows.
+                Control list = Ui.Find(f, "LV2").Parent.Parent, last = Ui.Call(() => list.Controls[list.Controls.Count - 1]);
+                Ui.Do(() => ((Panel)list).ScrollControlIntoView(last));
+                Assert.That(Ui.Call(() => last.Top >= 0 && list.Top + last.Bottom <= list.Parent.ClientSize.Height), "the last level row is out of sight");
             }
             finally { Close(f); }
         }
