@@ -18,9 +18,7 @@ partial class Launcher
         static string Account(out int id, out string game)
         {
             Ui.Start();
-            string nick = Stub.NewNick("ad");
-            game = "A_" + nick;
-            string tok = Stub.Register(nick, game);
+            string tok = Stub.Player("ad", out game);
             id = Jsn.I(Stub.As(tok, "me"), "id");
             return tok;
         }

@@ -13,7 +13,7 @@ partial class Launcher
     public class FriendsTests : UiFixture
     {
         static string Id(string tok) { return Jsn.S(Stub.As(tok, "me"), "id"); }
-        static string Account(out string game) { string nick = Stub.NewNick("fr"); game = "G_" + nick; return Stub.Register(nick, game); }
+        static string Account(out string game) { return Stub.Player("fr", out game); }
         // Friends at once: b lets anyone add it, a adds b.
         static void Befriend(string a, string b) { Stub.As(b, "friend_set", "policy=1"); Stub.As(a, "friend_add", "user_id=" + Id(b)); Stub.As(b, "friend_set", "policy=0"); }
         static string Stock(string tok)

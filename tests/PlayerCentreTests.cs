@@ -19,9 +19,7 @@ partial class Launcher
         static string Account(out string game, long coins = -1, int kills = -1)
         {
             Ui.Start();
-            string nick = Stub.NewNick("pc");
-            game = "G_" + nick;
-            string tok = Stub.Register(nick, game);
+            string tok = Stub.Player("pc", out game);
             if (coins >= 0 || kills >= 0)
                 Stub.Set(tok, (coins >= 0 ? "coins=" + coins : "") + (kills >= 0 ? "&kills=" + kills + "&deaths=3" : ""));
             return tok;

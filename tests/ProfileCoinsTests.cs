@@ -20,9 +20,7 @@ partial class Launcher
         static string Account(out string game)
         {
             Ui.Start();
-            string nick = Stub.NewNick("pf");
-            game = "G_" + nick;
-            return Stub.Register(nick, game);
+            return Stub.Player("pf", out game);
         }
 
 
@@ -74,8 +72,6 @@ partial class Launcher
         }
 
         static void Pick(Form d, string first, string item) { ComboBox c = Combo(d, first); Ui.Do(() => c.SelectedItem = item); }
-
-        static void Has(Form f, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Texts(f).Contains(text), 10000), "no '" + text + "' in:\n" + Ui.Texts(f)); }
 
         // The toast showing text, and whether it is the green (ok) one.
         static bool Green(Form f, string text)
@@ -157,9 +153,9 @@ partial class Launcher
                     Assert.IsTrue(T.WaitFor(() => { Ui.Do(() => name.Text = file); Ui.Answer("Open"); return T.WaitFor(() => !Ui.Forms().Contains(fd), 3000); }, 30000), "the file dialog did not take " + file);
                 };
                 choose(big);
-                Has(d, "超过 2MB 上限");
+                Ui.Shows(d, "超过 2MB 上限");
                 choose(img);
-                Has(d, "已选好新头像");
+                Ui.Shows(d, "已选好新头像");
                 Save(d);
                 AvatarChip ch = null;
                 Assert.IsTrue(T.WaitFor(() => (ch = Ui.OfType<AvatarChip>(f)[0]).Av == Jsn.S(Stub.As(tok, "me"), "avatar") && ch.Av.StartsWith("/avatar/"), 10000), "the header shows the uploaded avatar");
@@ -183,11 +179,11 @@ partial class Launcher
                 Save(d);
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
                 d = Profile(f);
-                Has(d, "出生日期（已登记 2001-03-07，已锁死");
+                Ui.Shows(d, "出生日期（已登记 2001-03-07，已锁死");
                 Assert.IsFalse(Ui.Call(() => Combo(d, "1999").Enabled || Combo(d, "月").Enabled || Combo(d, "日").Enabled), "the pickers are locked");
                 Save(d);   // a locked birthday is sent again and accepted
                 Ui.Press(d, "改生日（修改卡 ×0）");
-                Has(d, "你没有出生日期修改卡");
+                Ui.Shows(d, "你没有出生日期修改卡");
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
                 Stub.As(tok, "buy", "code=birth_card&dur=d7");
                 d = Profile(f);
@@ -201,7 +197,7 @@ partial class Launcher
                 Save(d);
                 Ui.Post(() => d.Close()); Ui.WaitGone(d);
                 d = Profile(f);
-                Has(d, "出生日期（已登记 1999-12-31，已锁死");
+                Ui.Shows(d, "出生日期（已登记 1999-12-31，已锁死");
                 Ui.Btn(d, "改生日（修改卡 ×0）");
                 Assert.AreEqual("1999-12-31|0", Jsn.S(Stub.As(tok, "profile_get"), "birth") + "|" + Jsn.S(Stub.As(tok, "profile_get"), "birth_cards"));
             }
@@ -218,17 +214,17 @@ partial class Launcher
             try
             {
                 Form d = Profile(f);
-                Has(d, "好友看到：在线");
+                Ui.Shows(d, "好友看到：在线");
                 foreach (var s in new[] { new { pick = "忙碌", v = "busy", shown = "好友看到：忙碌" }, new { pick = "隐身", v = "off", shown = "好友看到：离线（隐身）" }, new { pick = "在线", v = "online", shown = "好友看到：在线" } })
                 {
                     Pick(d, "忙碌", s.pick);
-                    Has(d, s.shown);
+                    Ui.Shows(d, s.shown);
                     Assert.AreEqual(s.v, Jsn.S(Stub.As(tok, "profile_get"), "manual"));
                 }
                 // In a game the server reports 游戏中 with the map, cut to 10 characters.
                 Stub.As(tok, "ping", "status=game&map=kz_longjumps2");
                 Pick(d, "忙碌", "忙碌");
-                Has(d, "游戏中\r\nkz_longjum");
+                Ui.Shows(d, "游戏中\r\nkz_longjum");
             }
             finally { Done(); }
         }
@@ -242,7 +238,7 @@ partial class Launcher
             {
                 Chip(f, "地区");
                 Form d = Dlg("我的地区 · 登记地区");
-                Has(d, "地区数据已载入");
+                Ui.Shows(d, "地区数据已载入");
                 Pick(d, "北京市", "广东省");
                 Ui.Press(d, "登记地区");
                 Confirm("登记地区", "确定登记");
@@ -251,12 +247,12 @@ partial class Launcher
                 Assert.IsTrue(T.WaitFor(() => ChipVal(f, "地区") == "广东·广州", 10000), ChipVal(f, "地区"));
                 Chip(f, "地区");
                 d = Dlg("我的地区 · 已登记");
-                Has(d, "当前地区：广东省 广州市 天河区 石牌街道");
+                Ui.Shows(d, "当前地区：广东省 广州市 天河区 石牌街道");
                 Assert.IsFalse(Ui.Call(() => Ui.All(d).OfType<ComboBox>().Any(c => c.Enabled)), "the pickers are locked");
                 // Without a region card the change is refused.
                 Ui.Press(d, "用地区更改卡改（剩 0 张）");
                 Ui.WaitGone(d);
-                Has(f, "你还没有「地区更改卡」");
+                Ui.Shows(f, "你还没有「地区更改卡」");
                 Assert.AreEqual("广东省 广州市 天河区 石牌街道", Jsn.S(Stub.As(tok, "me"), "region"));
             }
             finally { Done(); }
@@ -275,7 +271,7 @@ partial class Launcher
                 Action<string, string> change = (province, shortName) =>
                 {
                     Form c = Dlg("地区更改卡 · 重新登记地区");
-                    Has(c, "地区数据已载入");
+                    Ui.Shows(c, "地区数据已载入");
                     Pick(c, "北京市", province);
                     Ui.Press(c, "确定改地区");
                     Confirm("确认改地区", "确定修改");
@@ -308,17 +304,17 @@ partial class Launcher
                 Func<string, string, Form> register = (province, full) =>
                 {
                     Form d = Profile0();
-                    Has(d, "请选到乡镇");
+                    Ui.Shows(d, "请选到乡镇");
                     Pick(d, "北京市", province);   // the lower levels follow the province
                     Ui.Press(d, "登记地区");
-                    Has(d, "登记成功：" + full + "（之后不能改）");
+                    Ui.Shows(d, "登记成功：" + full + "（之后不能改）");
                     Assert.AreEqual(full, Jsn.S(Stub.As(tok, "me"), "region"));
                     Ui.Post(() => d.Close()); Ui.WaitGone(d);
                     return Profile(f);
                 };
                 Chip(f, null);
                 Form p = register("四川省", "四川省 成都市 武侯区 浆洗街街道");
-                Has(p, "已登记：四川省 成都市 武侯区 浆洗街街道");
+                Ui.Shows(p, "已登记：四川省 成都市 武侯区 浆洗街街道");
                 Assert.AreEqual(0, Ui.Call(() => Ui.All(p).OfType<ComboBox>().Count(c => c.Items.Contains("四川省"))), "no region pickers once registered");
                 Ui.Post(() => p.Close()); Ui.WaitGone(p);
                 Stub.As(tok, "buy", "code=region_card&dur=perm");
@@ -327,7 +323,7 @@ partial class Launcher
                 Confirm("用地区更改卡", "确定使用");
                 Ui.WaitGone(p);
                 p = register("浙江省", "浙江省 杭州市 西湖区 北山街道");
-                Has(p, "想换地区？到道具商城买「地区更改卡」");
+                Ui.Shows(p, "想换地区？到道具商城买「地区更改卡」");
             }
             finally { Done(); }
         }
@@ -358,7 +354,7 @@ partial class Launcher
                 Chip(f, "游戏币");
                 Form c = Dlg("游戏币明细 · " + game);
                 RowsAre(c, "卡密充值 +321 | 购买道具 -150 | 注册赠送 +500");
-                foreach (string s in new[] { "671", "累计获得 +821", "累计消费 -150", "共 3 笔记录" }) Has(c, s);
+                foreach (string s in new[] { "671", "累计获得 +821", "累计消费 -150", "共 3 笔记录" }) Ui.Shows(c, s);
                 Ui.Press(c, "只看消费");
                 RowsAre(c, "购买道具 -150");
                 Ui.Press(c, "只看获得");
@@ -368,7 +364,7 @@ partial class Launcher
                 Pick(c, "全部年", (now.Year - 1).ToString());
                 Ui.Press(c, "按日期筛选");
                 RowsAre(c, "");
-                Has(c, "这里还没有记录");
+                Ui.Shows(c, "这里还没有记录");
                 Pick(c, "全部年", now.Year.ToString()); Pick(c, "全部月", now.ToString("MM")); Pick(c, "全部日", now.ToString("dd"));
                 Ui.Press(c, "按日期筛选");
                 RowsAre(c, "卡密充值 +321 | 购买道具 -150 | 注册赠送 +500");
@@ -404,7 +400,7 @@ partial class Launcher
                 };
                 Assert.IsTrue(redeem(" " + code + " ", "兑换成功，到账 777 游戏币"), "a success shows green");
                 RowsAre(c, "卡密充值 +777 | 注册赠送 +500");
-                Has(c, "1277");
+                Ui.Shows(c, "1277");
                 Assert.IsFalse(redeem(code, "这张卡密已经用过了"), "a refusal shows red");
                 Assert.IsFalse(redeem("ABCD-EFGH-JKLM", "卡密不存在"));
                 Assert.AreEqual(1277, Jsn.L(Stub.As(tok, "me"), "coins"));

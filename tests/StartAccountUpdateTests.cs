@@ -18,9 +18,7 @@ partial class Launcher
         static readonly Random Rnd = new Random();
         static string Exe { get { return Path.Combine(T.Root, "bin", "Debug", "net48", "CS15Launcher.exe"); } }
         static string AppFile(string name) { return Path.Combine(Ui.AppData, "CS15Launcher", name); }
-        static Pill Btn(Control root, string text) { return Ui.OfType<Pill>(root).First(p => p.Text == text && Ui.Call(() => p.Visible)); }
         static TextBox[] Boxes(Control root) { return Ui.OfType<TextBox>(root); }
-        static bool Shows(Control root, string text) { return T.WaitFor(() => Ui.Texts(root).Contains(text), 15000); }
 
         static void LogOut()
         {
@@ -32,7 +30,7 @@ partial class Launcher
         static void CloseWallet(string game)
         {
             Form w = Ui.WaitForm("玩家中心  ·  " + game);
-            Ui.Click(Btn(w, "关闭"));
+            Ui.Press(w, "关闭");
             Ui.WaitGone(w);
         }
 
@@ -71,7 +69,7 @@ partial class Launcher
             File.Delete(AppFile("lastver.txt"));
             Ui.Post(MaybeShowChangelog);
             Form f = Ui.WaitForm("更新日志");
-            Ui.Click(Btn(f, "关闭"));
+            Ui.Press(f, "关闭");
             Assert.IsTrue(T.WaitFor(() => T.ReadShared(AppFile("lastver.txt")).Trim('\uFEFF') == AppVer, 10000), "lastver.txt not written");
             Ui.Post(MaybeShowChangelog);
             Assert.IsFalse(Ui.Forms().Any(x => Ui.Call(() => x.Text).Contains("更新日志")), "shown again for the same version");
@@ -84,23 +82,23 @@ partial class Launcher
             string nick = Stub.NewNick("reg"), game = "Reg_" + nick.Substring(3);
             try
             {
-                Ui.Click(Btn(form, "账户 / 商城"));
+                Ui.Press(form, "账户 / 商城");
                 Form login = Ui.WaitForm("登录 / 注册");
-                Ui.Click(Btn(login, "注册新账号"));
+                Ui.Press(login, "注册新账号");
                 Form d = Ui.WaitForm("注册新账号");
                 Func<string> answer = () => Stub.Solve(Ui.Call(() => Ui.All(d).OfType<Label>().First(l => Regex.IsMatch(l.Text, @"\d+ [-+] \d+")).Text));
                 TextBox[] t = Boxes(d);   // account, game nick, password, super password, question, answer, captcha
                 Ui.Type(t[0], nick); Ui.Type(t[1], game); Ui.Type(t[2], Stub.Pass); Ui.Type(t[3], Stub.Skey);
                 Ui.Type(t[6], (int.Parse(answer()) + 1).ToString());
-                Ui.Click(Btn(d, "注册并登录"));
-                Assert.IsTrue(Shows(d, "验证码答案不对"), Ui.Texts(d));
-                Ui.Click(Btn(d, "换一题"));
+                Ui.Press(d, "注册并登录");
+                Ui.Shows(d, "验证码答案不对");
+                Ui.Press(d, "换一题");
                 Assert.IsTrue(T.WaitFor(() => Ui.Call(() => t[6].Text) == "", 5000));
                 Ui.Type(t[0], Stub.OwnerNick); Ui.Type(t[6], answer());
-                Ui.Click(Btn(d, "注册并登录"));
-                Assert.IsTrue(Shows(d, "这个账号已被注册"), Ui.Texts(d));
+                Ui.Press(d, "注册并登录");
+                Ui.Shows(d, "这个账号已被注册");
                 Ui.Type(t[0], nick);
-                Ui.Click(Btn(d, "注册并登录"));
+                Ui.Press(d, "注册并登录");
                 CloseWallet(game);
                 Assert.AreEqual(token, File.ReadAllText(TokenFile()));
                 var me = Obj(Api("me", ""));
@@ -120,26 +118,26 @@ partial class Launcher
             Stub.Register(nick, game);
             try
             {
-                Ui.Click(Btn(form, "账户 / 商城"));
+                Ui.Press(form, "账户 / 商城");
                 Form d = Ui.WaitForm("登录 / 注册");
                 TextBox[] t = Boxes(d);
                 Ui.Type(t[0], nick); Ui.Type(t[1], Stub.Pass + "x");
-                Ui.Click(Btn(d, "登录"));
-                Assert.IsTrue(Shows(d, "账号或密码错误"), Ui.Texts(d));
+                Ui.Press(d, "登录");
+                Ui.Shows(d, "账号或密码错误");
                 Assert.AreEqual("", token);
                 Ui.Type(t[1], Stub.Pass);
-                Ui.Click(Btn(d, "登录"));
+                Ui.Press(d, "登录");
                 CloseWallet(game);
                 Assert.AreEqual(game, Jsn.S(Obj(Api("me", "")), "game"));
                 token = ""; SaveToken("");
                 // Opened again, the dialog lists the remembered account and has filled in its name and password.
-                Ui.Click(Btn(form, "账户 / 商城"));
+                Ui.Press(form, "账户 / 商城");
                 d = Ui.WaitForm("登录 / 注册");
                 ComboBox saved = Ui.OfType<ComboBox>(d)[0];
                 t = Boxes(d);
                 Assert.AreEqual(new[] { nick + "（已记住密码）", nick, Stub.Pass },
                     Ui.Call(() => new[] { saved.Items[saved.SelectedIndex].ToString(), t[0].Text, t[1].Text }));
-                Ui.Click(Btn(d, "关闭"));
+                Ui.Press(d, "关闭");
                 Ui.WaitGone(d);
             }
             finally { LogOut(); }
@@ -213,10 +211,10 @@ partial class Launcher
             try
             {
                 StringAssert.Contains("v1.9.63", Ui.Texts(f), "the stand-in's changelog.json");   // the built-in copy stops at 1.9.57
-                Ui.Click(Btn(f, "检查新版本"));
+                Ui.Press(f, "检查新版本");
                 Assert.IsTrue(T.WaitFor(() => Ui.Call(() => lblStatus.Text) == "已是最新版本 v" + AppVer + "，不用更新", 15000), Ui.Call(() => lblStatus.Text));
             }
-            finally { Ui.Click(Btn(f, "关闭")); Ui.WaitGone(f); }
+            finally { Ui.Press(f, "关闭"); Ui.WaitGone(f); }
         }
 
         // A stand-in of its own at a fresh address, serving a scratch copy of stubs/www whose version.json offers
@@ -249,12 +247,12 @@ partial class Launcher
             Process site = NewerVersionSite(T.Scratch("badsum"), new string('0', 40), out ip, out exe);
             Ui.Click(Ui.Find(form, "检查更新 / 更新日志"));
             Form f = Ui.WaitForm("更新日志");
-            Pill close = Btn(f, "关闭");
+            Pill close = Ui.Btn(f, "关闭");
             bool done = false;
             try
             {
                 Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", ip);
-                Ui.Click(Btn(f, "检查新版本"));
+                Ui.Press(f, "检查新版本");
                 Ui.Answer("Yes");
                 // Read from the log file: run on the window's thread, the download would block it for good.
                 Assert.IsTrue(T.WaitFor(() => T.ReadShared(AppFile("launcher.log")).Contains("新版校验值不符，已取消"), 30000), "no download checked");

@@ -65,6 +65,8 @@ partial class Launcher
 
         // A new account named after p, and the game name of the account the launcher is logged in as.
         public static string Player(string p) { return Register(NewNick(p), NewNick(p.ToUpper() + "_")); }
+        // A new account named after p, with its game name ("G_" and its nick).
+        public static string Player(string p, out string game) { string nick = NewNick(p); game = "G_" + nick; return Register(nick, game); }
         public static string Game() { return Jsn.S(Obj(Api("me", "")), "game"); }
 
         static int n;
