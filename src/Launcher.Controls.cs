@@ -95,6 +95,7 @@ partial class Launcher
         public Rectangle GearRect { get { return new Rectangle(Width - 108, 14, 28, 28); } }
         public Rectangle MinRect { get { return new Rectangle(Width - 76, 14, 28, 28); } }
         public Rectangle CloseRect { get { return new Rectangle(Width - 44, 14, 28, 28); } }
+        Rectangle[] Buttons { get { return new[] { ThemeRect, GearRect, MinRect, CloseRect }; } }
         public Header()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -102,7 +103,7 @@ partial class Launcher
         }
         int HitIndex(Point p)
         {
-            Rectangle[] rs = { ThemeRect, GearRect, MinRect, CloseRect };
+            Rectangle[] rs = Buttons;
             for (int i = 0; i < rs.Length; i++) if (rs[i].Contains(p)) return i;
             return -1;
         }
@@ -124,7 +125,7 @@ partial class Launcher
             Rectangle sl = new Rectangle(14, Height - 2, Width - 28, 2);
             using (LinearGradientBrush b = new LinearGradientBrush(sl, Color.FromArgb(0, Accent), Color.FromArgb(200, Accent), 0f)) { g.FillRectangle(b, sl); }
             using (Font f = new Font("Microsoft YaHei", 10.5f, FontStyle.Bold)) TextRenderer.DrawText(g, ZoneName, f, new Rectangle(24, 64, 300, 24), Accent, TextFormatFlags.VerticalCenter);
-            Rectangle[] rs = { ThemeRect, GearRect, MinRect, CloseRect };
+            Rectangle[] rs = Buttons;
             for (int i = 0; i < rs.Length; i++)
                 Draw.Fill(g, rs[i], 8, i == hot ? (i == 3 ? Color.FromArgb(210, 198, 50, 56) : Color.FromArgb(120, 0, 0, 0)) : Color.FromArgb(60, 0, 0, 0));
             Color ic = Color.FromArgb(226, 236, 246);
