@@ -90,7 +90,7 @@ partial class Launcher {
             string nm=tName.Text.Trim();
             if(nm.Length==0) nm="玩家";
             string why="";
-            if(!ValidGameName(nm,out why)) { MessageBox.Show(why,"游戏设置"); return; }
+            if(nm!="玩家" && !ValidGameName(nm,out why)) { MessageBox.Show(why,"游戏设置"); return; }
             Settings.Name=nm;
             string sens=tSens.Text.Trim(); Settings.Sens=(sens.Length>0? sens : "3.0");
             Settings.Rcon=tRcon.Text.Trim();
@@ -125,7 +125,7 @@ partial class Launcher {
         lines.Add(line);
     }
     static void PutSetinfo(List<string> lines, string key, string value) {
-        string pat="^\\s*setinfo\\s+"+System.Text.RegularExpressions.Regex.Escape(key);
+        string pat="^\\s*setinfo\\s+\"?"+System.Text.RegularExpressions.Regex.Escape(key);
         string line="setinfo \""+key+"\" \""+value+"\"";
         for(int i=0;i<lines.Count;i++) {
             if(System.Text.RegularExpressions.Regex.IsMatch(lines[i],pat,System.Text.RegularExpressions.RegexOptions.IgnoreCase)) { lines[i]=line; return; }

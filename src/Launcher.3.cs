@@ -314,10 +314,11 @@ partial class Launcher
     {
         try
         {
+            int skip = fieldIdx == 0 ? 6 : 0;   // Source 'I'：name 前还有 6 字节包头
             string gbk = "";
-            try { gbk = Encoding.GetEncoding(936).GetString(resp); } catch { }
+            try { gbk = Encoding.GetEncoding(936).GetString(resp, skip, resp.Length - skip); } catch { }
             string utf8 = "";
-            try { utf8 = Encoding.UTF8.GetString(resp); } catch { }
+            try { utf8 = Encoding.UTF8.GetString(resp, skip, resp.Length - skip); } catch { }
             string[] a = gbk.Split('\0'), u8 = utf8.Split('\0');
             string g = (fieldIdx < a.Length ? a[fieldIdx] : "").Trim();
             string u = (fieldIdx < u8.Length ? u8[fieldIdx] : "").Trim();

@@ -623,9 +623,16 @@ partial class Launcher {
 
                     };
 
+                    // 异步下载的出错（如中途断线）只在完成事件里报：等到完成事件，有错就抛出去重试，别把半截文件当成下好了
+                    Exception dlErr = null; bool done = false;
+
+                    wc.DownloadFileCompleted += delegate(object so, System.ComponentModel.AsyncCompletedEventArgs ev) { dlErr = ev.Error; done = true; };
+
                     wc.DownloadFileAsync(new Uri(url), tmp);
 
-                    while (wc.IsBusy) Thread.Sleep(120);
+                    while (!done) Thread.Sleep(120);
+
+                    if (dlErr != null) throw dlErr;
 
                 }
 

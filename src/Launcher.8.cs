@@ -191,7 +191,7 @@ partial class Launcher
     {
         string[] roots = { "D:\\", "E:\\", "F:\\", "G:\\", "H:\\", "I:\\", "J:\\", "K:\\", "C:\\" };
         string[] skip = { "windows", "$recycle.bin", "system volume information", "programdata", "recovery", "perflogs", "winsxs", "msocache", "installdir" };
-        string best = null; int bestScore = -99;
+        string best = null; int bestScore = -1;
         foreach (string root in roots)
         {
             if (!Directory.Exists(root)) continue;
@@ -394,14 +394,15 @@ partial class Launcher
             ProcessStartInfo p = new ProcessStartInfo(exe, args);
             p.UseShellExecute = false; p.CreateNoWindow = true;
             p.WorkingDirectory = Environment.SystemDirectory;
-            Process pr = Process.Start(p); pr.WaitForExit(180000);
-            return pr.ExitCode == 0;
+            using (Process pr = Process.Start(p)) { pr.WaitForExit(180000); return pr.ExitCode == 0; }
         }
         catch (Exception e) { Log("执行出错: " + e.Message); return false; }
     }
 
     static void PickDir()
     {
+        // 目录对话框只能在窗口线程上弹（进服的后台线程找不到目录时也会走到这里）
+        if (form.InvokeRequired) { form.Invoke((MethodInvoker)PickDir); return; }
         using (FolderBrowserDialog d = new FolderBrowserDialog())
         {
             d.Description = "选择 CS 1.5 根目录（里面有 cstrike 文件夹）";
@@ -490,7 +491,7 @@ partial class Launcher
         pn.Controls.Add(t1); pn.Controls.Add(t2); pn.Controls.Add(lvl); pn.Controls.Add(btn); pn.Controls.Add(cancel);
         f.Controls.Add(pn);
         f.Shown += delegate { try { f.Region = new Region(Draw.Round(new Rectangle(0, 0, f.Width, f.Height), 16)); } catch { } };
-        return f.ShowDialog(form) == DialogResult.OK;
+        try { return f.ShowDialog(form) == DialogResult.OK; } finally { f.Dispose(); }
     }
 
     static void Launch(string dir)

@@ -554,9 +554,9 @@ partial class Launcher
         Point offset = Point.Empty, start = Point.Empty;
         MouseEventHandler dn = delegate(object s, MouseEventArgs e)
         {
-            // The form moves only if Ctrl was held when the button went down. A plain drag keeps
-            // snapping the form back to where it started.
-            dragging = true; armed = Control.ModifierKeys == Keys.Control;
+            // A plain drag moves the form. One that starts in a text box selects text there, and the
+            // form moves only if Ctrl was held when the button went down; else it stays where it started.
+            dragging = true; armed = Control.ModifierKeys == Keys.Control || !(s is TextBoxBase);
             offset = f.PointToScreen(e.Location);
             start = f.Location;
         };

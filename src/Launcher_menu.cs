@@ -25,7 +25,7 @@ partial class Launcher
             string rName = role == "owner" ? "超级管理员" : (role == "super" ? "管理员" : (role == "vip" ? "VIP" : "普通玩家"));
             Color rCol = role == "owner" ? Color.FromArgb(233, 162, 59) : (role == "super" ? Color.FromArgb(255, 122, 122) : (role == "vip" ? Color.FromArgb(85, 214, 255) : Color.FromArgb(154, 169, 188)));
 
-            chipHost.Controls.Clear();
+            while (chipHost.Controls.Count > 0) chipHost.Controls[0].Dispose();
             string headImg = Jsn.S(d, "avatar");
             g_avatar = headImg;
             // The game name is preferred, and the account nick is the fallback.
@@ -49,7 +49,7 @@ partial class Launcher
             c2.Click += delegate { Launcher.RegionDlg(f, delegate { refreshHead(); }); };
             chipHost.Controls.Add(c2);
             Launcher.StatChip c3 = new Launcher.StatChip("游戏币", Launcher.CoinShort(Jsn.S(d, "coins")), Color.FromArgb(124, 247, 198));
-            ToolTip tip = new ToolTip(); tip.SetToolTip(c3, "游戏币 " + Jsn.S(d, "coins"));
+            ToolTip tip = new ToolTip(); tip.SetToolTip(c3, "游戏币 " + Jsn.S(d, "coins")); c3.Disposed += delegate { tip.Dispose(); };
             c3.Cursor = Cursors.Hand;
             c3.Click += delegate { if (Launcher.CoinDlg(f, gname)) refreshHead(); };
             chipHost.Controls.Add(c3);

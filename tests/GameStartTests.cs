@@ -329,7 +329,7 @@ partial class Launcher
         }
 
         [Test]
-        public void GearPickDirTakesAFolderWithCstrikeOrItsParentAndRefusesOthers()
+        public void GearPickDirTakesAFolderWithCstrikeOrItsParentAndRefusesOthersAndAStartWithNoneAsksForOne()
         {
             string last = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "cs15_last_dir.txt");
             string last0 = File.Exists(last) ? File.ReadAllText(last) : null;
@@ -348,6 +348,17 @@ partial class Launcher
                 Gear("选择目录");
                 Browse(a);
                 Assert.IsTrue(T.WaitFor(() => g_csdir == a, 20000), "a game folder was not taken");
+                // A start that finds no game folder asks for one (on the window's thread) and starts the game there.
+                File.Delete(last);
+                int n = Runs(a).Length;
+                Form m = Pick(2);
+                g_csdir = none;
+                Ui.Click(m, "游客免登录进服");
+                Ui.Answer("OK");
+                Form fb = Ui.WaitForm("Browse For Folder");
+                Assert.IsFalse(Ui.Call(() => fb.InvokeRequired), "the folder dialog was opened on a worker thread");
+                Browse(a);
+                Assert.IsTrue(T.WaitFor(() => Runs(a).Length > n, 30000), "the game was not started");
             }
             finally { if (last0 == null) File.Delete(last); else File.WriteAllText(last, last0); }
         }

@@ -211,6 +211,11 @@ partial class Launcher
             try
             {
                 StringAssert.Contains("v1.9.63", Ui.Texts(f), "the stand-in's changelog.json");   // the built-in copy stops at 1.9.57
+                // A plain drag on the dialog moves it.
+                Point at = Ui.Call(() => f.Location);
+                foreach (var m in new[] { Tuple.Create("OnMouseDown", 10, 10), Tuple.Create("OnMouseMove", 50, 40), Tuple.Create("OnMouseUp", 50, 40) })
+                    Ui.Do(() => typeof(Control).GetMethod(m.Item1, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, new object[] { new MouseEventArgs(MouseButtons.Left, 1, m.Item2, m.Item3, 0) }));
+                Assert.AreEqual(new Point(at.X + 40, at.Y + 30), Ui.Call(() => f.Location), "the dialog did not follow the drag");
                 Ui.Press(f, "检查新版本");
                 Assert.IsTrue(T.WaitFor(() => Ui.Call(() => lblStatus.Text) == "已是最新版本 v" + AppVer + "，不用更新", 15000), Ui.Call(() => lblStatus.Text));
             }
@@ -240,11 +245,27 @@ partial class Launcher
         }
 
         [Test]
-        public void FooterCheckDownloadsANewerVersionAndRefusesABadChecksum()
+        public void FooterCheckDownloadsANewerVersionAndRefusesABadChecksumOrACutDownload()
         {
             Ui.Start();
-            string ip; byte[] exe;
-            Process site = NewerVersionSite(T.Scratch("badsum"), new string('0', 40), out ip, out exe);
+            string ip, dir = T.Scratch("badsum"); byte[] exe;
+            Process site = NewerVersionSite(dir, new string('0', 40), out ip, out exe);
+            // A second download address whose connection drops after half the file.
+            var cut = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(ip), 8080);
+            cut.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true) using (var c = cut.AcceptTcpClient())
+                    {
+                        var s = c.GetStream(); s.Read(new byte[4096], 0, 4096);
+                        byte[] h = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n" + exe.Length.ToString("x") + "\r\n");
+                        s.Write(h, 0, h.Length); s.Write(exe, 0, exe.Length / 2);
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
             Ui.Click(Ui.Find(form, "检查更新 / 更新日志"));
             Form f = Ui.WaitForm("更新日志");
             Pill close = Ui.Btn(f, "关闭");
@@ -257,11 +278,20 @@ partial class Launcher
                 // Read from the log file: run on the window's thread, the download would block it for good.
                 Assert.IsTrue(T.WaitFor(() => T.ReadShared(AppFile("launcher.log")).Contains("新版校验值不符，已取消"), 30000), "no download checked");
                 Assert.AreEqual("自动更新校验失败", Ui.Call(() => lblStatus.Text));
+                // A cut download fails after its three tries, rather than passing for the file.
+                string vj = Path.Combine(dir, "www", "version.json");
+                File.WriteAllText(vj, File.ReadAllText(vj).Replace(ip + "/download", ip + ":8080/download"));
+                int mark = T.ReadShared(AppFile("launcher.log")).Length;
+                Ui.Press(f, "检查新版本");
+                Ui.Answer("Yes");
+                Assert.IsTrue(T.WaitFor(() => T.ReadShared(AppFile("launcher.log")).Substring(mark).Contains("新版本下载失败（已重试 3 次）"), 30000), "the cut download was taken");
+                Assert.AreEqual("自动更新失败，继续使用当前版本", Ui.Call(() => lblStatus.Text));
                 done = true;
             }
             finally
             {
                 Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", Stub.Ip);
+                cut.Stop();
                 T.KillGroup(site);
                 Ui.Click(close); if (done) Ui.WaitGone(f);
             }
