@@ -67,7 +67,7 @@ partial class Launcher {
         // load replaces this list wholesale. render reads whatever it currently points to.
         List<object> rows = new List<object>();
         render = delegate() {
-            list.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             int y = 6; int idx = 0;
             foreach (object ro in rows) {
                 Dictionary<string, object> r = Jsn.D(ro);

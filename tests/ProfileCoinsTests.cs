@@ -355,8 +355,10 @@ partial class Launcher
                 Form c = Dlg("游戏币明细 · " + game);
                 RowsAre(c, "卡密充值 +321 | 购买道具 -150 | 注册赠送 +500");
                 foreach (string s in new[] { "671", "累计获得 +821", "累计消费 -150", "共 3 笔记录" }) Ui.Shows(c, s);
+                Panel row = Ui.Call(() => Ui.All(c).OfType<Panel>().First(p => p.Controls.Count == 4 && p.Controls.OfType<Label>().Count() == 4));
                 Ui.Press(c, "只看消费");
                 RowsAre(c, "购买道具 -150");
+                Assert.IsTrue(Ui.Call(() => row.IsDisposed), "a reload disposes the rows it removes");
                 Ui.Press(c, "只看获得");
                 RowsAre(c, "卡密充值 +321 | 注册赠送 +500");
                 Ui.Press(c, "全部");
