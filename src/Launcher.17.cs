@@ -366,7 +366,7 @@ partial class Launcher
 
         go = new Action<int>(idx =>
         {
-            body.Controls.Clear();
+            while (body.Controls.Count > 0) body.Controls[0].Dispose();
             for (int k = 0; k < navs.Length; k++) navs[k].Tag = (k == idx);
             // 选中页的导航药丸用主题色实心，其余暗色
             foreach (Pill nv in navs) { bool on = (bool)nv.Tag; nv.C1 = on ? Accent2 : Color.FromArgb(20, 28, 38); nv.C2 = on ? Accent : Color.FromArgb(20, 28, 38); nv.Ghost = !on; nv.Invalidate(); }

@@ -20,7 +20,7 @@ partial class Launcher {
         /// HookDrag call at the end.
         /// </summary>
         public void BuildPage(int page) {
-            body.Controls.Clear();
+            while (body.Controls.Count > 0) body.Controls[0].Dispose();
             msg.Text = "";
             int rowW = 704;
             body.SetBounds(162, 118, rowW + 12, 592);

@@ -169,7 +169,7 @@ partial class Launcher {
 
         load = delegate {
 
-            list.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
 
             var d = Obj(Api("auction_my", ""));
 
@@ -461,7 +461,7 @@ partial class Launcher {
 
             if (its2 == null) return;
 
-            list.Controls.Clear(); y[0] = 6; shown = Math.Min(shown + 15, its2.Count);
+            while (list.Controls.Count > 0) list.Controls[0].Dispose(); y[0] = 6; shown = Math.Min(shown + 15, its2.Count);
 
             for (int i = 0; i < shown; i++) addOne(its2[i]);
 

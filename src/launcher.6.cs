@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 internal partial class Launcher {
     static void BuildLevelPage(Panel body, Form f, Label msg) {
-        body.Controls.Clear();
+        while (body.Controls.Count > 0) body.Controls[0].Dispose();
         Label tt = AcLabel("等级 · 称号", 6, 0, 380, 24, 11f, true, Color.FromArgb(224, 238, 250));
         Dictionary<string, object> d = Obj(Api("level_get", ""));
         // On failure only the title and an error line are shown, and nothing below is built.
@@ -226,7 +226,7 @@ internal partial class Launcher {
         // load is declared as null first so the delegate can call itself. The bid handler inside
         // it calls load() again to refresh the list.
         Action load = null; load = delegate {
-            list.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             Dictionary<string, object> cfg = Obj(Api("auction_cfg", ""));
             // The open flag is rechecked on every reload, because the market can close while the
             // dialog stays open.
