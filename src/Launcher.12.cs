@@ -331,7 +331,7 @@ partial class Launcher
                         pv.Image = new Bitmap(crop);
                     }
                 }
-                mmBox.ForeColor = Color.FromArgb(124, 247, 198); mmBox.Text = "已选好新头像（原图 " + (fileBytes / 1024) + " KB，压缩后 " + (newB64.Length / 2) + " 字节），点「保存资料」即生效";
+                mmBox.ForeColor = Color.FromArgb(124, 247, 198); mmBox.Text = "已选好新头像（原图 " + (fileBytes / 1024) + " KB，压缩后 " + Convert.FromBase64String(newB64).Length + " 字节），点「保存资料」即生效";
             } catch (Exception ex) { mmBox.ForeColor = Color.FromArgb(255, 120, 120); mmBox.Text = "读图失败：" + ex.Message; }
         };
         btnSys.Click += delegate { newB64 = ""; selAv = "d1"; pv.Image = AvBitmap(selAv, 96, myGame, null); mmBox.ForeColor = Color.FromArgb(140, 200, 240); mmBox.Text = "已切回系统头像（1 号），点「保存资料」生效"; };
