@@ -265,7 +265,7 @@ partial class Launcher
         // selected item code; callers reset that themselves.
         Action clearItems = delegate
         {
-            itList.Controls.Clear();
+            while (itList.Controls.Count > 0) itList.Controls[0].Dispose();
             lIt.Text = "他的道具（点一张选中）（0 / 0）";
         };
         var selId = new int[] { 0 };
@@ -331,7 +331,7 @@ partial class Launcher
         // caller that wants to keep it must restore it afterwards, as the save handler does.
         Action<string> render = delegate(string q)
         {
-            host.Controls.Clear();
+            while (host.Controls.Count > 0) host.Controls[0].Dispose();
             rows.Clear();
             selId[0] = 0;
             selNick[0] = "";
@@ -487,9 +487,11 @@ partial class Launcher
                         foreach (Control cc in pp.Controls)
                         {
                             cc.BackColor = pp.BackColor;
-                            if (cc is Label && ((Label)cc).Text.StartsWith("账号"))
+                            if (cc is Label && ((Label)cc).Text.StartsWith("账号") && cc.Font.Bold)
                             {
+                                Font bold = cc.Font;
                                 cc.Font = new Font("Microsoft YaHei", 8.2f, FontStyle.Regular);
+                                bold.Dispose();
                             }
                         }
                         i++;
@@ -509,6 +511,7 @@ partial class Launcher
                             if (zz is Panel) { zz.Visible = on; continue; }
                             zz.BackColor = pp.BackColor;
                             if (zz is Label && zz.Tag is Color) zz.ForeColor = (Color)zz.Tag;
+                            if (zz is Label && zz.Text.StartsWith("✓  ")) zz.Text = zz.Text.Substring(3);
                         }
                         // Invalidate makes the Paint handler redraw, so the outline follows the
                         // new selected flag.
@@ -516,7 +519,9 @@ partial class Launcher
                     }
                     nm.Text = "✓  " + nmBase;
                     nm.ForeColor = Color.White;
+                    Font plain = sub.Font;
                     sub.Font = new Font("Microsoft YaHei", 8.2f, FontStyle.Bold);
+                    plain.Dispose();
                     loadItems(uid, nk, gm);
                 };
                 row.Click += select;
@@ -547,8 +552,8 @@ partial class Launcher
         };
 
         // On failure the old user list, level combo and rows stay as they were, and only the
-        // message changes.
-        Action reload = delegate
+        // message changes. It returns whether the list loaded.
+        Func<bool> reload = delegate
         {
             string raw = Api("admin_list", "");
             Dictionary<string, object> d = Obj(raw);
@@ -556,7 +561,7 @@ partial class Launcher
             {
                 m.ForeColor = Color.FromArgb(255, 120, 120);
                 m.Text = Jsn.S(d, "msg").Length > 0 ? Jsn.S(d, "msg") : "读取用户失败";
-                return;
+                return false;
             }
             List<object> us = Jsn.A(d.ContainsKey("users") ? d["users"] : null);
             lvCfg = Jsn.A(d.ContainsKey("levels") ? d["levels"] : null) ?? new List<object>();
@@ -589,12 +594,13 @@ partial class Launcher
             }
             // Reapplies the current search text, so a refresh keeps the filter.
             render(tQ.Text);
+            return true;
         };
 
         bSr.Click += delegate
         {
             // Search refetches from the server instead of filtering the cached list.
-            reload();
+            if (!reload()) return;
             m.ForeColor = Color.FromArgb(140, 200, 240);
             // Strips the total prefix from the count text. For example "共 20 人 · 显示 3 人" becomes
             // "3 人". This only works while cnt's format matches.
@@ -603,7 +609,7 @@ partial class Launcher
         bRef.Click += delegate
         {
             tQ.Text = "";
-            reload();
+            if (!reload()) return;
             m.ForeColor = Color.FromArgb(124, 247, 198);
             m.Text = "已刷新全部玩家";
         };
@@ -627,15 +633,17 @@ partial class Launcher
             if (msgT.Length == 0) msgT = ok ? "已保存" : "保存失败";
 
             /* 等级单独提交一条：selected==0 跟随经验，>0 手动锁到那一级 */
-            if (ok && cLv.SelectedIndex >= 0)
+            // Sent only when the combo was changed from what it showed for this player (lvPick), so a
+            // save that leaves it alone neither locks a levelling player nor unlocks a locked one.
+            bool lvOk = true;
+            if (ok && cLv.SelectedIndex >= 0 && cLv.SelectedIndex != Math.Min(cLv.Items.Count - 1, lvPick[0]))
             {
                 string lraw = Api("admin_lvset", "id=" + selId[0] + "&lv=" + cLv.SelectedIndex);
                 Dictionary<string, object> ld = Obj(lraw);
                 if (Jsn.S(ld, "ok") == "true") msgT += " · " + Jsn.S(ld, "msg");
+                else { lvOk = false; msgT += " · " + (Jsn.S(ld, "msg").Length > 0 ? Jsn.S(ld, "msg") : "等级保存失败"); }
             }
 
-            m.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
-            m.Text = msgT;
             if (ok)
             {
                 int keep = selId[0];
@@ -648,9 +656,16 @@ partial class Launcher
                 selId[0] = keep;
                 selNick[0] = keepNick;
                 selGame[0] = keepGame;
+                // The level combo is preset again from the reloaded row, as select does.
+                Dictionary<string, object> su = allUsers.Find(x => Jsn.I(x, "id") == keep);
+                lvPick[0] = su != null ? Jsn.I(su, "lv") : 0;
+                cLv.SelectedIndex = Math.Min(cLv.Items.Count - 1, lvPick[0]);
                 loadItems(keep, keepNick, keepGame);
                 who.Text = "已选中  ·  ID #" + keep + "   " + keepGame + "   （账号 " + keepNick + "）";
             }
+            // Set after loadItems, whose item count would otherwise replace it.
+            m.ForeColor = ok && lvOk ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
+            m.Text = msgT;
         };
 
         bDel.Click += delegate

@@ -127,6 +127,11 @@ partial class Launcher
             TextBox[] t = Ui.OfType<TextBox>(d);
             ComboBox[] c = Ui.OfType<ComboBox>(d);
             Assert.AreEqual("500", Ui.Call(() => t[1].Text), "the coins box shows the picked player's coins");
+            // Kills saved with the level combo left alone: the level still follows experience (100 kills, LV4).
+            Ui.Do(() => t[2].Text = "100");
+            Use(d, "保存");
+            Ui.Shows(d, "杀 100 / 死 0");
+            Assert.AreEqual(4, Jsn.I(Row(id), "lv"), "the level follows experience");
             Ui.Do(() => { c[0].SelectedIndex = 1; c[1].SelectedIndex = 3; t[1].Text = "4321"; t[2].Text = "12"; t[3].Text = "4"; });
             Use(d, "保存");
             Ui.Shows(d, "4321 币");
@@ -138,6 +143,7 @@ partial class Launcher
             // 管理员 is super; the level's first entry (跟随经验) lets the level follow experience again.
             Ui.Do(() => { c[0].SelectedIndex = 2; c[1].SelectedIndex = 0; });
             Use(d, "保存");
+            Ui.Shows(d, "已保存 · 等级跟随经验");
             Assert.IsTrue(T.WaitFor(() => Jsn.S(Row(id), "role") == "super", 10000));
             Assert.AreEqual(1, Jsn.I(Row(id), "lv"));
         }
@@ -253,7 +259,7 @@ partial class Launcher
             string owner = Stub.Owner();
             Chip(owner, "身份");
             Form d = Ui.WaitForm("管理中心");
-            Ui.Find(d, "#" + id + "   ");
+            Control old = Ui.Find(d, "#" + id + "   ");
             foreach (string b in new[] { "保存", "删除所选", "送道具" })
             {
                 Ui.Do(() => Ui.All(d).OfType<Label>().Where(l => l.Text.StartsWith("先在")).ToList().ForEach(l => l.Text = ""));
@@ -261,7 +267,13 @@ partial class Launcher
                 Says(d, "先在列表里点一个玩家");
             }
             Assert.AreEqual(2, Ui.Forms().Count(x => x != form), "送道具 opened nothing");
+            Use(d, "刷新");
+            Assert.IsTrue(T.WaitFor(() => old.IsDisposed, 10000), "the list's old rows are disposed");
+            // The owner's row, then the player's: only the player's keeps the check mark.
+            Ui.Click(d, "#" + Jsn.S(Stub.As(owner, "me"), "id") + "   ");
             Ui.Click(d, "#" + id + "   ");
+            Ui.Shows(d, "已选中  ·  ID #" + id + " ");
+            Assert.AreEqual(1, Ui.Texts(d).Split('\n').Count(x => x.StartsWith("✓")), "only the picked row has the check mark");
             Use(d, "删除所选");
             Says(d, "先在「他的道具」里点一条要删的道具");
             Use(d, "卡密管理");
