@@ -172,7 +172,7 @@ partial class Launcher{
   return k==cat;
  }
  static void BuildCatBar(Panel row,string cur,Action<string> pick){
-  row.Controls.Clear();
+  while(row.Controls.Count>0)row.Controls[0].Dispose();
   string[] ks=new string[]{"","armor","hp","speed","jump","tag","gun","rename","deco"};
   string[] lb=new string[]{"全部","护甲","生命","速度","跳跃","称号","枪械","改名","装饰"};
   int bw=42,gap=2,x=0;

@@ -28,7 +28,7 @@ partial class Launcher {
         // call reload again.
         Action reload = null;
         reload = delegate () {
-            host.Controls.Clear();
+            while (host.Controls.Count > 0) host.Controls[0].Dispose();
             string resp = Api("admin_codes", "");
             var dd = Obj(resp);
             if (Jsn.S(dd, "ok") != "true") {
@@ -49,7 +49,7 @@ partial class Launcher {
                 string stus = used == 2 ? "已删除" : (used == 1 ? "已使用" : "未使用");
                 Color bg = used == 2 ? Color.FromArgb(255, 159, 159) : (used == 1 ? Color.FromArgb(143, 163, 184) : Color.FromArgb(124, 247, 198));
                 Panel rw = new Panel(); rw.SetBounds(0, y, 652, 34);
-                rw.BackColor = ((y / 34) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
+                rw.BackColor = ((y / 38) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
                 Label t = new Label();
                 t.Text = Jsn.S(c, "code") + "   ｜   " + Jsn.S(c, "coins") + " 币   ｜   " + stus + (used == 1 ? " · " + Jsn.S(c, "used_nick") : "") + "   ｜   " + Jsn.S(c, "created");
                 // Unused rows are narrowed to 470 to leave room for the delete button at x 600.
@@ -209,7 +209,7 @@ partial class Launcher {
         };
 
         drawItems = delegate () {
-            itemsHost.Controls.Clear(); irows.Clear();
+            while (itemsHost.Controls.Count > 0) itemsHost.Controls[0].Dispose(); irows.Clear();
             // "FREE USER" means the player has no items at all. "NO RESULTS" below means the
             // filters matched nothing.
             if (curItems.Count == 0) {
@@ -228,7 +228,7 @@ partial class Launcher {
                 Panel row = new Panel(); row.SetBounds(0, py, 796, 30); row.Tag = iname; row.Cursor = Cursors.Hand;
                 row.BackColor = (py / 30 % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
                 Label it2 = new Label(); it2.Text = "· " + iname + (ikind.Length > 0 ? " [" + KindCn(ikind) + "]" : "") + " ×" + Jsn.I(it, "qty") + (Jsn.I(it, "hours") > 0 ? " " + Jsn.I(it, "hours") + "h" : "") + " " + DurCn2(Jsn.S(it, "duration")) + (Jsn.S(it, "expires").Length > 0 ? " " + Jsn.S(it, "expires") : ""); it2.SetBounds(6, 6, 794, 20);
-                it2.ForeColor = it2.BackColor = row.BackColor; it2.Font = new Font("Microsoft YaHei", 8.4f); row.Controls.Add(it2);
+                it2.ForeColor = Color.FromArgb(206, 224, 244); it2.BackColor = row.BackColor; it2.Font = new Font("Microsoft YaHei", 8.4f); row.Controls.Add(it2);
                 Action pick = delegate () {
                     // The row's Tag must still equal this item's name for a click to act.
                     if (row.Tag == null || ("" + row.Tag) != iname) return;
@@ -245,7 +245,8 @@ partial class Launcher {
             }
         };
 
-        Action reload = null;
+        // Nothing in this panel loads the player list; reload is empty, so the call at the end does not throw.
+        Action reload = delegate () { };
         Label m = AcLabel("", 22, 762, 818, 22, 8.8f, false, Color.FromArgb(124, 247, 198));
         Pill bSave = new Pill(Accent2, Accent, false, BgDark);
         bSave.Text = "保存修改"; bSave.SetBounds(22, 788, 190, 40);
@@ -300,8 +301,8 @@ partial class Launcher {
         string ch = (initial != null && initial.Length > 0) ? initial.Substring(0, 1).ToUpper() : "?";
         // The letter scales with the height but never goes below 7pt. For example, 48 px gives 48
         // / 2.7 ≈ 17.8pt and 16 px gives 7pt.
-        using (Font f = new Font("Microsoft YaHei", Math.Max(7f, r.Height / 2.7f), FontStyle.Bold)) {
-            StringFormat sf = new StringFormat(); sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
+        using (Font f = new Font("Microsoft YaHei", Math.Max(7f, r.Height / 2.7f), FontStyle.Bold)) using (StringFormat sf = new StringFormat()) {
+            sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
             using (SolidBrush wb = new SolidBrush(Color.White)) g.DrawString(ch, f, wb, d, sf);
         }
         using (Pen pen = new Pen(Color.FromArgb(70, 95, 120), 1f)) g.DrawEllipse(pen, d);
