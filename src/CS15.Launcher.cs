@@ -92,7 +92,7 @@ internal partial class Launcher
         var f = AcForm("发新帖", 700, 640); MakeDraggable(f);
         var labC = AcLabel("分区", 16, 56, 80, 18, 8.4f, false, Color.FromArgb(139, 152, 177));
         var cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Color.FromArgb(16, 24, 34), ForeColor = Color.FromArgb(226, 235, 246), Font = new Font("Microsoft YaHei", 9.5f), Location = new Point(16, 76), Size = new Size(300, 26) };
-        var o0 = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs = o0 != null ? Jsn.A(o0["boards"]) : null;
+        var o0 = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs = Jsn.A(o0 != null && o0.ContainsKey("boards") ? o0["boards"] : null);
         int selIdx = 0;
         if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb == null) continue; cb.Items.Add(Jsn.S(bb, "name")); if (Jsn.S(bb, "code") == board) selIdx = cb.Items.Count - 1; }
         if (cb.Items.Count > 0) cb.SelectedIndex = selIdx;
@@ -107,7 +107,7 @@ internal partial class Launcher
         bOk.Click += delegate {
             // The combo index is mapped to a board code through a fresh fetch. If the index is out
             // of range, the board the dialog opened with is used.
-            var o = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs2 = Jsn.A(o["boards"]); string bb = board; if (bs2 != null && cb.SelectedIndex >= 0 && cb.SelectedIndex < bs2.Count) bb = Jsn.S(Jsn.D(bs2[cb.SelectedIndex]), "code");
+            var o = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs2 = Jsn.A(o != null && o.ContainsKey("boards") ? o["boards"] : null); string bb = board; if (bs2 != null && cb.SelectedIndex >= 0 && cb.SelectedIndex < bs2.Count) bb = Jsn.S(Jsn.D(bs2[cb.SelectedIndex]), "code");
             string body = "board=" + Uri.EscapeDataString(bb) + "&title=" + Uri.EscapeDataString(tT.Text.Trim()) + "&body=" + Uri.EscapeDataString(tB.Text.Trim());
             // The dialog closes before the caller's reload runs. On failure the server message
             // stays in the dialog.

@@ -60,7 +60,7 @@ internal partial class Launcher {
         Action load = null; load = delegate {
             list.Controls.Clear(); bans.Controls.Clear();
             var ret = Obj(Api("forum_reports", ""));
-            var reps = Jsn.A(ret["reports"]);
+            var reps = Jsn.A(ret != null && ret.ContainsKey("reports") ? ret["reports"] : null);
             int ry = 4; int cnt = 0;
             if (reps != null) foreach (object o in reps) {
                 var r = Jsn.D(o); if (r == null) continue;
@@ -93,7 +93,7 @@ internal partial class Launcher {
             list.AutoScrollMinSize = new Size(0, ry + 6);
 
             var br = Obj(Api("forum_banlist", ""));
-            var bans0 = Jsn.A(br["bans"]);
+            var bans0 = Jsn.A(br != null && br.ContainsKey("bans") ? br["bans"] : null);
             int by = 4; int bc = 0;
             if (bans0 != null) foreach (object o in bans0) {
                 var b = Jsn.D(o); if (b == null) continue;

@@ -60,6 +60,9 @@ partial class Launcher
             Ui.Click(f, "＋ 发新帖");
             var c = Ui.WaitForm("发新帖");
             Ui.Type(Box(c, true), "a body long enough");
+            // With the server out of reach the press shows the failure in the dialog.
+            Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", "127.255.255.254");
+            try { Ui.Click(c, "发布"); Ui.Shows(c, "网络错误"); } finally { Environment.SetEnvironmentVariable("LAUNCHER_SERVER_IP", Stub.Ip); }
             Ui.Click(c, "发布");
             Ui.Shows(c, "请先登录");
             As(Stub.Player("fb"));
