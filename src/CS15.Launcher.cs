@@ -33,7 +33,7 @@ internal partial class Launcher
             // contents.
             var x = Obj(o); if (x == null || Jsn.S(x, "ok") != "true") { tip.Text = Jsn.S(x, "msg"); return; }
             var bs = Jsn.A(x["boards"]); var ps = Jsn.A(x["threads"]); string role = Jsn.S(x, "me_role");
-            rail.Controls.Clear(); int ry = 4;
+            while (rail.Controls.Count > 0) rail.Controls[0].Dispose(); int ry = 4;
             if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb == null) continue; bool cur = Jsn.S(bb, "code") == board;
                 var cardb = new Panel(); cardb.SetBounds(4, ry, 186, 52); cardb.BackColor = cur ? Color.FromArgb(24, 60, 78) : Color.FromArgb(15, 22, 31); cardb.Cursor = Cursors.Hand;
                 var lab1 = AcLabel((cur ? "▸ " : "") + Jsn.S(bb, "name"), 10, 6, 168, 22, 9.2f, true, cur ? Color.FromArgb(124, 247, 198) : Color.FromArgb(210, 226, 242));
@@ -52,7 +52,7 @@ internal partial class Launcher
             string bName = "", bRuleT = ""; if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb != null && Jsn.S(bb, "code") == board) { bName = Jsn.S(bb, "name"); bRuleT = Jsn.S(bb, "rules"); } }
             bTitle.Text = bName + (filter == "digest" ? " · 精品" : (filter == "mine" ? " · 我的帖子" : ""));
             bRules.Text = bRuleT == "" ? "这个分区还没写规则，暂按服务器总规处理。" : bRuleT;
-            dgPanel.Controls.Clear(); list.Controls.Clear();
+            while (dgPanel.Controls.Count > 0) dgPanel.Controls[0].Dispose(); while (list.Controls.Count > 0) list.Controls[0].Dispose();
             int dy = 0, uy = 0, dn = 0, un = 0;
             // Pinned or digest threads go to the top panel, at most three. A fourth such thread
             // appears in neither panel.

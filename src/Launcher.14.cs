@@ -197,7 +197,7 @@ private static bool ChatDlg(Form parent, int fid, string fname)
         Action load = null;
         load = delegate {
             // Each load rebuilds the whole thread from the server rather than appending.
-            log.Controls.Clear();
+            while (log.Controls.Count > 0) log.Controls[0].Dispose();
             var r = Obj(Api("msg_thread", "id=" + fid));
             // When the response has no msgs, ms stays null, n stays 0, and the placeholder line is
             // shown.

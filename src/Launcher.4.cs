@@ -95,7 +95,7 @@ internal partial class Launcher
             }
             bodyBox.Text = Jsn.S(thr, "body");
             lR.Text = "回复（" + (posts == null ? 0 : posts.Count) + "）" + (Jsn.S(thr, "locked") == "1" ? " · 已锁帖，不能回复" : "");
-            list.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose();
             HashSet<int> friends2 = new HashSet<int>();
             try { Dictionary<string, object> fl = Obj(Api("friend_list", "")); List<object> fa = Jsn.A(fl != null && fl.ContainsKey("friends") ? fl["friends"] : null); if (fa != null) foreach (object vv in fa) { Dictionary<string, object> fd = Jsn.D(vv); if (fd != null) friends2.Add(Jsn.I(fd, "id")); } } catch { }
             // Rows are 66 high with a 4 gap, so ly advances by 70. Example: 3 replies leave ly at

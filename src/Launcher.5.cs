@@ -58,7 +58,7 @@ internal partial class Launcher {
         // The delegate is declared as null first so the button handlers created inside it can call
         // load to rebuild both lists after each action.
         Action load = null; load = delegate {
-            list.Controls.Clear(); bans.Controls.Clear();
+            while (list.Controls.Count > 0) list.Controls[0].Dispose(); while (bans.Controls.Count > 0) bans.Controls[0].Dispose();
             var ret = Obj(Api("forum_reports", ""));
             var reps = Jsn.A(ret != null && ret.ContainsKey("reports") ? ret["reports"] : null);
             int ry = 4; int cnt = 0;

@@ -28,7 +28,7 @@ partial class Launcher {
         // subGo(0) to rebuild the whole tab from fresh server data.
         Action<int> subGo = null;
         subGo = (k) => {
-            sub.Controls.Clear();
+            while (sub.Controls.Count > 0) sub.Controls[0].Dispose();
             // Every tab switch or rebuild wipes the status line, so a handler that calls subGo
             // must set msg afterwards if the text is to stay visible.
             msg.Text = "";
@@ -198,7 +198,7 @@ partial class Launcher {
                 };
 
                 Action doSearch = () => {
-                    resHost.Controls.Clear();
+                    while (resHost.Controls.Count > 0) resHost.Controls[0].Dispose();
                     string q = tbQ.Text.Trim();
                     // An empty query is rejected before any request is made.
                     if (q.Length == 0) { msg.ForeColor = Color.FromArgb(255, 120, 120); msg.Text = "先填玩家 ID（数字）或游戏昵称"; return; }
@@ -242,7 +242,7 @@ partial class Launcher {
 
                 Action loadMsg = null;
                 loadMsg = () => {
-                    mHost.Controls.Clear();
+                    while (mHost.Controls.Count > 0) mHost.Controls[0].Dispose();
                     var ml = Obj(Api("msg_list", ""));
                     var msgs = Jsn.A(ml != null && ml.ContainsKey("msgs") ? ml["msgs"] : null);
                     int n = 0;

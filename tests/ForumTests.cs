@@ -87,9 +87,11 @@ partial class Launcher
             As(me);
             var f = Forum("生化感染区");
             Ui.Shows(f, mine); Ui.Shows(f, other); Ui.Shows(f, "【精品】" + dig);
+            var old = new[] { Ui.Find(f, "▸ 生化感染区"), Ui.Find(f, other), Ui.Find(f, "【精品】" + dig) };
             Ui.Type(Ui.OfType<TextBox>(f)[0], kw);
             Ui.Click(f, "搜索");
             Ui.Gone(f, other); Ui.Shows(f, mine); Ui.Gone(f, "【精品】" + dig);
+            Assert.IsTrue(Ui.Call(() => old.All(x => x.IsDisposed)), "the reload left its old card and rows undisposed");
             Ui.Click(f, "刷新");
             Ui.Shows(f, other);
             Ui.Click(f, "我的帖子");
@@ -110,8 +112,10 @@ partial class Launcher
             Ui.Type(Box(t, true), "first reply");
             Ui.Click(t, "发送回复");
             Ui.Shows(t, "回复（1）"); Ui.Shows(t, "first reply");
+            var old = Ui.Find(t, "first reply");
             Ui.Click(t, "点赞");
             Ui.Shows(t, "已点赞"); Ui.Shows(t, "· 1 赞");
+            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the reload left the old reply row undisposed");
             Ui.Click(Ui.OfType<Pill>(t).First(p => Ui.Call(() => p.Text) == "赞"));
             Ui.Shows(t, "已赞");
             Ui.Gone(t, "置顶"); Ui.Gone(t, "删帖");

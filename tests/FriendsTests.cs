@@ -69,10 +69,11 @@ partial class Launcher
             Close(f);
 
             f = Friends(b, gb);
-            Ui.Shows(f, ga + " 想加你为好友");
+            var old = Ui.Find(f, ga + " 想加你为好友");
             Ui.Press(f, "拒绝");
             FootIs(f, "已拒绝 " + ga + " 的好友申请");
             Ui.Shows(f, "暂时没有好友申请");
+            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the rebuild left the old page undisposed");
             Assert.AreEqual(0, Jsn.A(Stub.As(b, "friend_req_list")["incoming"]).Count);
             Stub.As(a, "friend_add", "user_id=" + Id(b));
             Ui.Press(f, "好友列表");
@@ -114,10 +115,11 @@ partial class Launcher
             FootIs(f, "对方设置了免验证，你们已成为好友");
             Ui.Shows(f, "我的好友（1）");
             Search(f, gb);
-            Ui.Shows(f, "已经是好友");
+            var old = Ui.Find(f, "已经是好友");
             Search(f, Id(a));
             Ui.Shows(f, "这是你自己");
             Assert.IsFalse(Ui.OfType<Pill>(f).Any(p => p.Visible && p.Text == "加好友"));
+            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the new search left the old result undisposed");
             // c asks for approval: the request is held, and a second one is not added.
             for (int i = 0; i < 2; i++) { Search(f, gc); Ui.Press(f, "加好友"); FootIs(f, i == 0 ? "好友申请已发送，等对方同意" : "已经申请过了，等对方同意"); }
             Ui.Shows(f, "我的好友（1）");
@@ -137,13 +139,14 @@ partial class Launcher
             Form f = Friends(a, ga);
             RowPress(f, gb, "聊天");
             Form chat = Chat();
-            Ui.Shows(chat, "还没聊过天");
+            var old = Ui.Find(chat, "还没聊过天");
             Ui.Press(chat, "发送");
             Ui.Shows(chat, "先写点内容再发");
             Ui.Type(Ui.OfType<TextBox>(chat)[0], "hello there");
             Ui.Press(chat, "发送");
             Ui.Shows(chat, "已发送");
             Assert.AreEqual("me: hello there", Bubbles(chat));
+            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the reload left the old thread undisposed");
             Ui.Press(chat, "关闭");
             Ui.WaitGone(chat);
             Close(f);
@@ -172,11 +175,12 @@ partial class Launcher
             // 全部标记已读 clears the unread in the list of messages.
             Stub.As(a, "msg_send", "to=" + Id(b) + "&body=again");
             Ui.Press(f, "我的消息");
-            Ui.Shows(f, "● " + ga);
+            old = Ui.Find(f, "● " + ga);
             Ui.Press(f, "全部标记已读");
             Ui.Shows(f, "again");
             Ui.Gone(f, "● " + ga);
             Assert.AreEqual(0, Jsn.I(Stub.As(b, "msg_unread"), "unread"));
+            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the reload left the old messages undisposed");
             // Once a is no longer a friend, a reply is refused and the dialog stays open with the reason.
             Stub.As(a, "friend_del", "id=" + Id(b));
             Ui.Press(f, "回复");
