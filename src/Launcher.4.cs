@@ -233,20 +233,20 @@ internal partial class Launcher
             pp.SetBounds(xx, 0, 96, 38); xx += 106;
             // The op is chosen from t as it was when this bar was built. Every action reloads,
             // which rebuilds the bar, so the label and the op stay in step with the server.
-            pp.Click += delegate { Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "pinned") == "1" ? "unpin" : "pin")); reload(); if (after != null) after(); };
+            pp.Click += delegate { var rr = Obj(Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "pinned") == "1" ? "unpin" : "pin"))); reload(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); if (after != null) after(); };
             bar.Controls.Add(pp);
 
             Pill pg = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, Launcher.BgDark);
             pg.Text = (Jsn.S(t, "digest") == "1") ? "取消加精" : "加精";
             pg.SetBounds(xx, 0, 96, 38); xx += 106;
-            pg.Click += delegate { Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "digest") == "1" ? "undigest" : "digest")); reload(); if (after != null) after(); };
+            pg.Click += delegate { var rr = Obj(Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "digest") == "1" ? "undigest" : "digest"))); reload(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); if (after != null) after(); };
             bar.Controls.Add(pg);
 
             Pill pl = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, Launcher.BgDark);
             pl.Text = (Jsn.S(t, "locked") == "1") ? "解锁" : "锁帖";
             pl.SetBounds(xx, 0, 80, 38); xx += 90;
             // Unlike pin and digest, locking only reloads this dialog and does not call after.
-            pl.Click += delegate { Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "locked") == "1" ? "unlock" : "lock")); reload(); };
+            pl.Click += delegate { var rr = Obj(Api("forum_mod", "id=" + id + "&op=" + (Jsn.S(t, "locked") == "1" ? "unlock" : "lock"))); reload(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
             bar.Controls.Add(pl);
         }
         if (isOwner)
@@ -258,9 +258,10 @@ internal partial class Launcher
             {
                 // Cancelling the confirmation sends nothing.
                 if (!ConfirmDlg(f, "删除帖子", "确定删掉这个帖子？玩家将看不到，管理员可在后台恢复。", "确认删除")) return;
-                Api("forum_mod", "id=" + id + "&op=del");
-                // The delete response is not read. The toast shows, the dialog closes, and then
-                // the caller is notified.
+                var rr = Obj(Api("forum_mod", "id=" + id + "&op=del"));
+                // A refusal shows the server's msg and the dialog stays. Otherwise the toast shows,
+                // the dialog closes, and then the caller is notified.
+                if (Jsn.S(rr, "ok") != "true") { Toast(f, Jsn.S(rr, "msg"), false); return; }
                 Toast(f, "已删除", true); f.Close(); if (after != null) after();
             };
             bar.Controls.Add(pd);

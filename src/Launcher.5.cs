@@ -56,7 +56,7 @@ internal partial class Launcher {
         Pill rf = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark);
         rf.Text = "刷新"; rf.SetBounds(800, 736, 84, 40);
         // The delegate is declared as null first so the button handlers created inside it can call
-        // load to rebuild both lists after each action.
+        // load to rebuild both lists after each action. An action the server refuses also shows its msg.
         Action load = null; load = delegate {
             while (list.Controls.Count > 0) list.Controls[0].Dispose(); while (bans.Controls.Count > 0) bans.Controls[0].Dispose();
             var ret = Obj(Api("forum_reports", ""));
@@ -76,14 +76,14 @@ internal partial class Launcher {
                 int rid = Jsn.I(r, "id");
                 Pill a3 = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
                 a3.Text = "删内容"; a3.SetBounds(640, 6, 86, 32);
-                a3.Click += delegate { Api("forum_handle_report", "id=" + rid + "&act=del"); load(); };
+                a3.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=del")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
                 Pill a4 = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
                 a4.Text = "禁言3天"; a4.SetBounds(734, 6, 96, 32);
                 a4.Click += delegate {
-                    var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ban")); load(); };
+                    var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ban")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
                 Pill a5 = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, card.BackColor);
                 a5.Text = "忽略"; a5.SetBounds(640, 46, 190, 32);
-                a5.Click += delegate { Api("forum_handle_report", "id=" + rid + "&act=ignore"); load(); };
+                a5.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ignore")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
                 card.Controls.Add(a1); card.Controls.Add(a2); card.Controls.Add(a3); card.Controls.Add(a4); card.Controls.Add(a5);
                 list.Controls.Add(card); ry += 94; cnt++;
             }
@@ -104,7 +104,7 @@ internal partial class Launcher {
                 int uid0 = Jsn.I(b, "uid");
                 Pill b7 = new Pill(Color.FromArgb(22, 40, 32), Color.FromArgb(30, 60, 48), true, bk.BackColor);
                 b7.Text = "解除"; b7.SetBounds(742, 6, 88, 32);
-                b7.Click += delegate { Api("forum_unban", "uid=" + uid0); load(); };
+                b7.Click += delegate { var rr = Obj(Api("forum_unban", "uid=" + uid0)); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
                 bk.Controls.Add(bl); bk.Controls.Add(b7); bans.Controls.Add(bk); by += 48; bc++;
             }
             if (bc == 0) { Label be = AcLabel("当前没有人被禁言", 14, 16, 600, 22, 8.6f, false, Color.FromArgb(126, 146, 172)); bans.Controls.Add(be); }

@@ -227,7 +227,7 @@ partial class Launcher
         {
             string t1 = Title("Rep"), t2 = Title("Rep"), t3 = Title("Rep"), author = Stub.Player("fk");
             As(author); Post("dis", t1); Post("dis", t2); Post("dis", t3); string game = Stub.Game();
-            string r1 = Stub.NewNick("why"), r2 = Stub.NewNick("why"), r3 = Stub.NewNick("why");
+            string r1 = Stub.NewNick("why"), r2 = Stub.NewNick("why"), r3 = Stub.NewNick("why"), r4 = Stub.NewNick("why");
             As(Stub.Player("fl"));
             var t = OpenThread("枪王竞赛区", t1);
             Ui.Click(t, "举报");
@@ -238,6 +238,7 @@ partial class Launcher
             Ui.Shows(t, "已提交举报");
             Api("forum_report", "tid=" + Tid("dis", t2) + "&pid=0&reason=" + r2);
             Api("forum_report", "tid=" + Tid("dis", t3) + "&pid=0&reason=" + r3);
+            Api("forum_report", "tid=" + Tid("dis", t1) + "&pid=0&reason=" + r4);
             Down();
             As(Stub.Owner());
             Ui.Click(Forum(null), "举报 · 禁言");
@@ -252,6 +253,10 @@ partial class Launcher
             act(r2, "删内容");
             act(r3, "禁言3天");
             Ui.Shows(m, game + " · 到");
+            // r4 is handled elsewhere while its card is shown: the press shows the server's refusal.
+            Api("forum_handle_report", "id=" + Jsn.S(Jsn.A(Obj(Api("forum_reports", ""))["reports"]).Select(Jsn.D).First(x => Jsn.S(x, "reason") == r4), "id") + "&act=ignore");
+            act(r4, "删内容");
+            Ui.Shows(m, "这条举报不存在或已处理");
             Assert.AreEqual("true", Jsn.S(Obj(Api("forum_view", "id=" + Tid("dis", t1))), "ok"), "ignoring deleted the thread");
             Assert.AreEqual(0, Jsn.A(Obj(Api("forum_list", "board=dis&filter=all&q=" + Uri.EscapeDataString(t2)))["threads"]).Count, "the reported thread is still listed");
             Down();
