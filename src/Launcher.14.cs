@@ -204,8 +204,8 @@ private static bool ChatDlg(Form parent, int fid, string fname)
             var ms = Jsn.A(r != null && r.ContainsKey("msgs") ? r["msgs"] : null);
             int me = Jsn.I(r, "me");
             int y = 6, n = 0;
-            // Bubble widths come from the client width. With 576, W is 540, text is measured at
-            // 450 and each line is 532 wide.
+            // Bubble widths come from the client width. With 576, W is 540, bubbles are at most
+            // 450 wide (text wrapped at 426) and each line is 532 wide.
             int W = log.ClientSize.Width - 36;
             DateTime pts = DateTime.MinValue;
             Image fAv = AvLoad(Jsn.S(r, "avatar")); string myAv = g_avatar; Image mAv = AvLoad(myAv);

@@ -4,6 +4,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -207,6 +208,11 @@ partial class Launcher
             int right = line.Width - 34 - 8, left = right - line.BW, inked = 0;
             for (int x = left; x < right; x++) for (int y = 2; y < 2 + line.BH; y++) { var p = bmp.GetPixel(x, y); if (p.R < 120 && p.G < 120) inked = x; }
             Assert.Greater(inked, right - 24, "the text ends well before the bubble's right edge (" + left + ".." + right + ", ink to " + inked + ")");
+            // A long message, wrapped in the width it is drawn in (BW - 24), needs no more height than its bubble gives it.
+            var lng = Ui.Call(() => new ChatLine(string.Concat(Enumerable.Repeat("ab cd ef gh ij kl mn op qr st uv wx yz ", 3)) + "ab cd ef gh ij kl mn op LAST", true, false, "", null, "B"));
+            var font = (Font)typeof(ChatLine).GetField("FBody", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            int need = Ui.Call(() => { lng.Measure(450, ""); return TextRenderer.MeasureText(lng.Body, font, new Size(lng.BW - 24, 2000), TextFormatFlags.WordBreak | TextFormatFlags.NoPadding).Height; });
+            Assert.LessOrEqual(need, lng.BH - 16, "the last line of a long message is cut off");
         }
 
         [Test]
