@@ -250,8 +250,8 @@ internal partial class Launcher {
                 tip.Show(text, fm, cp.X, cp.Y + 4, ms);
             } catch { }
         };
-        c.MouseLeave += delegate { try { tip.Hide(c); } catch { } };
-        c.MouseDown += delegate { try { tip.Hide(c); } catch { } };
+        c.MouseLeave += delegate { try { tip.Hide(c.FindForm()); } catch { } };
+        c.MouseDown += delegate { try { tip.Hide(c.FindForm()); } catch { } };
     }
 
     /// <summary>权限说明文字（hover + 单击共用，保持一致）。</summary>
