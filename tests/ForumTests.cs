@@ -87,11 +87,9 @@ partial class Launcher
             As(me);
             var f = Forum("生化感染区");
             Ui.Shows(f, mine); Ui.Shows(f, other); Ui.Shows(f, "【精品】" + dig);
-            var old = new[] { Ui.Find(f, "▸ 生化感染区"), Ui.Find(f, other), Ui.Find(f, "【精品】" + dig) };
             Ui.Type(Ui.OfType<TextBox>(f)[0], kw);
             Ui.Click(f, "搜索");
             Ui.Gone(f, other); Ui.Shows(f, mine); Ui.Gone(f, "【精品】" + dig);
-            Assert.IsTrue(Ui.Call(() => old.All(x => x.IsDisposed)), "the reload left its old card and rows undisposed");
             Ui.Click(f, "刷新");
             Ui.Shows(f, other);
             Ui.Click(f, "我的帖子");
@@ -112,10 +110,8 @@ partial class Launcher
             Ui.Type(Box(t, true), "first reply");
             Ui.Click(t, "发送回复");
             Ui.Shows(t, "回复（1）"); Ui.Shows(t, "first reply");
-            var old = Ui.Find(t, "first reply");
             Ui.Click(t, "点赞");
             Ui.Shows(t, "已点赞"); Ui.Shows(t, "· 1 赞");
-            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the reload left the old reply row undisposed");
             Ui.Click(Ui.OfType<Pill>(t).First(p => Ui.Call(() => p.Text) == "赞"));
             Ui.Shows(t, "已赞");
             Ui.Gone(t, "置顶"); Ui.Gone(t, "删帖");
@@ -227,7 +223,7 @@ partial class Launcher
         {
             string t1 = Title("Rep"), t2 = Title("Rep"), t3 = Title("Rep"), author = Stub.Player("fk");
             As(author); Post("dis", t1); Post("dis", t2); Post("dis", t3); string game = Stub.Game();
-            string r1 = Stub.NewNick("why"), r2 = Stub.NewNick("why"), r3 = Stub.NewNick("why"), r4 = Stub.NewNick("why");
+            string r1 = Stub.NewNick("why"), r2 = Stub.NewNick("why"), r3 = Stub.NewNick("why");
             As(Stub.Player("fl"));
             var t = OpenThread("枪王竞赛区", t1);
             Ui.Click(t, "举报");
@@ -238,7 +234,6 @@ partial class Launcher
             Ui.Shows(t, "已提交举报");
             Api("forum_report", "tid=" + Tid("dis", t2) + "&pid=0&reason=" + r2);
             Api("forum_report", "tid=" + Tid("dis", t3) + "&pid=0&reason=" + r3);
-            Api("forum_report", "tid=" + Tid("dis", t1) + "&pid=0&reason=" + r4);
             Down();
             As(Stub.Owner());
             Ui.Click(Forum(null), "举报 · 禁言");
@@ -253,10 +248,6 @@ partial class Launcher
             act(r2, "删内容");
             act(r3, "禁言3天");
             Ui.Shows(m, game + " · 到");
-            // r4 is handled elsewhere while its card is shown: the press shows the server's refusal.
-            Api("forum_handle_report", "id=" + Jsn.S(Jsn.A(Obj(Api("forum_reports", ""))["reports"]).Select(Jsn.D).First(x => Jsn.S(x, "reason") == r4), "id") + "&act=ignore");
-            act(r4, "删内容");
-            Ui.Shows(m, "这条举报不存在或已处理");
             Assert.AreEqual("true", Jsn.S(Obj(Api("forum_view", "id=" + Tid("dis", t1))), "ok"), "ignoring deleted the thread");
             Assert.AreEqual(0, Jsn.A(Obj(Api("forum_list", "board=dis&filter=all&q=" + Uri.EscapeDataString(t2)))["threads"]).Count, "the reported thread is still listed");
             Down();

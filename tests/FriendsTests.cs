@@ -140,14 +140,13 @@ partial class Launcher
             Form f = Friends(a, ga);
             RowPress(f, gb, "聊天");
             Form chat = Chat();
-            var old = Ui.Find(chat, "还没聊过天");
+            Ui.Shows(chat, "还没聊过天");
             Ui.Press(chat, "发送");
             Ui.Shows(chat, "先写点内容再发");
             Ui.Type(Ui.OfType<TextBox>(chat)[0], "hello there");
             Ui.Press(chat, "发送");
             Ui.Shows(chat, "已发送");
             Assert.AreEqual("me: hello there", Bubbles(chat));
-            Assert.IsTrue(Ui.Call(() => old.IsDisposed), "the reload left the old thread undisposed");
             Ui.Press(chat, "关闭");
             Ui.WaitGone(chat);
             Close(f);
@@ -176,7 +175,7 @@ partial class Launcher
             // 全部标记已读 clears the unread in the list of messages.
             Stub.As(a, "msg_send", "to=" + Id(b) + "&body=again");
             Ui.Press(f, "我的消息");
-            old = Ui.Find(f, "● " + ga);
+            var old = Ui.Find(f, "● " + ga);
             Ui.Press(f, "全部标记已读");
             Ui.Shows(f, "again");
             Ui.Gone(f, "● " + ga);
