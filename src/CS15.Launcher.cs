@@ -33,7 +33,7 @@ internal partial class Launcher
             // contents.
             var x = Obj(o); if (x == null || Jsn.S(x, "ok") != "true") { tip.Text = Jsn.S(x, "msg"); return; }
             var bs = Jsn.A(x["boards"]); var ps = Jsn.A(x["threads"]); string role = Jsn.S(x, "me_role");
-            rail.Controls.Clear(); int ry = 4;
+            while (rail.Controls.Count > 0) rail.Controls[0].Dispose(); int ry = 4;
             if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb == null) continue; bool cur = Jsn.S(bb, "code") == board;
                 var cardb = new Panel(); cardb.SetBounds(4, ry, 186, 52); cardb.BackColor = cur ? Color.FromArgb(24, 60, 78) : Color.FromArgb(15, 22, 31); cardb.Cursor = Cursors.Hand;
                 var lab1 = AcLabel((cur ? "▸ " : "") + Jsn.S(bb, "name"), 10, 6, 168, 22, 9.2f, true, cur ? Color.FromArgb(124, 247, 198) : Color.FromArgb(210, 226, 242));
@@ -52,7 +52,7 @@ internal partial class Launcher
             string bName = "", bRuleT = ""; if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb != null && Jsn.S(bb, "code") == board) { bName = Jsn.S(bb, "name"); bRuleT = Jsn.S(bb, "rules"); } }
             bTitle.Text = bName + (filter == "digest" ? " · 精品" : (filter == "mine" ? " · 我的帖子" : ""));
             bRules.Text = bRuleT == "" ? "这个分区还没写规则，暂按服务器总规处理。" : bRuleT;
-            dgPanel.Controls.Clear(); list.Controls.Clear();
+            while (dgPanel.Controls.Count > 0) dgPanel.Controls[0].Dispose(); while (list.Controls.Count > 0) list.Controls[0].Dispose();
             int dy = 0, uy = 0, dn = 0, un = 0;
             // Pinned or digest threads go to the top panel, at most three. A fourth such thread
             // appears in neither panel.
@@ -92,7 +92,7 @@ internal partial class Launcher
         var f = AcForm("发新帖", 700, 640); MakeDraggable(f);
         var labC = AcLabel("分区", 16, 56, 80, 18, 8.4f, false, Color.FromArgb(139, 152, 177));
         var cb = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Color.FromArgb(16, 24, 34), ForeColor = Color.FromArgb(226, 235, 246), Font = new Font("Microsoft YaHei", 9.5f), Location = new Point(16, 76), Size = new Size(300, 26) };
-        var o0 = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs = o0 != null ? Jsn.A(o0["boards"]) : null;
+        var o0 = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs = Jsn.A(o0 != null && o0.ContainsKey("boards") ? o0["boards"] : null);
         int selIdx = 0;
         if (bs != null) foreach (var it in bs) { var bb = Jsn.D(it); if (bb == null) continue; cb.Items.Add(Jsn.S(bb, "name")); if (Jsn.S(bb, "code") == board) selIdx = cb.Items.Count - 1; }
         if (cb.Items.Count > 0) cb.SelectedIndex = selIdx;
@@ -107,7 +107,7 @@ internal partial class Launcher
         bOk.Click += delegate {
             // The combo index is mapped to a board code through a fresh fetch. If the index is out
             // of range, the board the dialog opened with is used.
-            var o = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs2 = Jsn.A(o["boards"]); string bb = board; if (bs2 != null && cb.SelectedIndex >= 0 && cb.SelectedIndex < bs2.Count) bb = Jsn.S(Jsn.D(bs2[cb.SelectedIndex]), "code");
+            var o = Obj(Api("forum_list", "board=" + Uri.EscapeDataString(board))); var bs2 = Jsn.A(o != null && o.ContainsKey("boards") ? o["boards"] : null); string bb = board; if (bs2 != null && cb.SelectedIndex >= 0 && cb.SelectedIndex < bs2.Count) bb = Jsn.S(Jsn.D(bs2[cb.SelectedIndex]), "code");
             string body = "board=" + Uri.EscapeDataString(bb) + "&title=" + Uri.EscapeDataString(tT.Text.Trim()) + "&body=" + Uri.EscapeDataString(tB.Text.Trim());
             // The dialog closes before the caller's reload runs. On failure the server message
             // stays in the dialog.

@@ -197,15 +197,15 @@ private static bool ChatDlg(Form parent, int fid, string fname)
         Action load = null;
         load = delegate {
             // Each load rebuilds the whole thread from the server rather than appending.
-            log.Controls.Clear();
+            while (log.Controls.Count > 0) log.Controls[0].Dispose();
             var r = Obj(Api("msg_thread", "id=" + fid));
             // When the response has no msgs, ms stays null, n stays 0, and the placeholder line is
             // shown.
             var ms = Jsn.A(r != null && r.ContainsKey("msgs") ? r["msgs"] : null);
             int me = Jsn.I(r, "me");
             int y = 6, n = 0;
-            // Bubble widths come from the client width. With 576, W is 540, text is measured at
-            // 450 and each line is 532 wide.
+            // Bubble widths come from the client width. With 576, W is 540, bubbles are at most
+            // 450 wide (text wrapped at 426) and each line is 532 wide.
             int W = log.ClientSize.Width - 36;
             DateTime pts = DateTime.MinValue;
             Image fAv = AvLoad(Jsn.S(r, "avatar")); string myAv = g_avatar; Image mAv = AvLoad(myAv);
