@@ -131,6 +131,8 @@ partial class Launcher {
                             subGo(0);
                             msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
                             msg.Text = ok ? "已删除好友 " + fName : Jsn.S(rs, "msg");
+                            // The status line sits under the page body, so the outcome is also toasted, as the gift's is.
+                            Toast(f, msg.Text, ok);
                         };
                         row.Controls.Add(favb); row.Controls.Add(dot); row.Controls.Add(lnm); row.Controls.Add(lid);
                         row.Controls.Add(bProf); row.Controls.Add(bChat); row.Controls.Add(bGift); row.Controls.Add(bDel);
@@ -224,7 +226,7 @@ partial class Launcher {
                         if (onChanged != null) onChanged();
                         subGo(0);
                         msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
-                        msg.Text = Jsn.S(rr, "msg");
+                        msg.Text = Jsn.S(rr, "msg"); Toast(f, msg.Text, ok);
                     };
                     resHost.Controls.Add(bAdd);
                 };

@@ -34,6 +34,8 @@ partial class Launcher
         // The centre's status line (ShowWallet's lblFootMsg, FriendsPage's msg).
         static string Foot(Form f) { return Ui.Call(() => f.Controls.OfType<Label>().OrderBy(l => l.Top).Last().Text); }
         static void FootIs(Form f, string text) { string s = ""; Assert.IsTrue(T.WaitFor(() => (s = Foot(f)) == text, 10000), "status line: '" + s + "', wanted '" + text + "'"); }
+        // The status line lies under the page body; what the user sees is the toast in front of the centre.
+        static void Toasted(Form f, string text) { Assert.IsTrue(T.WaitFor(() => Ui.Call(() => f.Controls[0].Controls.OfType<Label>().Any(l => l.Text == text)), 10000), "no toast '" + text + "'"); }
 
         // 账户 / 商城 with this token, then the 好友 · 消息 page.
         static Form Friends(string tok, string game)
@@ -66,6 +68,7 @@ partial class Launcher
             Ui.Shows(f, "ID #" + Id(b) + " · " + gb);
             Ui.Press(f, "加好友");
             FootIs(f, "好友申请已发送，等对方同意");
+            Toasted(f, "好友申请已发送，等对方同意");
             Ui.Shows(f, "收到的申请（0） · 已发出 1 条");
             Close(f);
 
@@ -92,6 +95,7 @@ partial class Launcher
             RowPress(f, ga, "删");
             Ui.Press(Ui.WaitForm("删除好友"), "确定删除");
             FootIs(f, "已删除好友 " + ga);
+            Toasted(f, "已删除好友 " + ga);
             Ui.Shows(f, "我的好友（1）");
             Assert.AreEqual(0, Jsn.A(Stub.As(a, "friend_list")["friends"]).Count, "gone on both sides");
             Close(f);
