@@ -349,6 +349,8 @@ partial class Launcher
                 Browse(a);
                 Assert.IsTrue(T.WaitFor(() => g_csdir == a, 20000), "a game folder was not taken");
                 // A start that finds no game folder asks for one (on the window's thread) and starts the game there.
+                // The folder just taken is remembered after g_csdir is set: wait for that before forgetting it.
+                Assert.IsTrue(T.WaitFor(() => T.ReadShared(last) == a, 10000), "the folder was not remembered");
                 File.Delete(last);
                 int n = Runs(a).Length;
                 Form m = Pick(2);
