@@ -294,7 +294,7 @@ partial class Launcher
         }
     }
 
-    // ---------- 在线状态卡：状态字段（绘制在 msvc.cs）----------
+    // ---------- 在线状态卡：状态字段（绘制在 Launcher.Widgets.cs）----------
     partial class LiveCard
     {
         public bool Online;
