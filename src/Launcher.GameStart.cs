@@ -24,7 +24,7 @@ partial class Launcher
             try
             {
                 File.Copy(newExe, cur, true);
-                Log("更新完成，正在重启 v1.9.64 -> 新版本 ...");
+                Log("更新完成，正在重启 v" + AppVer + " -> 新版本 ...");
                 Process.Start(new ProcessStartInfo(cur) { Arguments = "--updated", WorkingDirectory = Path.GetDirectoryName(cur) });
                 form.Invoke((MethodInvoker)Application.Exit);
                 Environment.Exit(0);
@@ -467,8 +467,7 @@ partial class Launcher
         Panel pn = new Panel(); pn.SetBounds(0, 0, 520, 400); pn.BackColor = Color.FromArgb(13, 19, 28);
         PictureBox pic = new PictureBox();
         pic.SetBounds(1, 1, 518, 236); pic.SizeMode = PictureBoxSizeMode.Zoom; pic.BackColor = Color.FromArgb(9, 13, 19);
-        string jsonUrl = Base + "/img/" + BannerFile;
-        Image img = FetchImage(jsonUrl, "cs15_splash_" + BannerFile);
+        Image img = FetchImage(BannerUrl, "cs15_splash_" + BannerFile);
         if (img != null) pic.Image = img;
         else
         {

@@ -278,9 +278,8 @@ partial class Launcher
 
     static void LoadBanner()
     {
-        string bannerUrl = Base + "/img/" + BannerFile;
         // 顶部横幅（当前区域）
-        Image img = FetchImage(bannerUrl, CacheName);
+        Image img = FetchImage(BannerUrl, CacheName);
         UI(delegate { head.Img = img; head.Invalidate(); });
         // 三行 Banner（先用缓存/自带图，下载完刷新）
         string[] files = new string[]{"kz_banner.jpg","zm_banner.jpg","dis_banner.jpg"};
