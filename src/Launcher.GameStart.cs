@@ -185,7 +185,6 @@ partial class Launcher
         if (File.Exists(Path.Combine(cs, "gfx", "shell")) || Directory.Exists(Path.Combine(cs, "gfx"))) s += 1;
         return s;
     }
-    static bool HasCs(string dir) { return IsClient(dir); }
 
     static string DeepScan()
     {
@@ -409,9 +408,9 @@ partial class Launcher
             if (d.ShowDialog() == DialogResult.OK)
             {
                 string p = d.SelectedPath;
-                if (HasCs(p)) { g_csdir = p; RememberDir(p); OnFound(); return; }
+                if (IsClient(p)) { g_csdir = p; RememberDir(p); OnFound(); return; }
                 string up = Path.GetDirectoryName(p);
-                if (up != null && HasCs(up)) { g_csdir = up; RememberDir(up); OnFound(); return; }
+                if (up != null && IsClient(up)) { g_csdir = up; RememberDir(up); OnFound(); return; }
                 MessageBox.Show("这个目录里没有 cstrike 文件夹。");
             }
         }
