@@ -59,16 +59,16 @@ partial class Launcher {
         f.FormBorderStyle=FormBorderStyle.None; f.StartPosition=FormStartPosition.CenterParent;
         f.BackColor=BgDark;
         f.Paint+=delegate(object s,PaintEventArgs e){ Draw.Stroke(e.Graphics,new Rectangle(0,0,f.Width-1,f.Height-1),16,Color.FromArgb(40,58,78),1); };
-        Control bar=new Control(); bar.SetBounds(0,0,520,66); bar.BackColor=Color.FromArgb(13,19,27);
-        bar.MouseDown+=delegate(object s,MouseEventArgs e){ if(!(e.X>=480 && e.Y<=48)) DragWindow(f); };
-        bar.Paint+=delegate(object s,PaintEventArgs e){
+        Control titleBar=new Control(); titleBar.SetBounds(0,0,520,66); titleBar.BackColor=Color.FromArgb(13,19,27);
+        titleBar.MouseDown+=delegate(object s,MouseEventArgs e){ if(!(e.X>=480 && e.Y<=48)) DragWindow(f); };
+        titleBar.Paint+=delegate(object s,PaintEventArgs e){
             using(Font tf=new Font("Microsoft YaHei",12.5f,FontStyle.Bold)) TextRenderer.DrawText(e.Graphics,"游戏设置 · "+ZoneName,tf,new Rectangle(20,12,380,26),Color.White,TextFormatFlags.VerticalCenter);
             using(Font cfont=new Font("Microsoft YaHei",8f)) TextRenderer.DrawText(e.Graphics,"写入 cstrike\\config.cfg 并作为启动参数生效",cfont,new Rectangle(20,38,420,18),TextDim,TextFormatFlags.VerticalCenter);
             Rectangle xr=new Rectangle(484,18,28,28); Draw.Fill(e.Graphics,xr,8,Color.FromArgb(60,0,0,0));
             using(Font xf=new Font("Segoe UI",9.5f,FontStyle.Bold)) TextRenderer.DrawText(e.Graphics,"X",xf,xr,Color.White,TextFormatFlags.HorizontalCenter|TextFormatFlags.VerticalCenter);
         };
-        bar.MouseUp+=delegate(object s,MouseEventArgs e){ if(e.X>=480 && e.Y<=48){ f.Close();} };
-        f.Controls.Add(bar);
+        titleBar.MouseUp+=delegate(object s,MouseEventArgs e){ if(e.X>=480 && e.Y<=48){ f.Close();} };
+        f.Controls.Add(titleBar);
 
         TextBox tName=AddField(f,"游戏 ID（2-16 位 · 英文/数字/括号/_）",Settings.Name,82,22,232);
         TextBox tSens=AddField(f,"鼠标灵敏度",Settings.Sens,82,268,230);

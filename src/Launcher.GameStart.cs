@@ -480,13 +480,13 @@ partial class Launcher
         t1.ForeColor = Color.White; t1.BackColor = pn.BackColor; t1.Font = new Font("Microsoft YaHei", 14, FontStyle.Bold);
         Label t2 = new Label(); t2.Text = ZoneTag + " · " + DispAddr + "  （" + ServerAddr + "）"; t2.SetBounds(25, 278, 470, 20);
         t2.ForeColor = TextDim; t2.BackColor = pn.BackColor; t2.Font = new Font("Microsoft YaHei", 9);
-        Label lvl = new Label(); lvl.Text = "点「确定进服」后自动补图并拉起游戏，地图为 " + (live.Map ?? "-") + "。"; lvl.SetBounds(25, 302, 470, 20);
-        lvl.ForeColor = Color.FromArgb(110, 128, 150); lvl.BackColor = pn.BackColor; lvl.Font = new Font("Microsoft YaHei", 8.5F);
+        Label mapLine = new Label(); mapLine.Text = "点「确定进服」后自动补图并拉起游戏，地图为 " + (live.Map ?? "-") + "。"; mapLine.SetBounds(25, 302, 470, 20);
+        mapLine.ForeColor = Color.FromArgb(110, 128, 150); mapLine.BackColor = pn.BackColor; mapLine.Font = new Font("Microsoft YaHei", 8.5F);
         Pill btn = new Pill(Accent2, Accent, false, pn.BackColor); btn.Text = "确定进服"; btn.SetBounds(300, 340, 196, 44);
         Pill cancel = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(24, 32, 44), true, pn.BackColor); cancel.Text = "取消"; cancel.SetBounds(210, 340, 78, 44);
         btn.Click += delegate { f.DialogResult = DialogResult.OK; f.Close(); };
         cancel.Click += delegate { f.DialogResult = DialogResult.Cancel; f.Close(); };
-        pn.Controls.Add(t1); pn.Controls.Add(t2); pn.Controls.Add(lvl); pn.Controls.Add(btn); pn.Controls.Add(cancel);
+        pn.Controls.Add(t1); pn.Controls.Add(t2); pn.Controls.Add(mapLine); pn.Controls.Add(btn); pn.Controls.Add(cancel);
         f.Controls.Add(pn);
         f.Shown += delegate { try { f.Region = new Region(Draw.Round(new Rectangle(0, 0, f.Width, f.Height), 16)); } catch { } };
         try { return f.ShowDialog(form) == DialogResult.OK; } finally { f.Dispose(); }

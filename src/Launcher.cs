@@ -157,9 +157,9 @@ partial class Launcher
         menuGear.BackColor = Color.FromArgb(20, 28, 38);
         menuGear.ForeColor = Color.FromArgb(226, 236, 246);
         menuGear.Font = new Font("Microsoft YaHei", 9.5f);
-        ToolStripMenuItem miPick2 = new ToolStripMenuItem("选择目录"); miPick2.Click += delegate { PickDir(); };
-        ToolStripMenuItem miSet2 = new ToolStripMenuItem("游戏设置"); miSet2.Click += delegate { OpenSettings(); };
-        menuGear.Items.Add(miPick2); menuGear.Items.Add(miSet2);
+        ToolStripMenuItem miPick = new ToolStripMenuItem("选择目录"); miPick.Click += delegate { PickDir(); };
+        ToolStripMenuItem miSet = new ToolStripMenuItem("游戏设置"); miSet.Click += delegate { OpenSettings(); };
+        menuGear.Items.Add(miPick); menuGear.Items.Add(miSet);
         // A press on a header button must not start a drag, because the drag takes the mouse
         // capture and MouseUp would then never see the click.
         head.MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left && !head.CloseRect.Contains(e.Location) && !head.MinRect.Contains(e.Location) && !head.ThemeRect.Contains(e.Location) && !head.GearRect.Contains(e.Location)) DragWindow(form); };
