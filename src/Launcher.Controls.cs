@@ -216,13 +216,13 @@ partial class Launcher
     }
 
     // ---------- 白底区的浅色双色按钮（后台道具栏）----------
-    class PH : Control
+    class LightButton : Control
     {
         public Color LineTop = Color.FromArgb(170, 210, 240), LineBottom = Color.FromArgb(232, 244, 252);
         public bool Round;
         bool Hover;
-        public PH() : this(true) { }
-        public PH(bool round)
+        public LightButton() : this(true) { }
+        public LightButton(bool round)
         {
             Round = round;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -247,11 +247,11 @@ partial class Launcher
     }
 
     // ---------- 图 + 名称小格（后台道具浏览）----------
-    class PnBtn : Control
+    class ItemTile : Control
     {
         public string Cap, Sub; public Image Img;
         bool Hover;
-        public PnBtn(string name, string icon, string sub, Image img)
+        public ItemTile(string name, string icon, string sub, Image img)
         {
             Cap = name ?? ""; Sub = sub ?? "";
             // 图标值是网址/路径时按头像下载，否则当道具代码取图标

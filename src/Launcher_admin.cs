@@ -216,34 +216,34 @@ partial class Launcher
         itList.BackColor = Color.White;
         itHost.Controls.Add(itList);
 
-        var baL = new PH(true); baL.SetBounds(16, 568, 100, 28);
+        var baL = new LightButton(true); baL.SetBounds(16, 568, 100, 28);
         baL.Text = "< 更多"; baL.Font = new Font("Microsoft YaHei", 8.5f);
         baL.Cursor = Cursors.Hand;
         baL.LineTop = Color.FromArgb(170, 210, 240); baL.LineBottom = Color.FromArgb(232, 244, 252);
         body.Controls.Add(baL);
-        var baR = new PH(true); baR.SetBounds(122, 568, 104, 28);
+        var baR = new LightButton(true); baR.SetBounds(122, 568, 104, 28);
         baR.Text = "删除所选"; baR.Font = new Font("Microsoft YaHei", 8.5f);
         baR.Cursor = Cursors.Hand;
         baR.LineTop = Color.FromArgb(238, 150, 160); baR.LineBottom = Color.FromArgb(255, 214, 220);
         body.Controls.Add(baR);
-        var baM = new PH(true); baM.SetBounds(232, 568, 120, 28);
+        var baM = new LightButton(true); baM.SetBounds(232, 568, 120, 28);
         baM.Text = "编辑道具"; baM.Font = new Font("Microsoft YaHei", 8.5f);
         baM.Cursor = Cursors.Hand;
         baM.LineTop = Color.FromArgb(170, 210, 240); baM.LineBottom = Color.FromArgb(232, 244, 252);
         body.Controls.Add(baM);
-        var baN = new PH(true); baN.SetBounds(358, 568, 96, 28);
+        var baN = new LightButton(true); baN.SetBounds(358, 568, 96, 28);
         baN.Text = "更多 >"; baN.Font = new Font("Microsoft YaHei", 8.5f);
         baN.Cursor = Cursors.Hand;
         baN.LineTop = Color.FromArgb(170, 210, 240); baN.LineBottom = Color.FromArgb(232, 244, 252);
         body.Controls.Add(baN);
 
-        var bGift = new PH();
+        var bGift = new LightButton();
         bGift.SetBounds(690, 568, 116, 28);
         bGift.Text = "送道具";
         bGift.Cursor = Cursors.Hand;
         body.Controls.Add(bGift);
 
-        var bCode = new PH();
+        var bCode = new LightButton();
         bCode.SetBounds(568, 568, 116, 28);
         bCode.Text = "卡密管理";
         bCode.Cursor = Cursors.Hand;
@@ -304,7 +304,7 @@ partial class Launcher
                     if (dd == null || Jsn.S(dd, "code").Length == 0) continue;
                     // The mg_img picture is preferred; icon is only the fallback.
                     string icon = Jsn.S(dd, "mg_img"); if (icon.Length == 0) icon = Jsn.S(dd, "icon");
-                    PnBtn tt = new PnBtn(Jsn.S(dd, "name"), icon, "", null);
+                    ItemTile tt = new ItemTile(Jsn.S(dd, "name"), icon, "", null);
                     tt.Size = new Size(150, 48);
                     tt.Tag = dd;
                     tt.Click += delegate

@@ -101,7 +101,7 @@ partial class Launcher
             Assert.IsTrue(Seen(m), text + " is hidden");
         }
 
-        static string[] Strip(Form d) { return Ui.Call(() => Ui.OfType<PnBtn>(d).Select(b => b.Cap).ToArray()); }
+        static string[] Strip(Form d) { return Ui.Call(() => Ui.OfType<ItemTile>(d).Select(b => b.Cap).ToArray()); }
 
         // The code's row in 卡密管理.
         static string CodeRow(Form cd, string code)
@@ -169,7 +169,7 @@ partial class Launcher
             Assert.IsTrue(T.WaitFor(() => Strip(d).Length == 2, 10000), "the strip shows both stacks: " + string.Join(",", Strip(d)));
             Assert.AreEqual("vip_armor/d7×1 vip_armor/d30×2", Stock(tok));
             // Deleting the 30-day stack leaves the 7-day one.
-            Ui.Click(Ui.OfType<PnBtn>(d).First(b => b.Cap.Contains("30 天")));
+            Ui.Click(Ui.OfType<ItemTile>(d).First(b => b.Cap.Contains("30 天")));
             Ui.Shows(d, "（选中：");
             Use(d, "删除所选");
             Assert.IsTrue(T.WaitFor(() => Strip(d).Length == 1, 10000));
