@@ -122,19 +122,17 @@ partial class Launcher
         {
             lock (_logLock)
             {
+                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CS15Launcher");
+                if (!Directory.Exists(d)) Directory.CreateDirectory(d);
+                string p = Path.Combine(d, "launcher.log");
+                if (File.Exists(p) && new FileInfo(p).Length > 524288)
                 {
-                    string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CS15Launcher");
-                    if (!Directory.Exists(d)) Directory.CreateDirectory(d);
-                    string p = Path.Combine(d, "launcher.log");
-                    if (File.Exists(p) && new FileInfo(p).Length > 524288)
-                    {
-                        byte[] all = File.ReadAllBytes(p);
-                        byte[] to = new byte[all.Length - all.Length / 2];
-                        Array.Copy(all, all.Length / 2, to, 0, to.Length);
-                        File.WriteAllBytes(p, to);
-                    }
-                    File.AppendAllText(p, DateTime.Now.ToString("MM-dd HH:mm:ss ") + s + "\r\n", Encoding.UTF8);
+                    byte[] all = File.ReadAllBytes(p);
+                    byte[] to = new byte[all.Length - all.Length / 2];
+                    Array.Copy(all, all.Length / 2, to, 0, to.Length);
+                    File.WriteAllBytes(p, to);
                 }
+                File.AppendAllText(p, DateTime.Now.ToString("MM-dd HH:mm:ss ") + s + "\r\n", Encoding.UTF8);
             }
         }
         catch { }
@@ -362,28 +360,26 @@ partial class Launcher
         try { if (Directory.Exists(unz)) Directory.Delete(unz, true); } catch { }
         try { Directory.CreateDirectory(unz); } catch { }
         Status("正在解压地图 ...");
+        bool ok = RunHidden("powershell", string.Format("-NoP -Command \"Expand-Archive -LiteralPath '{0}' -DestinationPath '{1}' -Force\"", tmp.Replace("'", "''"), unz.Replace("'", "''")));
+        if (!ok)
         {
-            bool ok = RunHidden("powershell", string.Format("-NoP -Command \"Expand-Archive -LiteralPath '{0}' -DestinationPath '{1}' -Force\"", tmp.Replace("'", "''"), unz.Replace("'", "''")));
-            if (!ok)
-            {
-                ok = RunHidden("cmd.exe", string.Format("/c tar -xf \"{0}\" -C \"{1}\"", tmp, unz));
-            }
-            int copied = 0;
-            try
-            {
-                foreach (string f in Directory.GetFiles(unz, "*.bsp", SearchOption.AllDirectories))
-                {
-                    try { File.Copy(f, Path.Combine(mapsDir, Path.GetFileName(f)), true); copied++; }
-                    catch (Exception ex) { Log("拷入失败 " + Path.GetFileName(f) + " : " + ex.Message); }
-                }
-            }
-            catch (Exception e) { Log("解压目录异常: " + e.Message); }
-            int have = 0; foreach (string m in KzMaps) { if (File.Exists(Path.Combine(mapsDir, m + ".bsp"))) have++; }
-            Log("解压完成，拷贝 " + copied + " 个 bsp，地图 " + have + "/" + KzMaps.Length);
-            Pct(100);
-            try { File.Delete(tmp); } catch { }
-            try { if (Directory.Exists(unz)) Directory.Delete(unz, true); } catch { }
+            ok = RunHidden("cmd.exe", string.Format("/c tar -xf \"{0}\" -C \"{1}\"", tmp, unz));
         }
+        int copied = 0;
+        try
+        {
+            foreach (string f in Directory.GetFiles(unz, "*.bsp", SearchOption.AllDirectories))
+            {
+                try { File.Copy(f, Path.Combine(mapsDir, Path.GetFileName(f)), true); copied++; }
+                catch (Exception ex) { Log("拷入失败 " + Path.GetFileName(f) + " : " + ex.Message); }
+            }
+        }
+        catch (Exception e) { Log("解压目录异常: " + e.Message); }
+        int have = 0; foreach (string m in KzMaps) { if (File.Exists(Path.Combine(mapsDir, m + ".bsp"))) have++; }
+        Log("解压完成，拷贝 " + copied + " 个 bsp，地图 " + have + "/" + KzMaps.Length);
+        Pct(100);
+        try { File.Delete(tmp); } catch { }
+        try { if (Directory.Exists(unz)) Directory.Delete(unz, true); } catch { }
     }
 
     static bool RunHidden(string exe, string args)
