@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 partial class Launcher {
 
 static class Jsn {
@@ -13,9 +15,9 @@ static class Jsn {
         // A key that is not a string throws InvalidCastException, which P catches. A duplicate key
         // keeps the last value. A missing ',' or '}' ends the object early with what was read so
         // far.
-        if (c == '{') { i++; var d = new System.Collections.Generic.Dictionary<string, object>(); while (i < s.Length) { Ws(s, ref i); if (i >= s.Length) break; if (s[i] == '}') { i++; break; } string k = (string)V(s, ref i); Ws(s, ref i); if (i < s.Length && s[i] == ':') i++; object val = V(s, ref i); d[k] = val; Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; else if (i < s.Length && s[i] == '}') { i++; break; } else break; } return d; }
+        if (c == '{') { i++; var d = new Dictionary<string, object>(); while (i < s.Length) { Ws(s, ref i); if (i >= s.Length) break; if (s[i] == '}') { i++; break; } string k = (string)V(s, ref i); Ws(s, ref i); if (i < s.Length && s[i] == ':') i++; object val = V(s, ref i); d[k] = val; Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; else if (i < s.Length && s[i] == '}') { i++; break; } else break; } return d; }
         // As with objects, a missing ',' or ']' stops the list and returns what was read so far.
-        if (c == '[') { i++; var l = new System.Collections.Generic.List<object>(); while (i < s.Length) { Ws(s, ref i); if (i >= s.Length) break; if (s[i] == ']') { i++; break; } l.Add(V(s, ref i)); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; else if (i < s.Length && s[i] == ']') { i++; break; } else break; } return l; }
+        if (c == '[') { i++; var l = new List<object>(); while (i < s.Length) { Ws(s, ref i); if (i >= s.Length) break; if (s[i] == ']') { i++; break; } l.Add(V(s, ref i)); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; else if (i < s.Length && s[i] == ']') { i++; break; } else break; } return l; }
         if (c == '"') return Str(s, ref i);
         if (string.CompareOrdinal(s, i, "true", 0, 4) == 0) { i += 4; return true; }
         if (string.CompareOrdinal(s, i, "false", 0, 5) == 0) { i += 5; return false; }
@@ -26,7 +28,7 @@ static class Jsn {
         double dn = 0; double.TryParse(s.Substring(st, i - st), out dn); return dn;
     }
     static string Str(string s, ref int i) {
-        i++; var sb = new System.Text.StringBuilder();
+        i++; var sb = new StringBuilder();
         while (i < s.Length) { char c = s[i];
             if (c == '\\') { i++; if (i >= s.Length) break; char e = s[i];
                 if (e == 'n') sb.Append('\n'); else if (e == 'r') sb.Append('\r'); else if (e == 't') sb.Append('\t');
@@ -37,18 +39,18 @@ static class Jsn {
             sb.Append(c); i++; }
         return sb.ToString();
     }
-    public static System.Collections.Generic.Dictionary<string, object> D(object o) { return o as System.Collections.Generic.Dictionary<string, object>; }
-    public static System.Collections.Generic.List<object> A(object o) { return o as System.Collections.Generic.List<object>; }
+    public static Dictionary<string, object> D(object o) { return o as Dictionary<string, object>; }
+    public static List<object> A(object o) { return o as List<object>; }
     /// <summary>
     /// Missing keys and null values both give "". Bools are spelled lowercase to match JSON, not as
     /// bool.ToString()'s "True".
     /// </summary>
-    public static string S(System.Collections.Generic.Dictionary<string, object> d, string k) { if (d == null || !d.ContainsKey(k) || d[k] == null) return ""; object v = d[k]; if (v is bool) return ((bool)v) ? "true" : "false"; return v.ToString(); }
+    public static string S(Dictionary<string, object> d, string k) { if (d == null || !d.ContainsKey(k) || d[k] == null) return ""; object v = d[k]; if (v is bool) return ((bool)v) ? "true" : "false"; return v.ToString(); }
     /// <summary>
     /// Goes through the string form, so a missing or non-numeric value gives 0. The cast truncates
     /// toward zero, so 3.9 becomes 3 and -3.9 becomes -3.
     /// </summary>
-    public static int I(System.Collections.Generic.Dictionary<string, object> d, string k) { string x = S(d, k); double dv; double.TryParse(x, out dv); return (int)dv; }
-    public static long L(System.Collections.Generic.Dictionary<string, object> d, string k) { string x = S(d, k); double dv; double.TryParse(x, out dv); return (long)dv; }
+    public static int I(Dictionary<string, object> d, string k) { string x = S(d, k); double dv; double.TryParse(x, out dv); return (int)dv; }
+    public static long L(Dictionary<string, object> d, string k) { string x = S(d, k); double dv; double.TryParse(x, out dv); return (long)dv; }
 }
 }
