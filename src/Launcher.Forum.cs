@@ -13,12 +13,12 @@ internal partial class Launcher
         var f = AcForm("玩家论坛", 900, fh); MakeDraggable(f);
         string board = "kz", filter = "all", kw = "";
         var rail = new Panel { Location = new Point(16, 96), Size = new Size(210, 620), BackColor = Color.FromArgb(11, 17, 25), AutoScroll = true }; rail.HorizontalScroll.Enabled = false; rail.HorizontalScroll.Visible = false;
-        var b = new Panel { Location = new Point(242, 128), Size = new Size(640, 100), BackColor = Color.FromArgb(14, 20, 29) };
+        var rulesBg = new Panel { Location = new Point(242, 128), Size = new Size(640, 100), BackColor = Color.FromArgb(14, 20, 29) };
         var bTitle = AcLabel("", 242, 94, 640, 28, 13f, true, Color.FromArgb(224, 238, 250));
         var bRules = AcLabel("", 252, 134, 620, 88, 8.4f, false, Color.FromArgb(158, 176, 196));
-        var c = AcLabel("精品贴 · 置顶与加精（3 个位置）", 242, 236, 640, 20, 9f, true, Color.FromArgb(255, 208, 110));
+        var dgHead = AcLabel("精品贴 · 置顶与加精（3 个位置）", 242, 236, 640, 20, 9f, true, Color.FromArgb(255, 208, 110));
         var dgPanel = new Panel { Location = new Point(242, 258), Size = new Size(640, 218), BackColor = Color.FromArgb(9, 14, 21) };
-        var d = AcLabel("普通贴 · 最新回复", 242, 482, 640, 20, 9f, true, Color.FromArgb(139, 168, 196));
+        var listHead = AcLabel("普通贴 · 最新回复", 242, 482, 640, 20, 9f, true, Color.FromArgb(139, 168, 196));
         var list = new Panel { Location = new Point(242, 504), Size = new Size(640, 214), BackColor = Color.FromArgb(9, 14, 21), AutoScroll = true }; list.HorizontalScroll.Enabled = false; list.HorizontalScroll.Visible = false;
         var tip = AcLabel("", 212, 716, 560, 20, 8.2f, false, Color.FromArgb(120, 140, 162));
         var tQ = AcInput(16, 58, 250, 30); tQ.ForeColor = Color.FromArgb(226, 235, 246);
@@ -40,9 +40,9 @@ internal partial class Launcher
                 var lab2 = AcLabel(Jsn.I(bb, "cnt") + " 个帖子", 10, 28, 168, 16, 7.4f, false, Color.FromArgb(120, 140, 162));
                 lab1.BackColor = cardb.BackColor; lab2.BackColor = cardb.BackColor;
                 // Copied into a per-card local so each card's handler switches to its own board.
-                string cde = Jsn.S(bb, "code");
+                string code = Jsn.S(bb, "code");
                 // Switching board resets the filter but keeps the search keyword.
-                EventHandler go = delegate { board = cde; filter = "all"; load(); };
+                EventHandler go = delegate { board = code; filter = "all"; load(); };
                 cardb.Click += go; lab1.Click += go; lab2.Click += go;
                 cardb.Controls.Add(lab1); cardb.Controls.Add(lab2); rail.Controls.Add(cardb); ry += 58; }
             // Scroll height is the card stack plus a margin. Five boards give 4+5*58+6=300.
@@ -73,11 +73,11 @@ internal partial class Launcher
         var bRef = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark); bRef.Text = "刷新"; bRef.SetBounds(804, 706, 84, 44);
         // Refresh clears both the keyword and the filter. Search resets only the filter.
         bRef.Click += delegate { kw = ""; filter = "all"; load(); };
-        // Only heights other than 780 re-lay the panels. At H=700: rail is 540 high, dgPanel 138,
-        // d sits at y 402, and the list is at y 424 with height 214-40=174.
-        int H = fh; if (H != 780) { rail.SetBounds(16, 96, 210, Math.Max(360, H - 160)); dgPanel.SetBounds(242, 258, 640, Math.Max(120, H - 562)); d.SetBounds(242, Math.Max(400, H - 298), 640, 20); list.SetBounds(242, Math.Max(420, H - 276), 640, Math.Max(140, 214 - (780 - H) / 2)); }
-        tip.SetBounds(212, H - 64, 560, 20); bOpen.SetBounds(16, H - 78, 180, 46); bRef.SetBounds(802, H - 78, 82, 46);
-        f.Controls.Add(rail); f.Controls.Add(bTitle); f.Controls.Add(bRules); f.Controls.Add(b); f.Controls.Add(c); f.Controls.Add(dgPanel); f.Controls.Add(d); f.Controls.Add(list); f.Controls.Add(tip); f.Controls.Add(tQ); f.Controls.Add(bSearch); f.Controls.Add(bMine); f.Controls.Add(bDig); f.Controls.Add(bAdm); f.Controls.Add(bOpen); f.Controls.Add(bRef);
+        // Only heights other than 780 re-lay the panels. At fh=700: rail is 540 high, dgPanel 138,
+        // listHead sits at y 402, and the list is at y 424 with height 214-40=174.
+        if (fh != 780) { rail.SetBounds(16, 96, 210, Math.Max(360, fh - 160)); dgPanel.SetBounds(242, 258, 640, Math.Max(120, fh - 562)); listHead.SetBounds(242, Math.Max(400, fh - 298), 640, 20); list.SetBounds(242, Math.Max(420, fh - 276), 640, Math.Max(140, 214 - (780 - fh) / 2)); }
+        tip.SetBounds(212, fh - 64, 560, 20); bOpen.SetBounds(16, fh - 78, 180, 46); bRef.SetBounds(802, fh - 78, 82, 46);
+        f.Controls.Add(rail); f.Controls.Add(bTitle); f.Controls.Add(bRules); f.Controls.Add(rulesBg); f.Controls.Add(dgHead); f.Controls.Add(dgPanel); f.Controls.Add(listHead); f.Controls.Add(list); f.Controls.Add(tip); f.Controls.Add(tQ); f.Controls.Add(bSearch); f.Controls.Add(bMine); f.Controls.Add(bDig); f.Controls.Add(bAdm); f.Controls.Add(bOpen); f.Controls.Add(bRef);
         // The button is visible only for owner or super roles. If the lookup throws, Visible is
         // left unchanged.
         f.Shown += delegate { try { var o = Obj(Api("me", "")); bAdm.Visible = Jsn.S(o, "role") == "owner" || Jsn.S(o, "role") == "super"; } catch { } };
