@@ -12,12 +12,12 @@ internal partial class Launcher
         Label lM = AcLabel("", 16, 86, 720, 20, 8.2f, false, Color.FromArgb(130, 148, 170));
         Pill bAu = new Pill(Color.FromArgb(18, 40, 42), Color.FromArgb(48, 108, 104), false, BgDark);
         bAu.Text = "加好友"; bAu.Font = new Font("Microsoft YaHei", 8f, FontStyle.Bold); bAu.SetBounds(740, 84, 76, 22); bAu.Visible = false;
-        Panel a = new Panel(); a.SetBounds(16, 112, 864, 170); a.BackColor = Color.FromArgb(14, 20, 29);
+        Panel bodyBg = new Panel(); bodyBg.SetBounds(16, 112, 864, 170); bodyBg.BackColor = Color.FromArgb(14, 20, 29);
         TextBox bodyBox = new TextBox(); bodyBox.Multiline = true; bodyBox.ReadOnly = true; bodyBox.ScrollBars = ScrollBars.Vertical; bodyBox.BorderStyle = BorderStyle.None; bodyBox.BackColor = Color.FromArgb(14, 20, 29); bodyBox.ForeColor = Color.FromArgb(206, 222, 238); bodyBox.Font = new Font("Microsoft YaHei", 9.5f); bodyBox.SetBounds(26, 122, 844, 150);
         Label lR = AcLabel("回复", 16, 344, 400, 20, 9f, true, Color.FromArgb(139, 168, 196));
         Panel list = new Panel(); list.SetBounds(16, 366, 864, 228); list.BackColor = Color.FromArgb(9, 14, 21); list.AutoScroll = true; list.HorizontalScroll.Enabled = false; list.HorizontalScroll.Visible = false;
         TextBox tIn = new TextBox(); tIn.Multiline = true; tIn.BackColor = Color.FromArgb(16, 24, 34); tIn.ForeColor = Color.FromArgb(226, 235, 246); tIn.BorderStyle = BorderStyle.FixedSingle; tIn.Font = new Font("Microsoft YaHei", 9f); tIn.SetBounds(16, 642, 700, 56);
-        Panel b = new Panel(); b.SetBounds(16, 600, 700, 30); b.BackColor = Color.FromArgb(9, 14, 21);
+        Panel emoBar = new Panel(); emoBar.SetBounds(16, 600, 700, 30); emoBar.BackColor = Color.FromArgb(9, 14, 21);
         string[] em = new string[] { "😀", "😁", "😂", "😊", "😍", "😎", "👍", "🔥", "🎉", "❤️", "💪", "🏆" };
         for (int i = 0; i < em.Length; i++)
         {
@@ -31,9 +31,9 @@ internal partial class Launcher
             // in UTF-16 units. Example: text "ab" with the caret at 1 becomes "a👍b" with the caret
             // at 3, because "👍" has length 2.
             pe.Click += delegate { int p = tIn.SelectionStart; string s = tIn.Text; tIn.Text = s.Substring(0, p) + em2 + s.Substring(p); tIn.SelectionStart = p + em2.Length; tIn.Focus(); };
-            b.Controls.Add(pe);
+            emoBar.Controls.Add(pe);
         }
-        Pill g = new Pill(Accent2, Accent, false, BgDark); g.Text = "发送回复"; g.SetBounds(728, 642, 150, 56);
+        Pill bSend = new Pill(Accent2, Accent, false, BgDark); bSend.Text = "发送回复"; bSend.SetBounds(728, 642, 150, 56);
         Label mM = AcLabel("", 16, 700, 700, 24, 8.4f, false, Color.FromArgb(255, 120, 120));
 
         Dictionary<string, object> thr = null;
@@ -80,16 +80,15 @@ internal partial class Launcher
             else
             {
                 bAu.Text = "加好友"; bAu.Visible = true; bAu.Enabled = true;
-                int auid0 = tuid;
                 // reload runs again after every like, reply and moderation action, so the previous
                 // handler is detached first. Without this, each reload would stack one more
                 // handler and a single click would send several friend requests.
                 if (auClick != null) bAu.Click -= auClick;
                 auClick = delegate
                 {
-                    Dictionary<string, object> gm = Obj(Api("friend_add", "user_id=" + auid0));
-                    if (Jsn.S(gm, "ok") == "true") { bAu.Text = "已申请"; bAu.Enabled = false; mM.ForeColor = Color.FromArgb(124, 247, 198); mM.Text = "已向 " + nick + " 发送好友申请"; }
-                    else { mM.ForeColor = Color.FromArgb(255, 120, 120); mM.Text = Jsn.S(gm, "msg"); }
+                    Dictionary<string, object> rr = Obj(Api("friend_add", "user_id=" + tuid));
+                    if (Jsn.S(rr, "ok") == "true") { bAu.Text = "已申请"; bAu.Enabled = false; mM.ForeColor = Color.FromArgb(124, 247, 198); mM.Text = "已向 " + nick + " 发送好友申请"; }
+                    else { mM.ForeColor = Color.FromArgb(255, 120, 120); mM.Text = Jsn.S(rr, "msg"); }
                 };
                 bAu.Click += auClick;
             }
@@ -130,14 +129,13 @@ internal partial class Launcher
                         bF.Text = "加好友";
                         bF.Click += delegate
                         {
-                            Dictionary<string, object> gm = Obj(Api("friend_add", "user_id=" + rpuid));
-                            string okv = Jsn.S(gm, "ok");
-                            if (okv == "true")
+                            Dictionary<string, object> rr = Obj(Api("friend_add", "user_id=" + rpuid));
+                            if (Jsn.S(rr, "ok") == "true")
                             {
                                 // If the server flags the user as already a friend or pending, the
                                 // label reads 已是好友 and the button stays enabled. Otherwise it
                                 // reads 已申请 and is disabled.
-                                bool already = (Jsn.S(gm, "already") == "1") || (Jsn.S(gm, "pending") == "1");
+                                bool already = (Jsn.S(rr, "already") == "1") || (Jsn.S(rr, "pending") == "1");
                                 bF.Text = already ? "已是好友" : "已申请"; if (!already) bF.Enabled = false;
                                 mM.ForeColor = Color.FromArgb(124, 247, 198);
                                 mM.Text = "已向 " + rn + " 发送好友申请";
@@ -145,7 +143,7 @@ internal partial class Launcher
                             else
                             {
                                 mM.ForeColor = Color.FromArgb(255, 120, 120);
-                                mM.Text = Jsn.S(gm, "msg");
+                                mM.Text = Jsn.S(rr, "msg");
                             }
                         };
                     }
@@ -166,7 +164,7 @@ internal partial class Launcher
             // Rebuilt with this load's data so the toggle labels match the current state.
             BuildThreadTools(f, d, thr, id, reload, after);
         };
-        g.Click += delegate
+        bSend.Click += delegate
         {
             // The body is trimmed and percent-encoded. An empty body is still sent, and the
             // server's msg is shown.
@@ -177,7 +175,7 @@ internal partial class Launcher
             if (Jsn.S(jo, "ok") == "true") { tIn.Text = ""; mM.Text = ""; reload(); if (after != null) after(); }
             else mM.Text = Jsn.S(jo, "msg");
         };
-        f.Controls.Add(lT); f.Controls.Add(lM); f.Controls.Add(bodyBox); f.Controls.Add(a); f.Controls.Add(lR); f.Controls.Add(bAu); f.Controls.Add(list); f.Controls.Add(b); f.Controls.Add(tIn); f.Controls.Add(g); f.Controls.Add(mM);
+        f.Controls.Add(lT); f.Controls.Add(lM); f.Controls.Add(bodyBox); f.Controls.Add(bodyBg); f.Controls.Add(lR); f.Controls.Add(bAu); f.Controls.Add(list); f.Controls.Add(emoBar); f.Controls.Add(tIn); f.Controls.Add(bSend); f.Controls.Add(mM);
         // The first load runs before the dialog is shown so it opens filled in.
         reload();
         // Errors from the modal loop are swallowed, and the form is always disposed.
