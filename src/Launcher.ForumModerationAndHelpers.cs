@@ -67,24 +67,24 @@ internal partial class Launcher {
                 Panel card = new Panel(); card.SetBounds(4, ry, 840, 88); card.BackColor = (cnt % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
                 string nm = Jsn.S(r, "game_nick"); if (nm.Length == 0) nm = Jsn.S(r, "nick");
                 string what = Jsn.I(r, "pid") > 0 ? ("回复：" + Jsn.S(r, "pbody")) : ("帖子：" + Jsn.S(r, "title"));
-                Label a1 = AcLabel("#" + Jsn.I(r, "id") + " " + nm + " 举报 · " + Jsn.S(r, "ts"), 10, 4, 600, 18, 7.6f, false, Color.FromArgb(150, 170, 190));
-                Label a2 = AcLabel(what + "\n理由：" + Jsn.S(r, "reason"), 10, 22, 620, 56, 8.2f, false, Color.FromArgb(210, 224, 240));
+                Label lWho = AcLabel("#" + Jsn.I(r, "id") + " " + nm + " 举报 · " + Jsn.S(r, "ts"), 10, 4, 600, 18, 7.6f, false, Color.FromArgb(150, 170, 190));
+                Label lWhat = AcLabel(what + "\n理由：" + Jsn.S(r, "reason"), 10, 22, 620, 56, 8.2f, false, Color.FromArgb(210, 224, 240));
                 // The labels take the card's alternating colour so they blend into its background.
-                a1.BackColor = card.BackColor; a2.BackColor = card.BackColor;
+                lWho.BackColor = card.BackColor; lWhat.BackColor = card.BackColor;
                 // The id is copied into a local inside the loop so each card's buttons act on
                 // their own report.
                 int rid = Jsn.I(r, "id");
-                Pill a3 = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
-                a3.Text = "删内容"; a3.SetBounds(640, 6, 86, 32);
-                a3.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=del")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
-                Pill a4 = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
-                a4.Text = "禁言3天"; a4.SetBounds(734, 6, 96, 32);
-                a4.Click += delegate {
+                Pill bDel = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
+                bDel.Text = "删内容"; bDel.SetBounds(640, 6, 86, 32);
+                bDel.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=del")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
+                Pill bBan = new Pill(Color.FromArgb(58, 26, 30), Color.FromArgb(88, 34, 40), false, card.BackColor);
+                bBan.Text = "禁言3天"; bBan.SetBounds(734, 6, 96, 32);
+                bBan.Click += delegate {
                     var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ban")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
-                Pill a5 = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, card.BackColor);
-                a5.Text = "忽略"; a5.SetBounds(640, 46, 190, 32);
-                a5.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ignore")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
-                card.Controls.Add(a1); card.Controls.Add(a2); card.Controls.Add(a3); card.Controls.Add(a4); card.Controls.Add(a5);
+                Pill bIgnore = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, card.BackColor);
+                bIgnore.Text = "忽略"; bIgnore.SetBounds(640, 46, 190, 32);
+                bIgnore.Click += delegate { var rr = Obj(Api("forum_handle_report", "id=" + rid + "&act=ignore")); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
+                card.Controls.Add(lWho); card.Controls.Add(lWhat); card.Controls.Add(bDel); card.Controls.Add(bBan); card.Controls.Add(bIgnore);
                 list.Controls.Add(card); ry += 94; cnt++;
             }
             if (cnt == 0) { Label e0 = AcLabel("没有待处理举报，页面干净", 14, 60, 600, 24, 9f, false, Color.FromArgb(126, 146, 172)); list.Controls.Add(e0); }
@@ -102,10 +102,10 @@ internal partial class Launcher {
                 Label bl = AcLabel(nm2 + " · 到 " + Jsn.S(b, "until") + " · " + Jsn.S(b, "reason"), 10, 12, 620, 20, 8.2f, false, Color.FromArgb(220, 200, 200));
                 bl.BackColor = bk.BackColor;
                 int uid0 = Jsn.I(b, "uid");
-                Pill b7 = new Pill(Color.FromArgb(22, 40, 32), Color.FromArgb(30, 60, 48), true, bk.BackColor);
-                b7.Text = "解除"; b7.SetBounds(742, 6, 88, 32);
-                b7.Click += delegate { var rr = Obj(Api("forum_unban", "uid=" + uid0)); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
-                bk.Controls.Add(bl); bk.Controls.Add(b7); bans.Controls.Add(bk); by += 48; bc++;
+                Pill bUnban = new Pill(Color.FromArgb(22, 40, 32), Color.FromArgb(30, 60, 48), true, bk.BackColor);
+                bUnban.Text = "解除"; bUnban.SetBounds(742, 6, 88, 32);
+                bUnban.Click += delegate { var rr = Obj(Api("forum_unban", "uid=" + uid0)); load(); if (Jsn.S(rr, "ok") != "true") Toast(f, Jsn.S(rr, "msg"), false); };
+                bk.Controls.Add(bl); bk.Controls.Add(bUnban); bans.Controls.Add(bk); by += 48; bc++;
             }
             if (bc == 0) { Label be = AcLabel("当前没有人被禁言", 14, 16, 600, 22, 8.6f, false, Color.FromArgb(126, 146, 172)); bans.Controls.Add(be); }
             bans.AutoScrollMinSize = new Size(0, by + 6);
