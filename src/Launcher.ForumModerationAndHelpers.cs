@@ -212,7 +212,7 @@ internal partial class Launcher {
         // Text that is not a number is returned unchanged. Examples: 123456789 gives "1.23 亿",
         // 12345 gives "1.2 万", and 9999 gives "9,999".
         double v = 0; if (!double.TryParse(s, out v)) return s;
-        if (v >= 100000000) { double y = v / 100000000; return y.ToString("0.##") + " 亿"; }
+        if (v >= 100000000) return (v / 100000000).ToString("0.##") + " 亿";
         if (v >= 10000) return (v / 10000).ToString("0.#") + " 万";
         return v.ToString("#,0");
     }
