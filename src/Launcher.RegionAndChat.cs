@@ -208,7 +208,7 @@ private static bool ChatDlg(Form parent, int fid, string fname)
             // 450 wide (text wrapped at 426) and each line is 532 wide.
             int W = log.ClientSize.Width - 36;
             DateTime pts = DateTime.MinValue;
-            Image fAv = AvLoad(Jsn.S(r, "avatar")); string myAv = g_avatar; Image mAv = AvLoad(myAv);
+            Image fAv = AvLoad(Jsn.S(r, "avatar")); Image mAv = AvLoad(g_avatar);
             if (ms != null) foreach (object x in ms) {
                 var d = Jsn.D(x); if (d == null) continue;
                 // Sender side is decided by comparing from_id with the me value in the same
@@ -220,18 +220,18 @@ private static bool ChatDlg(Form parent, int fid, string fname)
                 // A time line is shown for the first message, for any timestamp that won't parse,
                 // or when 10 or more minutes have passed since the last parsed time. For example,
                 // 12:00 then 12:09 shows no line, but 12:10 does.
-                bool firstOfDayOrGap = (n == 0) || (ct == DateTime.MinValue) || ((ct - pts).TotalMinutes >= 10.0);
-                bool showTimeOnly = firstOfDayOrGap || ct == DateTime.MinValue;
+                bool firstOrGap = (n == 0) || (ct == DateTime.MinValue) || ((ct - pts).TotalMinutes >= 10.0);
+                bool showTime = firstOrGap || ct == DateTime.MinValue;
                 // Only parsed times move the reference point, so a message with a bad timestamp
                 // does not reset the gap for the next one.
                 if (ct != DateTime.MinValue) pts = ct;
-                var lk = new ChatLine(Jsn.S(d, "body"), mine, showTimeOnly, ts, mine ? mAv : fAv, mine ? g_nick : fname);
-                lk.Measure(W - 90, ts);
-                lk.SetBounds(6, y, W - 8, lk.Height);
-                log.Controls.Add(lk);
-                y += lk.Height + 6; n++;
+                var bubble = new ChatLine(Jsn.S(d, "body"), mine, showTime, ts, mine ? mAv : fAv, mine ? g_nick : fname);
+                bubble.Measure(W - 90, ts);
+                bubble.SetBounds(6, y, W - 8, bubble.Height);
+                log.Controls.Add(bubble);
+                y += bubble.Height + 6; n++;
             }
-            if (n == 0) { var em2 = AcLabel("还没聊过天，发第一条消息吧", 10, 10, 440, 22, 9f, false, Color.FromArgb(150, 150, 150)); em2.BackColor = log.BackColor; log.Controls.Add(em2); }
+            if (n == 0) { var empty = AcLabel("还没聊过天，发第一条消息吧", 10, 10, 440, 22, 9f, false, Color.FromArgb(150, 150, 150)); empty.BackColor = log.BackColor; log.Controls.Add(empty); }
             // The minimum scroll height covers all bubbles plus 10 px, and scrolling to y jumps to
             // the newest message. Layout errors are ignored.
             try { log.AutoScrollMinSize = new Size(0, y + 10); log.HorizontalScroll.Maximum = 0; log.AutoScrollPosition = new Point(0, y); } catch { }
