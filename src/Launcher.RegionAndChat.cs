@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO.Compression;
-using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.Windows.Forms;
 
 internal partial class Launcher
