@@ -20,7 +20,7 @@ internal partial class Launcher
         bool online = Jsn.I(o, "online") == 1 || (Jsn.S(o, "pstatus").Length > 0 && Jsn.S(o, "pstatus") != "off");
         Form d = AcForm("玩家资料 · " + gname, 486);
         MakeDraggable(d);
-        PictureBox pic = new PictureBox(); pic.SetBounds(22, 62, 96, 96); pic.SizeMode = PictureBoxSizeMode.Zoom; pic.BackColor = BgDark; pic.Image = (Image)AvBitmap(av, 96, gname, AvLoad(av));
+        PictureBox pic = new PictureBox(); pic.SetBounds(22, 62, 96, 96); pic.SizeMode = PictureBoxSizeMode.Zoom; pic.BackColor = BgDark; pic.Image = AvBitmap(av, 96, gname, AvLoad(av));
         Label nl = AcLabel(gname, 130, 62, 300, 24, 12f, true, Color.FromArgb(232, 240, 249));
         Label ids = AcLabel("ID #" + id + " · 账号 " + Jsn.S(o, "nick"), 130, 88, 214, 18, 8.6f, false, Color.FromArgb(139, 152, 177));
         Label ol = AcLabel(online ? "在线" : "离线", 130, 110, 60, 18, 8.4f, true, online ? Color.FromArgb(96, 222, 156) : Color.FromArgb(232, 108, 116));
@@ -40,9 +40,9 @@ internal partial class Launcher
         lvBadge.Text = lvV > 0 ? "LV" + lvV + (lvT.Length > 0 ? " · " + lvT : "") : "暂无等级";
         lvBadge.SetBounds(346, 86, 120, 24);
         ToolTip lvTip = new ToolTip(); lvTip.AutoPopDelay = 20000;
-        int lvExp = Jsn.I(o, "lv_exp"); int lvNext = Jsn.I(o, "lv_next_need"); string lvNext2 = Jsn.S(o, "lv_next_title");
+        int lvExp = Jsn.I(o, "lv_exp"); int lvNext = Jsn.I(o, "lv_next_need"); string lvNextT = Jsn.S(o, "lv_next_title");
         // A next-level need of 0 or less is shown as top level.
-        TipHover(lvTip, lvBadge, lvV > 0 ? "等级 LV" + lvV + "  " + lvT + "\r\n累计经验 " + lvExp + (lvNext > 0 ? " · 下一级 " + lvNext2 + " 要 " + lvNext : " · 已到顶级") + "\r\n称号只在登录器显示，游戏里名字不变\r\n升级奖励去「等级 · 称号」页领取" : "这个账号还没有等级数据", 5000);
+        TipHover(lvTip, lvBadge, lvV > 0 ? "等级 LV" + lvV + "  " + lvT + "\r\n累计经验 " + lvExp + (lvNext > 0 ? " · 下一级 " + lvNextT + " 要 " + lvNext : " · 已到顶级") + "\r\n称号只在登录器显示，游戏里名字不变\r\n升级奖励去「等级 · 称号」页领取" : "这个账号还没有等级数据", 5000);
         Label rl = AcLabel("身份 · " + rname, 196, 110, 240, 18, 8.2f, false, role == "owner" ? Color.FromArgb(236, 196, 120) : role == "super" ? Color.FromArgb(150, 200, 246) : role == "vip" ? Color.FromArgb(124, 232, 198) : Color.FromArgb(150, 168, 190));
         TipHover(new ToolTip() { AutoPopDelay = 20000 }, rl, RoleTipText(role), 5000);
         BreathDot dot = new BreathDot(online, BgDark); dot.SetBounds(118, 114, 12, 12);
