@@ -176,11 +176,10 @@ partial class Launcher {
                         var rWho = AcLabel("ID #" + Jsn.S(rd, "from_id") + " · " + Jsn.S(rd, "ts"), 8, 22 + rn * 42, 420, 16, 7.6f, false, Color.FromArgb(126, 146, 172));
                         var bYes = SBtn("同意", 540, 6 + rn * 42, 76, 30);
                         var bNo = SBtn("拒绝", 622, 6 + rn * 42, 80, 30);
-                        int rIdCopy = rid;
-                        bYes.Click += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=1"); var t2 = Obj(tc); bool ok = Jsn.S(t2, "ok") == "true"; if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120); msg.Text = Jsn.S(t2, "msg"); };
+                        bYes.Click += (a, b) => { string raw = Api("friend_req_respond", "id=" + rid + "&accept=1"); var rs = Obj(raw); bool ok = Jsn.S(rs, "ok") == "true"; if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120); msg.Text = Jsn.S(rs, "msg"); };
                         // A rejection always shows the neutral colour, whatever the server
                         // replies.
-                        bNo.Click  += (a, b) => { string tc = Api("friend_req_respond", "id=" + rIdCopy + "&accept=0"); if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = Color.FromArgb(180, 196, 214); msg.Text = Jsn.S(Obj(tc), "msg"); };
+                        bNo.Click  += (a, b) => { string raw = Api("friend_req_respond", "id=" + rid + "&accept=0"); if (onChanged != null) onChanged(); subGo(0); msg.ForeColor = Color.FromArgb(180, 196, 214); msg.Text = Jsn.S(Obj(raw), "msg"); };
                         rHost.Controls.Add(rInfo); rHost.Controls.Add(rWho); rHost.Controls.Add(bYes); rHost.Controls.Add(bNo);
                         rn++;
                     }
