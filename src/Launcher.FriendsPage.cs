@@ -262,9 +262,8 @@ partial class Launcher {
                                             unread ? Color.FromArgb(226, 235, 246) : Color.FromArgb(150, 175, 200));
                         var bRep = SBtn("回复", 626, 32 + n * 76, 66, 26);
                         int fid = Jsn.I(mm, "from_id");
-                        string fname = fgame;
                         bRep.Click += (a, b) => {
-                            string r = FriendMsg(f, fid, fname);
+                            string r = FriendMsg(f, fid, fgame);
                             if (r.StartsWith("1|")) { msg.ForeColor = Color.FromArgb(124, 247, 198); msg.Text = r.Substring(2); }
                         };
                         mHost.Controls.Add(lWho); mHost.Controls.Add(lTime); mHost.Controls.Add(lBody); mHost.Controls.Add(bRep);
