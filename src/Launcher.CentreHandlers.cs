@@ -18,22 +18,22 @@ partial class Launcher
             {
                 // sel[0] below zero means nothing is selected; the upper bound also catches a
                 // selection left over from a longer item list.
-                if (ya.items.Count == 0 || sel[0] < 0 || sel[0] >= ya.items.Count)
+                if (center.items.Count == 0 || sel[0] < 0 || sel[0] >= center.items.Count)
                 {
-                    Toast(ya.f, "请先点一个道具卡片选中", false, buy);
+                    Toast(center.f, "请先点一个道具卡片选中", false, buy);
                     return;
                 }
-                var item = ya.items[sel[0]];
+                var item = center.items[sel[0]];
                 string code = Jsn.S(item, "code");
                 string name = Jsn.S(item, "name");
-                string durName = ya.DurCn(durCode);
+                string durName = center.DurCn(durCode);
                 int price = Jsn.I(item, "price");
                 string kind = Jsn.S(item, "kind");
                 bool fixedPrice = kind == "rename" || kind == "region";
                 // Rename and region items charge their flat listed price whatever the duration;
                 // every other kind is priced through BuyCost from the duration code and base
                 // price.
-                int cost = fixedPrice ? price : ya.BuyCost(durCode, price);
+                int cost = fixedPrice ? price : center.BuyCost(durCode, price);
                 long coins = Jsn.L(me, "coins");
                 string summary = "道具：" + name
                     + "\n时长：" + durName
@@ -44,7 +44,7 @@ partial class Launcher
                 // the item is never asked to confirm.
                 if (coins < cost)
                 {
-                    Toast(ya.f, "游戏币不足，需要 " + cost + " 币", false, buy);
+                    Toast(center.f, "游戏币不足，需要 " + cost + " 币", false, buy);
                     return;
                 }
                 if (!AskConfirm("确认购买", summary, durCode == "trial" ? "确认体验" : "确认购买")) return;
@@ -56,15 +56,15 @@ partial class Launcher
                 string text = Jsn.S(result, "msg");
                 // An empty server message is replaced with a generic success or failure text.
                 if (text.Length == 0) text = ok ? "操作成功" : "操作失败";
-                Toast(ya.f, text, ok, buy);
-                ya.msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
-                ya.msg.Text = text;
+                Toast(center.f, text, ok, buy);
+                center.msg.ForeColor = ok ? Color.FromArgb(124, 247, 198) : Color.FromArgb(255, 120, 120);
+                center.msg.Text = text;
                 if (ok)
                 {
                     // On success the header is refreshed for the new coin balance and page 0 is
                     // rebuilt.
-                    ya.refreshHead();
-                    ya.go(0);
+                    center.refreshHead();
+                    center.go(0);
                 }
             }
 

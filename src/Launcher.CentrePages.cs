@@ -26,7 +26,7 @@ partial class Launcher {
             body.SetBounds(162, 118, rowW + 12, 592);
 
             if (page == 0) {
-                var shop = new ShopScope(); shop.ya = this;
+                var shop = new ShopScope(); shop.center = this;
                 refreshHead();
                 Panel bar = new Panel(); bar.SetBounds(4, 0, 712, 20); bar.BackColor = Color.FromArgb(9, 14, 21);
                 BuildCatBar(bar, g_catShop, delegate(string k) { g_catShop = k; go(0); });
@@ -294,7 +294,7 @@ partial class Launcher {
         }
 
         internal sealed partial class ShopScope {
-            public CenterScope ya;
+            public CenterScope center;
             public Label desc;
             public ComboBox cb;
             public List<ItemCard> cards;
@@ -346,12 +346,12 @@ partial class Launcher {
                 // durs runs parallel to cb.Items. If the selected index has no code, "d7" is
                 // assumed.
                 string dv = dsel >= 0 && dsel < durs.Count ? durs[dsel] : "d7";
-                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + ya.DurCn(dv);
+                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + center.DurCn(dv);
             }
 
             public void ShowDescription() {
-                if (sel[0] >= 0 && sel[0] < ya.items.Count) {
-                    var it = ya.items[sel[0]];
+                if (sel[0] >= 0 && sel[0] < center.items.Count) {
+                    var it = center.items[sel[0]];
                     int p = Jsn.I(it, "price");
                     string kind = Jsn.S(it, "kind");
                     bool oneTime = kind == "rename" || kind == "region";
