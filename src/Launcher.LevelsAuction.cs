@@ -246,9 +246,9 @@ internal partial class Launcher {
                 Pill go = new Pill(Accent2, Accent, false, BgDark); go.Text = "……（ ）/ ……"; go.Font = new Font("Microsoft YaHei", 6); go.SetBounds(340, 10, 196, 32);
                 // lot and name are copied into per-row locals so each row's button acts on its own
                 // lot.
-                long ok = Jsn.L(it, "lot"); string nm = Jsn.S(it, "display");
+                long lot = Jsn.L(it, "lot"); string nm = Jsn.S(it, "display");
                 go.Click += delegate {
-                    Dictionary<string, object> bd = Obj(Api("auction_bid", "lot=" + ok));
+                    Dictionary<string, object> bd = Obj(Api("auction_bid", "lot=" + lot));
                     if (Jsn.S(bd, "ok") != "true") { MessageBox.Show(Jsn.S(bd, "msg"), "……"); return; }
                     string msg = Jsn.S(bd, "msg") + ("（" + nm + "）");
                     Toast(f, msg, false);
