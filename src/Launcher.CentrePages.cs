@@ -52,7 +52,6 @@ partial class Launcher {
                 // The duration buttons get no bounds or text here. RestyleDur sizes and labels
                 // them each time the description is refreshed.
                 shop.durBtn = new Pill[4];
-                shop.restyleDur = null;
                 shop.restyleDur = shop.RestyleDur;
                 for (int i = 0; i < 4; i++) {
                     var ds = new DurationChip(); ds.shop = shop; ds.center = this; ds.index = i;
@@ -240,7 +239,7 @@ partial class Launcher {
                     var o = Obj(ret); bool ok = Jsn.S(o,"ok")=="true";
                     msg.ForeColor = ok ? Color.FromArgb(124,247,198) : Color.FromArgb(255,120,120);
                     string m = Jsn.S(o,"msg"); if (m.Length==0) m = ok?"密码已修改":"修改失败";
-                    Toast(f, m, ok, (Control)sbtn);
+                    Toast(f, m, ok, sbtn);
                     msg.Text = m;
                     // The fields are cleared only on success, so a failed attempt keeps the typed
                     // values for a retry.

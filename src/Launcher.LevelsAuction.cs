@@ -15,8 +15,7 @@ internal partial class Launcher {
         int lv = Jsn.I(d, "lv"); string title = Jsn.S(d, "title");
         Color tc = HexCol(Jsn.S(d, "color"), Color.FromArgb(154, 169, 188));
         int exp = Jsn.I(d, "exp"), need = Jsn.I(d, "next_need"), pend = Jsn.I(d, "pending");
-        Color _card2 = Color.FromArgb(15, 22, 32);
-        Panel cur = new Panel(); cur.SetBounds(4, 30, 712, 140); cur.BackColor = _card2;
+        Panel cur = new Panel(); cur.SetBounds(4, 30, 712, 140); cur.BackColor = Color.FromArgb(15, 22, 32);
         Label big = AcLabel("LV " + lv, 14, 10, 120, 32, 19f, true, tc);
         Label nm = AcLabel(title, 148, 12, 150, 32, 15f, true, tc);
         Label hint = AcLabel("称号只在登录器显示，不改游戏名", 14, 46, 280, 16, 7.4f, false, Color.FromArgb(130, 148, 170));
@@ -44,7 +43,7 @@ internal partial class Launcher {
             msg.Text = Jsn.S(r, "msg");
             // "granted" may be absent or the reply may be null. The key is checked rather than
             // indexed, which would throw.
-            List<object> gr = Jsn.A(r == null ? null : (r.ContainsKey("granted") ? r["granted"] as object : null));
+            List<object> gr = Jsn.A(r == null ? null : (r.ContainsKey("granted") ? r["granted"] : null));
             // The page is always rebuilt so the pending count and row states refresh. When rewards
             // were granted, the rebuild waits until the popup's OK button runs the callback.
             if (gr != null && gr.Count > 0) { ShowLevelReward(f, gr, delegate { BuildLevelPage(body, f, msg); }); } else { BuildLevelPage(body, f, msg); }
@@ -232,7 +231,7 @@ internal partial class Launcher {
             // dialog stays open.
             if (cfg == null || Jsn.S(cfg, "open") != "true") { list.Controls.Add(AcLabel("…… ", 6, 6, 380, 20, 9f, false, Color.FromArgb(224, 184, 130))); return; }
             Dictionary<string, object> r = Obj(Api("auction_list", "kw=" + Uri.EscapeDataString(tS.Text.Trim())));
-            List<object> its = Jsn.A(r == null ? null : (r.ContainsKey("items") ? r["items"] as object : null));
+            List<object> its = Jsn.A(r == null ? null : (r.ContainsKey("items") ? r["items"] : null));
             if (its == null || its.Count == 0) { list.Controls.Add(AcLabel("……（ ·）", 6, 6, 380, 20, 9f, false, Color.FromArgb(224, 184, 130))); return; }
             int yy2 = 2;
             foreach (object o in its) {

@@ -314,7 +314,6 @@ partial class Launcher
                     // Every upload is scaled to 256×256 whatever the source size.
                     using (Bitmap crop = new Bitmap(256, 256)) {
                         using (Graphics g = Graphics.FromImage(crop)) {
-                            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                             g.InterpolationMode = InterpolationMode.HighQualityBicubic;               // 缩小用高质量插值，不怄着走双线性锯齿
                             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                             g.DrawImage(src, new Rectangle(0, 0, 256, 256), rect, GraphicsUnit.Pixel);
@@ -387,7 +386,7 @@ partial class Launcher
                 avClosedH = dlg.ClientSize.Height;
                 // The 100 px shift is scaled by client width over 576, e.g. a width of 720 gives
                 // 1.25 and a shift of 125. A scale outside 0.2–2 keeps 100.
-                Size clientSize = dlg.ClientSize; float scale = clientSize.Width / 576f; if (scale > 0.2f && scale < 2f) avDY = (int)Math.Round(100.0f * scale);
+                float scale = dlg.ClientSize.Width / 576f; if (scale > 0.2f && scale < 2f) avDY = (int)Math.Round(100.0f * scale);
                 avCaptured = true;
             }
             int dy = avOpen ? avDY : 0;
