@@ -325,7 +325,7 @@ partial class Launcher {
         byte[] data = (g_avKey == url) ? g_avData : null;
         if (data == null) {
             try {
-                using (WebClient avc = new WebClient()) { avc.Headers.Add("User-Agent", "CS15Launcher/1.9.64"); data = avc.DownloadData(url); }
+                using (WebClient avc = new WebClient()) { avc.Headers.Add("User-Agent", "CS15Launcher/" + AppVer); data = avc.DownloadData(url); }
                 // A response under 100 bytes counts as a failed download and is not cached, so the
                 // next call tries again.
                 if (data == null || data.Length < 100) data = null; else { g_avData = data; g_avKey = url; }
@@ -362,7 +362,7 @@ partial class Launcher {
                 // 优先用本地持久缓存，想刷新地区数据就删掉 %APPDATA%\CS15Launcher\region.json
                 try { if (File.Exists(fp) && new FileInfo(fp).Length > 100000) { txt = File.ReadAllText(fp, Encoding.UTF8); if (txt != null && !txt.TrimStart().StartsWith("[")) txt = null; } } catch { txt = null; }
                 if (txt == null) {
-                    using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "CS15Launcher/1.9.64"); byte[] data = wc.DownloadData(Base + "/region.json"); txt = Encoding.UTF8.GetString(data); }
+                    using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "CS15Launcher/" + AppVer); byte[] data = wc.DownloadData(Base + "/region.json"); txt = Encoding.UTF8.GetString(data); }
                     // Only text that looks like a JSON array is written back, so a bad server
                     // reply never replaces the cache.
                     if (txt != null && txt.TrimStart().StartsWith("[")) { try { File.WriteAllText(fp, txt, Encoding.UTF8); } catch { } }
