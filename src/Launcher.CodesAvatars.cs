@@ -46,12 +46,12 @@ partial class Launcher {
                 int used = Jsn.I(c, "used"); int cid = Jsn.I(c, "id");
                 // A used value of 0 means unused, 1 means used (the redeemer's nickname is shown)
                 // and 2 means deleted. Any other value displays as unused.
-                string stus = used == 2 ? "已删除" : (used == 1 ? "已使用" : "未使用");
+                string status = used == 2 ? "已删除" : (used == 1 ? "已使用" : "未使用");
                 Color bg = used == 2 ? Color.FromArgb(255, 159, 159) : (used == 1 ? Color.FromArgb(143, 163, 184) : Color.FromArgb(124, 247, 198));
                 Panel rw = new Panel(); rw.SetBounds(0, y, 652, 34);
                 rw.BackColor = ((y / 38) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
                 Label t = new Label();
-                t.Text = Jsn.S(c, "code") + "   ｜   " + Jsn.S(c, "coins") + " 币   ｜   " + stus + (used == 1 ? " · " + Jsn.S(c, "used_nick") : "") + "   ｜   " + Jsn.S(c, "created");
+                t.Text = Jsn.S(c, "code") + "   ｜   " + Jsn.S(c, "coins") + " 币   ｜   " + status + (used == 1 ? " · " + Jsn.S(c, "used_nick") : "") + "   ｜   " + Jsn.S(c, "created");
                 // Unused rows are narrowed to 470 to leave room for the delete button at x 600.
                 t.SetBounds(10, 9, used == 0 ? 470 : 600, 16);
                 t.ForeColor = bg;
