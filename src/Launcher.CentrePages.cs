@@ -137,7 +137,7 @@ partial class Launcher {
                 bag.wcards = new List<InvCard>();
                 // The small-icon view (1) uses wider 331-pixel cards, so only two fit per row. The
                 // other views fit three.
-                int shown = g_bagView == 1 ? 2 : 3;
+                int cols = g_bagView == 1 ? 2 : 3;
                 int CGX = 10, CGY = 8;
                 int CW = 217, CH = 76;
                 if (g_bagView == 0) { CW = 217; CH = 76; } else if (g_bagView == 1) { CW = 331; CH = 88; } else { CW = 217; CH = 217; }
@@ -151,8 +151,8 @@ partial class Launcher {
                     ic.c = new InvCard(LoadIcon(Jsn.S(it,"code")), Jsn.S(it,"name"), line2, on_cnt, Jsn.I(it,"cnt"), ic.index);
                     ic.c.Mode = g_bagView;
                     ic.c.Sel = (ic.index == bag.selw[0]);
-                    int i2 = i % shown;
-                    int j2 = i / shown;
+                    int i2 = i % cols;
+                    int j2 = i / cols;
                     ic.c.SetBounds(4 + i2*(CW+CGX), 4 + j2*(CH+CGY), CW, CH);
                     ic.c.Click += ic.OnSelect;
                     ic.c.Toggle += ic.OnToggle;
@@ -169,7 +169,7 @@ partial class Launcher {
 
                 bag.dele = new Pill(Color.FromArgb(60,26,30), Color.FromArgb(90,32,38), false, BgDark); bag.dele.Text = "销毁"; bag.dele.SetBounds(4, 548, 232, 40);
                 bag.ren = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); bag.ren.Text = "改名卡改名"; bag.ren.SetBounds(244, 548, 232, 40);
-                Pill it2 = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); it2.Text = "地区卡改地区"; it2.SetBounds(484, 548, 228, 40);
+                Pill reg = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); reg.Text = "地区卡改地区"; reg.SetBounds(484, 548, 228, 40);
                 // idx is an index into mine. An item with any active copy is switched off (on=0);
                 // otherwise it is switched on. Only a successful call rebuilds page 1.
                 ToggleItem = delegate(int idx, Control ac) {
@@ -189,10 +189,10 @@ partial class Launcher {
                 };
                 bag.dele.Click += bag.OnDiscardClick;
                 bag.ren.Click += bag.OnRenameClick;
-                it2.Click += delegate { if (RegionChangeDlg(f)) go(1); };
+                reg.Click += delegate { if (RegionChangeDlg(f)) go(1); };
                 body.Controls.Add(bar);
                 body.Controls.Add(scroll);
-                body.Controls.Add(bag.dele); body.Controls.Add(bag.ren); body.Controls.Add(it2);
+                body.Controls.Add(bag.dele); body.Controls.Add(bag.ren); body.Controls.Add(reg);
 
             } else if (page == 3) {
                 BuildLevelPage(body, f, msg);
