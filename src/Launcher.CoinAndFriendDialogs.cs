@@ -56,8 +56,8 @@ partial class Launcher {
         tTime.Text = "按日期筛选"; tTime.SetBounds(300, 180, 124, 30); tTime.ForeColor = Color.White;
         Pill tTAll = new Pill(Color.FromArgb(22, 33, 45), Color.FromArgb(34, 52, 70), true, Color.FromArgb(12, 19, 27));
         tTAll.Text = "全部时间"; tTAll.SetBounds(434, 180, 116, 30);
-        Pill bRc2 = new Pill(Accent2, Accent, false, BgDark);
-        bRc2.Text = "卡密兑换"; bRc2.SetBounds(420, 100, 140, 30); bRc2.ForeColor = Color.White;
+        Pill bRedeem = new Pill(Accent2, Accent, false, BgDark);
+        bRedeem.Text = "卡密兑换"; bRedeem.SetBounds(420, 100, 140, 30); bRedeem.ForeColor = Color.White;
         Panel list = new Panel();
         list.SetBounds(16, 220, 544, 442);
         list.BackColor = Color.FromArgb(12, 19, 27);
@@ -160,7 +160,7 @@ partial class Launcher {
         // Explicit reload with the current combos, since combo changes reload only when the combo
         // has focus.
         tTime.Click += delegate(object sd, EventArgs ea) { load(); };
-        bRc2.Click += delegate(object sd, EventArgs ea) {
+        bRedeem.Click += delegate(object sd, EventArgs ea) {
             string code = PromptDlg(f, "卡密兑换", "输入服务器卡密兑换码：", "");
             if (string.IsNullOrWhiteSpace(code)) return;
             Dictionary<string, object> resp = Obj(Api("redeem", "code=" + Uri.EscapeDataString(code.Trim())));
@@ -180,15 +180,15 @@ partial class Launcher {
         cbY.SelectedIndexChanged += delegate(object sd, EventArgs ea) { if (cbY.Focused) load(); };
         cbMon.SelectedIndexChanged += delegate(object sd, EventArgs ea) { if (cbMon.Focused) load(); };
         cbDay.SelectedIndexChanged += delegate(object sd, EventArgs ea) { if (cbDay.Focused) load(); };
-        Pill bOk2 = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark);
-        bOk2.Text = "关闭";
-        bOk2.SetBounds(16, 670, 544, 38);
-        bOk2.Click += delegate(object sd, EventArgs ea) { f.Close(); };
+        Pill bClose = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark);
+        bClose.Text = "关闭";
+        bClose.SetBounds(16, 670, 544, 38);
+        bClose.Click += delegate(object sd, EventArgs ea) { f.Close(); };
         f.Controls.Add(lB); f.Controls.Add(lBin); f.Controls.Add(lBout); f.Controls.Add(lCnt);
         f.Controls.Add(tAll); f.Controls.Add(tOut); f.Controls.Add(tIn);
         f.Controls.Add(tip); f.Controls.Add(list);
         f.Controls.Add(cbY); f.Controls.Add(cbMon); f.Controls.Add(cbDay); f.Controls.Add(tTime); f.Controls.Add(tTAll);
-        f.Controls.Add(bOk2); f.Controls.Add(bRc2);
+        f.Controls.Add(bClose); f.Controls.Add(bRedeem);
         // First load happens before showing, so the dialog opens populated.
         load();
         // Exceptions from the modal loop are swallowed, and the form is disposed either way.
@@ -224,11 +224,11 @@ partial class Launcher {
             string r = Api("msg_send", "to=" + fid + "&body=" + Uri.EscapeDataString(body));
             Dictionary<string, object> j = Obj(r);
             bool ok = Jsn.S(j, "ok") == "true";
-            string per = Jsn.S(j, "msg");
-            if (per.Length == 0) per = ok ? "已发送" : "发送失败";
+            string msg = Jsn.S(j, "msg");
+            if (msg.Length == 0) msg = ok ? "已发送" : "发送失败";
             // On failure the dialog stays open with the error so the user can edit and retry.
-            if (!ok) { er.Text = per; return; }
-            res = "1|" + per; f.Close();
+            if (!ok) { er.Text = msg; return; }
+            res = "1|" + msg; f.Close();
         };
         bCa.Click += delegate(object sd, EventArgs ea) { f.Close(); };
         f.Controls.Add(l); f.Controls.Add(t); f.Controls.Add(er); f.Controls.Add(bOk); f.Controls.Add(bCa);
@@ -264,16 +264,16 @@ partial class Launcher {
         List<object> itArr = Jsn.A(it != null && it.ContainsKey("items") ? it["items"] : null);
         if (itArr != null) {
             foreach (object o in itArr) {
-                Dictionary<string, object> room = Jsn.D(o);
-                if (room == null) continue;
-                string code = Jsn.S(room, "code");
-                string dur = Jsn.S(room, "dur");
+                Dictionary<string, object> item = Jsn.D(o);
+                if (item == null) continue;
+                string code = Jsn.S(item, "code");
+                string dur = Jsn.S(item, "dur");
                 // Any dur other than perm, d30 or trial is shown as 7 天. The raw dur is still what
                 // gets sent.
                 string dn = dur == "perm" ? "永久" : (dur == "d30" ? "30 天" : (dur == "trial" ? "体验" : "7 天"));
                 // The item text ends with "×" and the stock count. The selection handler reads
                 // that count back from it.
-                cb.Items.Add(Jsn.S(room, "name") + " · " + dn + " ×" + Jsn.S(room, "cnt"));
+                cb.Items.Add(Jsn.S(item, "name") + " · " + dn + " ×" + Jsn.S(item, "cnt"));
                 codes.Add(code); durs.Add(dur);
             }
         }
@@ -322,10 +322,10 @@ partial class Launcher {
             string r = Api("fr_gift", body);
             Dictionary<string, object> j = Obj(r);
             bool ok = Jsn.S(j, "ok") == "true";
-            string per = Jsn.S(j, "msg");
-            if (per.Length == 0) per = ok ? "赠送成功" : "赠送失败";
-            if (!ok) { er.Text = per; return; }
-            res = "1|" + per; f.Close();
+            string msg = Jsn.S(j, "msg");
+            if (msg.Length == 0) msg = ok ? "赠送成功" : "赠送失败";
+            if (!ok) { er.Text = msg; return; }
+            res = "1|" + msg; f.Close();
         };
         bCa.Click += delegate(object sd, EventArgs ea) { f.Close(); };
         f.Controls.Add(l); f.Controls.Add(tCoins);
