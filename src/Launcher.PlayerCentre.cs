@@ -314,12 +314,12 @@ partial class Launcher
             {
                 try
                 {
-                    bool _ing = false;
-                    try { _ing = Process.GetProcessesByName("hl").Length > 0 || Process.GetProcessesByName("cstrike").Length > 0; } catch { }
-                    string _curMap = ""; try { if (_ing && live != null) _curMap = live.Map; } catch { }
-                    string _heart = _ing ? ("status=game&map=" + Uri.EscapeDataString(_curMap == null ? "" : _curMap)) : "";
+                    bool inGame = false;
+                    try { inGame = Process.GetProcessesByName("hl").Length > 0 || Process.GetProcessesByName("cstrike").Length > 0; } catch { }
+                    string curMap = ""; try { if (inGame && live != null) curMap = live.Map; } catch { }
+                    string heart = inGame ? ("status=game&map=" + Uri.EscapeDataString(curMap == null ? "" : curMap)) : "";
                     // 仅在游戏进程存活时附带 status=game 与当前地图
-                    Api("ping", _heart);
+                    Api("ping", heart);
                 }
                 catch { }
             });
