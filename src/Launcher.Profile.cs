@@ -188,7 +188,7 @@ partial class Launcher
         // 我的地区（登记后永久锁死；没登记过就可以四级选，选好点「登记地区」）
         string curRG = Jsn.S(me, "region"); bool hasRG = curRG.Length > 0;
         Label lRG = AcLabel(hasRG ? "我的地区（已登记，要改需用地区更改卡）" : "我的地区（选省 → 市 → 区县 → 乡镇，选好后点「登记地区」）", 22, 544, 530, 18, 8.8f, false, hasRG ? Color.FromArgb(150, 160, 176) : Color.FromArgb(139, 152, 177));
-        ComboBox cbP = null, cbC = null, cbA = null, cbT = null; Pill btnReg = null; Pill btnRegCard = null, btnRegView2 = null; Label lRegCardInfo = null;
+        ComboBox cbP = null, cbC = null, cbA = null, cbT = null; Pill btnReg = null; Pill btnRegCard = null, btnRegView = null; Label lRegCardInfo = null;
         // The position depends on the state: the full row under the title when registered, or
         // beside the register button while picking.
         Label lRegMsg = AcLabel(hasRG ? "已登记：" + curRG : "地区数据加载中 ...", hasRG ? 22 : 212, hasRG ? 566 : 608, hasRG ? 530 : 342, 20, 8.6f, true, hasRG ? Color.FromArgb(146, 214, 240) : Color.FromArgb(150, 168, 190));
@@ -202,9 +202,9 @@ partial class Launcher
                 btnRegCard.SetBounds(22, 592, 176, 36); btnRegCard.Font = new Font("Microsoft YaHei", 8.4f);
                 // With cards, the message takes the full row so the card buttons fit underneath.
                 lRegMsg.SetBounds(22, 566, 530, 20);
-                btnRegView2 = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark);
-                btnRegView2.Text = "查看卡"; btnRegView2.SetBounds(206, 592, 104, 36); btnRegView2.Font = new Font("Microsoft YaHei", 8.4f);
-                btnRegView2.Click += delegate { Toast(dlg, "地区更改卡：×" + rcN + "。用一张能把已登记地区清空重选一次（选完再锁死）；商城「道具」里 5000 币一张。", true); };
+                btnRegView = new Pill(Color.FromArgb(24, 32, 44), Color.FromArgb(38, 52, 70), true, BgDark);
+                btnRegView.Text = "查看卡"; btnRegView.SetBounds(206, 592, 104, 36); btnRegView.Font = new Font("Microsoft YaHei", 8.4f);
+                btnRegView.Click += delegate { Toast(dlg, "地区更改卡：×" + rcN + "。用一张能把已登记地区清空重选一次（选完再锁死）；商城「道具」里 5000 币一张。", true); };
                 btnRegCard.Click += delegate {                          // 用一张卡 = 解锁一次地区改写（服务器清空地区）
                     if (!ConfirmDlg(dlg, "用地区更改卡", "使用 1 张「地区更改卡」后，当前地区「" + curRG + "」会清空，\r\n你可以重新选省/市/区县/乡镇并登记（登记完还是会锁死）。\r\n确定使用吗？", "确定使用")) return;
                     Dictionary<string, object> uc = Obj(Api("region_unlock", ""));
@@ -371,7 +371,7 @@ partial class Launcher
         };
         btnX.Click += delegate { dlg.Close(); };
         // —— 点头像才展开默认头像一排，下面的控件整体下移
-        Control[] avTail = new Control[] { lBirthTip, cbY, cbM, cbD, cbBV, lPhT, tPhone, cbPV, lSignT, tSign, lPT, cbPT, lFM, cbFM, lRG, lRegMsg, btnBirthCard, btnBirthView, btnRegCard, btnRegView2, lRegCardInfo, cbP, cbC, cbA, cbT, btnReg, mmBox, btnSave, btnX };
+        Control[] avTail = new Control[] { lBirthTip, cbY, cbM, cbD, cbBV, lPhT, tPhone, cbPV, lSignT, tSign, lPT, cbPT, lFM, cbFM, lRG, lRegMsg, btnBirthCard, btnBirthView, btnRegCard, btnRegView, lRegCardInfo, cbP, cbC, cbA, cbT, btnReg, mmBox, btnSave, btnX };
         Dictionary<Control, int> avBaseY = new Dictionary<Control, int>();
         bool avOpen = false; bool avCaptured = false; int avClosedH = 0;
         int avDY = 100;                                                                            // 展开时的下移量（按 576 宽设计，首次展开按实际宽度缩放）
@@ -411,7 +411,7 @@ partial class Launcher
         dlg.Controls.Add(cbBV); dlg.Controls.Add(lPhT); dlg.Controls.Add(tPhone); dlg.Controls.Add(cbPV);
         dlg.Controls.Add(lSignT); dlg.Controls.Add(tSign); dlg.Controls.Add(lPT); dlg.Controls.Add(cbPT); dlg.Controls.Add(lFM); dlg.Controls.Add(cbFM);
         dlg.Controls.Add(lRG); dlg.Controls.Add(lRegMsg);
-        if (btnRegView2 != null) dlg.Controls.Add(btnRegView2);
+        if (btnRegView != null) dlg.Controls.Add(btnRegView);
         if (btnRegCard != null) dlg.Controls.Add(btnRegCard);
         if (lRegCardInfo != null) dlg.Controls.Add(lRegCardInfo);
         // The four region pickers and btnReg exist only when no region is registered, so they are
