@@ -216,26 +216,26 @@ partial class Launcher
         itList.BackColor = Color.White;
         itHost.Controls.Add(itList);
 
-        var baL = new PH(true); baL.SetBounds(16, 568, 100, 28);
-        baL.Text = "< 更多"; baL.Font = new Font("Microsoft YaHei", 8.5f);
-        baL.Cursor = Cursors.Hand;
-        baL.LineTop = Color.FromArgb(170, 210, 240); baL.LineBottom = Color.FromArgb(232, 244, 252);
-        body.Controls.Add(baL);
-        var baR = new PH(true); baR.SetBounds(122, 568, 104, 28);
-        baR.Text = "删除所选"; baR.Font = new Font("Microsoft YaHei", 8.5f);
-        baR.Cursor = Cursors.Hand;
-        baR.LineTop = Color.FromArgb(238, 150, 160); baR.LineBottom = Color.FromArgb(255, 214, 220);
-        body.Controls.Add(baR);
-        var baM = new PH(true); baM.SetBounds(232, 568, 120, 28);
-        baM.Text = "编辑道具"; baM.Font = new Font("Microsoft YaHei", 8.5f);
-        baM.Cursor = Cursors.Hand;
-        baM.LineTop = Color.FromArgb(170, 210, 240); baM.LineBottom = Color.FromArgb(232, 244, 252);
-        body.Controls.Add(baM);
-        var baN = new PH(true); baN.SetBounds(358, 568, 96, 28);
-        baN.Text = "更多 >"; baN.Font = new Font("Microsoft YaHei", 8.5f);
-        baN.Cursor = Cursors.Hand;
-        baN.LineTop = Color.FromArgb(170, 210, 240); baN.LineBottom = Color.FromArgb(232, 244, 252);
-        body.Controls.Add(baN);
+        var bPrev = new PH(true); bPrev.SetBounds(16, 568, 100, 28);
+        bPrev.Text = "< 更多"; bPrev.Font = new Font("Microsoft YaHei", 8.5f);
+        bPrev.Cursor = Cursors.Hand;
+        bPrev.LineTop = Color.FromArgb(170, 210, 240); bPrev.LineBottom = Color.FromArgb(232, 244, 252);
+        body.Controls.Add(bPrev);
+        var bDelItem = new PH(true); bDelItem.SetBounds(122, 568, 104, 28);
+        bDelItem.Text = "删除所选"; bDelItem.Font = new Font("Microsoft YaHei", 8.5f);
+        bDelItem.Cursor = Cursors.Hand;
+        bDelItem.LineTop = Color.FromArgb(238, 150, 160); bDelItem.LineBottom = Color.FromArgb(255, 214, 220);
+        body.Controls.Add(bDelItem);
+        var bEditItem = new PH(true); bEditItem.SetBounds(232, 568, 120, 28);
+        bEditItem.Text = "编辑道具"; bEditItem.Font = new Font("Microsoft YaHei", 8.5f);
+        bEditItem.Cursor = Cursors.Hand;
+        bEditItem.LineTop = Color.FromArgb(170, 210, 240); bEditItem.LineBottom = Color.FromArgb(232, 244, 252);
+        body.Controls.Add(bEditItem);
+        var bNext = new PH(true); bNext.SetBounds(358, 568, 96, 28);
+        bNext.Text = "更多 >"; bNext.Font = new Font("Microsoft YaHei", 8.5f);
+        bNext.Cursor = Cursors.Hand;
+        bNext.LineTop = Color.FromArgb(170, 210, 240); bNext.LineBottom = Color.FromArgb(232, 244, 252);
+        body.Controls.Add(bNext);
 
         var bGift = new PH();
         bGift.SetBounds(690, 568, 116, 28);
@@ -304,10 +304,10 @@ partial class Launcher
                     if (dd == null || Jsn.S(dd, "code").Length == 0) continue;
                     // The mg_img picture is preferred; icon is only the fallback.
                     string icon = Jsn.S(dd, "mg_img"); if (icon.Length == 0) icon = Jsn.S(dd, "icon");
-                    PnBtn tt = new PnBtn(Jsn.S(dd, "name"), icon, "", null);
-                    tt.Size = new Size(150, 48);
-                    tt.Tag = dd;
-                    tt.Click += delegate
+                    PnBtn card = new PnBtn(Jsn.S(dd, "name"), icon, "", null);
+                    card.Size = new Size(150, 48);
+                    card.Tag = dd;
+                    card.Click += delegate
                     {
                         // Both code and durable are kept, because item deletion sends the durable
                         // value as dur whenever it is non-empty.
@@ -315,7 +315,7 @@ partial class Launcher
                         selDur[0] = Jsn.S(dd, "durable");
                         lIt.Text = "他的道具（选中：" + Jsn.S(dd, "name") + "）";
                     };
-                    itList.Controls.Add(tt);
+                    itList.Controls.Add(card);
                     shownCnt++;
                 }
             }
@@ -699,7 +699,7 @@ partial class Launcher
             }
         };
 
-        baR.Click += delegate
+        bDelItem.Click += delegate
         {
             if (selId[0] <= 0) { m.ForeColor = Color.FromArgb(255, 199, 110); m.Text = "先在列表里点一个玩家"; return; }
             if (selCode[0].Length == 0) { m.ForeColor = Color.FromArgb(255, 199, 110); m.Text = "先在「他的道具」里点一条要删的道具"; return; }
