@@ -141,9 +141,9 @@ partial class Launcher {
                 int CGX = 10, CGY = 8;
                 int CW = 217, CH = 76;
                 if (g_bagView == 0) { CW = 217; CH = 76; } else if (g_bagView == 1) { CW = 331; CH = 88; } else { CW = 217; CH = 217; }
-                var nsel = new List<int>(); for (int i = 0; i < mine.Count; i++) { if (InCat(mine[i], g_catBag)) nsel.Add(i); }
-                for (int i = 0; i < nsel.Count; i++) {
-                    var ic = new BagCardHandlers(); ic.bag = bag; ic.center = this; ic.index = nsel[i];
+                var shown = new List<int>(); for (int i = 0; i < mine.Count; i++) { if (InCat(mine[i], g_catBag)) shown.Add(i); }
+                for (int i = 0; i < shown.Count; i++) {
+                    var ic = new BagCardHandlers(); ic.bag = bag; ic.center = this; ic.index = shown[i];
                     var it = mine[ic.index];
                     int on_cnt = Jsn.I(it,"on_cnt");
                     string kk = Jsn.S(it, "kind");
@@ -162,7 +162,7 @@ partial class Launcher {
                 if (mine.Count == 0) {
                     Label empty = AcLabel("仓库还是空的 · 先去商城挑一件，启用后游戏内生效", 12, 66, 700, 24, 9.3f, false, Color.FromArgb(126,146,172));
                     scroll.Controls.Add(empty);
-                } else if (nsel.Count == 0) {
+                } else if (shown.Count == 0) {
                     Label empty = AcLabel("这个分类下没有道具", 12, 66, 700, 24, 9.3f, false, Color.FromArgb(126,146,172));
                     scroll.Controls.Add(empty);
                 }
