@@ -26,7 +26,7 @@ partial class Launcher {
             body.SetBounds(162, 118, rowW + 12, 592);
 
             if (page == 0) {
-                var shop = new ShopScope(); shop.ya = this;
+                var shop = new ShopScope(); shop.center = this;
                 refreshHead();
                 Panel bar = new Panel(); bar.SetBounds(4, 0, 712, 20); bar.BackColor = Color.FromArgb(9, 14, 21);
                 BuildCatBar(bar, g_catShop, delegate(string k) { g_catShop = k; go(0); });
@@ -52,7 +52,6 @@ partial class Launcher {
                 // The duration buttons get no bounds or text here. RestyleDur sizes and labels
                 // them each time the description is refreshed.
                 shop.durBtn = new Pill[4];
-                shop.restyleDur = null;
                 shop.restyleDur = shop.RestyleDur;
                 for (int i = 0; i < 4; i++) {
                     var ds = new DurationChip(); ds.shop = shop; ds.center = this; ds.index = i;
@@ -138,13 +137,13 @@ partial class Launcher {
                 bag.wcards = new List<InvCard>();
                 // The small-icon view (1) uses wider 331-pixel cards, so only two fit per row. The
                 // other views fit three.
-                int shown = g_bagView == 1 ? 2 : 3;
+                int cols = g_bagView == 1 ? 2 : 3;
                 int CGX = 10, CGY = 8;
                 int CW = 217, CH = 76;
                 if (g_bagView == 0) { CW = 217; CH = 76; } else if (g_bagView == 1) { CW = 331; CH = 88; } else { CW = 217; CH = 217; }
-                var nsel = new List<int>(); for (int i = 0; i < mine.Count; i++) { if (InCat(mine[i], g_catBag)) nsel.Add(i); }
-                for (int i = 0; i < nsel.Count; i++) {
-                    var ic = new BagCardHandlers(); ic.bag = bag; ic.center = this; ic.index = nsel[i];
+                var shown = new List<int>(); for (int i = 0; i < mine.Count; i++) { if (InCat(mine[i], g_catBag)) shown.Add(i); }
+                for (int i = 0; i < shown.Count; i++) {
+                    var ic = new BagCardHandlers(); ic.bag = bag; ic.center = this; ic.index = shown[i];
                     var it = mine[ic.index];
                     int on_cnt = Jsn.I(it,"on_cnt");
                     string kk = Jsn.S(it, "kind");
@@ -152,8 +151,8 @@ partial class Launcher {
                     ic.c = new InvCard(LoadIcon(Jsn.S(it,"code")), Jsn.S(it,"name"), line2, on_cnt, Jsn.I(it,"cnt"), ic.index);
                     ic.c.Mode = g_bagView;
                     ic.c.Sel = (ic.index == bag.selw[0]);
-                    int i2 = i % shown;
-                    int j2 = i / shown;
+                    int i2 = i % cols;
+                    int j2 = i / cols;
                     ic.c.SetBounds(4 + i2*(CW+CGX), 4 + j2*(CH+CGY), CW, CH);
                     ic.c.Click += ic.OnSelect;
                     ic.c.Toggle += ic.OnToggle;
@@ -163,14 +162,14 @@ partial class Launcher {
                 if (mine.Count == 0) {
                     Label empty = AcLabel("仓库还是空的 · 先去商城挑一件，启用后游戏内生效", 12, 66, 700, 24, 9.3f, false, Color.FromArgb(126,146,172));
                     scroll.Controls.Add(empty);
-                } else if (nsel.Count == 0) {
+                } else if (shown.Count == 0) {
                     Label empty = AcLabel("这个分类下没有道具", 12, 66, 700, 24, 9.3f, false, Color.FromArgb(126,146,172));
                     scroll.Controls.Add(empty);
                 }
 
                 bag.dele = new Pill(Color.FromArgb(60,26,30), Color.FromArgb(90,32,38), false, BgDark); bag.dele.Text = "销毁"; bag.dele.SetBounds(4, 548, 232, 40);
                 bag.ren = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); bag.ren.Text = "改名卡改名"; bag.ren.SetBounds(244, 548, 232, 40);
-                Pill it2 = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); it2.Text = "地区卡改地区"; it2.SetBounds(484, 548, 228, 40);
+                Pill reg = new Pill(Color.FromArgb(24,32,44), Color.FromArgb(24,32,44), true, BgDark); reg.Text = "地区卡改地区"; reg.SetBounds(484, 548, 228, 40);
                 // idx is an index into mine. An item with any active copy is switched off (on=0);
                 // otherwise it is switched on. Only a successful call rebuilds page 1.
                 ToggleItem = delegate(int idx, Control ac) {
@@ -190,10 +189,10 @@ partial class Launcher {
                 };
                 bag.dele.Click += bag.OnDiscardClick;
                 bag.ren.Click += bag.OnRenameClick;
-                it2.Click += delegate { if (RegionChangeDlg(f)) go(1); };
+                reg.Click += delegate { if (RegionChangeDlg(f)) go(1); };
                 body.Controls.Add(bar);
                 body.Controls.Add(scroll);
-                body.Controls.Add(bag.dele); body.Controls.Add(bag.ren); body.Controls.Add(it2);
+                body.Controls.Add(bag.dele); body.Controls.Add(bag.ren); body.Controls.Add(reg);
 
             } else if (page == 3) {
                 BuildLevelPage(body, f, msg);
@@ -240,7 +239,7 @@ partial class Launcher {
                     var o = Obj(ret); bool ok = Jsn.S(o,"ok")=="true";
                     msg.ForeColor = ok ? Color.FromArgb(124,247,198) : Color.FromArgb(255,120,120);
                     string m = Jsn.S(o,"msg"); if (m.Length==0) m = ok?"密码已修改":"修改失败";
-                    Toast(f, m, ok, (Control)sbtn);
+                    Toast(f, m, ok, sbtn);
                     msg.Text = m;
                     // The fields are cleared only on success, so a failed attempt keeps the typed
                     // values for a retry.
@@ -294,7 +293,7 @@ partial class Launcher {
         }
 
         internal sealed partial class ShopScope {
-            public CenterScope ya;
+            public CenterScope center;
             public Label desc;
             public ComboBox cb;
             public List<ItemCard> cards;
@@ -346,12 +345,12 @@ partial class Launcher {
                 // durs runs parallel to cb.Items. If the selected index has no code, "d7" is
                 // assumed.
                 string dv = dsel >= 0 && dsel < durs.Count ? durs[dsel] : "d7";
-                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + ya.DurCn(dv);
+                buy.Text = dv == "trial" ? "立即体验（免费）" : "立即购买 · " + center.DurCn(dv);
             }
 
             public void ShowDescription() {
-                if (sel[0] >= 0 && sel[0] < ya.items.Count) {
-                    var it = ya.items[sel[0]];
+                if (sel[0] >= 0 && sel[0] < center.items.Count) {
+                    var it = center.items[sel[0]];
                     int p = Jsn.I(it, "price");
                     string kind = Jsn.S(it, "kind");
                     bool oneTime = kind == "rename" || kind == "region";

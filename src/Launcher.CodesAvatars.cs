@@ -46,12 +46,12 @@ partial class Launcher {
                 int used = Jsn.I(c, "used"); int cid = Jsn.I(c, "id");
                 // A used value of 0 means unused, 1 means used (the redeemer's nickname is shown)
                 // and 2 means deleted. Any other value displays as unused.
-                string stus = used == 2 ? "已删除" : (used == 1 ? "已使用" : "未使用");
+                string status = used == 2 ? "已删除" : (used == 1 ? "已使用" : "未使用");
                 Color bg = used == 2 ? Color.FromArgb(255, 159, 159) : (used == 1 ? Color.FromArgb(143, 163, 184) : Color.FromArgb(124, 247, 198));
                 Panel rw = new Panel(); rw.SetBounds(0, y, 652, 34);
                 rw.BackColor = ((y / 38) % 2 == 0) ? Color.FromArgb(15, 23, 33) : Color.FromArgb(12, 19, 27);
                 Label t = new Label();
-                t.Text = Jsn.S(c, "code") + "   ｜   " + Jsn.S(c, "coins") + " 币   ｜   " + stus + (used == 1 ? " · " + Jsn.S(c, "used_nick") : "") + "   ｜   " + Jsn.S(c, "created");
+                t.Text = Jsn.S(c, "code") + "   ｜   " + Jsn.S(c, "coins") + " 币   ｜   " + status + (used == 1 ? " · " + Jsn.S(c, "used_nick") : "") + "   ｜   " + Jsn.S(c, "created");
                 // Unused rows are narrowed to 470 to leave room for the delete button at x 600.
                 t.SetBounds(10, 9, used == 0 ? 470 : 600, 16);
                 t.ForeColor = bg;
@@ -325,7 +325,7 @@ partial class Launcher {
         byte[] data = (g_avKey == url) ? g_avData : null;
         if (data == null) {
             try {
-                using (WebClient avc = new WebClient()) { avc.Headers.Add("User-Agent", "CS15Launcher/1.9.64"); data = avc.DownloadData(url); }
+                using (WebClient avc = new WebClient()) { avc.Headers.Add("User-Agent", "CS15Launcher/" + AppVer); data = avc.DownloadData(url); }
                 // A response under 100 bytes counts as a failed download and is not cached, so the
                 // next call tries again.
                 if (data == null || data.Length < 100) data = null; else { g_avData = data; g_avKey = url; }
@@ -362,7 +362,7 @@ partial class Launcher {
                 // 优先用本地持久缓存，想刷新地区数据就删掉 %APPDATA%\CS15Launcher\region.json
                 try { if (File.Exists(fp) && new FileInfo(fp).Length > 100000) { txt = File.ReadAllText(fp, Encoding.UTF8); if (txt != null && !txt.TrimStart().StartsWith("[")) txt = null; } } catch { txt = null; }
                 if (txt == null) {
-                    using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "CS15Launcher/1.9.64"); byte[] data = wc.DownloadData(Base + "/region.json"); txt = Encoding.UTF8.GetString(data); }
+                    using (WebClient wc = new WebClient()) { wc.Headers.Add("User-Agent", "CS15Launcher/" + AppVer); byte[] data = wc.DownloadData(Base + "/region.json"); txt = Encoding.UTF8.GetString(data); }
                     // Only text that looks like a JSON array is written back, so a bad server
                     // reply never replaces the cache.
                     if (txt != null && txt.TrimStart().StartsWith("[")) { try { File.WriteAllText(fp, txt, Encoding.UTF8); } catch { } }
